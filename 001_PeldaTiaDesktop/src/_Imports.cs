@@ -1,0 +1,15 @@
+global using Microsoft.AspNetCore.Components.Forms;
+global using Microsoft.AspNetCore.Components.Web;
+global using Microsoft.AspNetCore.Components.Routing;
+global using Microsoft.AspNetCore.Components.WebView.Maui;
+global using Microsoft.JSInterop;
+global using System;
+global using System.Reflection;
+global using System.Net;
+global using System.Net.Http;
+global using System.Net.Http.Json;
+global using System.Net.Http.Headers;
+global using System.Security.Authentication;
+global using System.Text;
+global using System.Text.Json;
+global using System.Text.Json.Serialization;

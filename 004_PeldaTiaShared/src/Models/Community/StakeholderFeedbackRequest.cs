@@ -1,0 +1,23 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace PeldaTia.Shared.Models.Community;
+
+/// <summary>
+/// Request payload for submitting stakeholder feedback. Message ID is optional
+/// (feedback can be tied to a specific response or left general).
+/// </summary>
+public class StakeholderFeedbackRequest
+{
+    /// <summary>Optional message the feedback is about.</summary>
+    public int? MessageId { get; set => field = value; }
+
+    /// <summary>Feedback topic, user-supplied free text. Required.</summary>
+    [Required]
+    [MaxLength(200)]
+    public string Topic { get; set => field = value; } = string.Empty;
+
+    /// <summary>Feedback details. Required.</summary>
+    [Required]
+    [MaxLength(5000)]
+    public string Body { get; set => field = value; } = string.Empty;
+}

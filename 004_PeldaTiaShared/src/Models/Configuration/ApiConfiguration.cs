@@ -1,0 +1,10 @@
+namespace PeldaTia.Shared.Models.Configuration;
+
+public class ApiConfiguration
+{
+    /// <summary>
+    /// Both values are null until configuration binding assigns them.
+    /// </summary>
+    public string Version { get; set => field = value; } = null!;
+    public string BaseAddress { get; set => field = value; } = null!;
+}

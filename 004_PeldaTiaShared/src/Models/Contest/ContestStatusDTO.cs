@@ -1,0 +1,15 @@
+namespace PeldaTia.Shared.Models.Contest;
+
+/// <summary>
+/// Response describing a user's contest status.
+/// </summary>
+public class ContestStatusDTO
+{
+    public bool HasEntered { get; set => field = value; }
+    /// <summary>
+    /// Status is null until the user has entered; HasEntered tells that state apart.
+    /// </summary>
+    public ContestEntryStatus? Status { get; set => field = value; }
+    public bool IsEligible { get; set => field = value; }
+    public bool IsOpen { get; set => field = value; }
+}

@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+namespace PeldaTia.Shared.Models.Engagement;
+
+/// <summary>
+/// Sends a batch of events in one request; an empty list is valid.
+/// </summary>
+public class TrackEngagementRequest
+{
+    public List<EngagementEventDto> Events { get; set => field = value; } = new();
+}
+
+public class EngagementEventDto
+{
+    public int? MessageId { get; set => field = value; }
+    public string EventType { get; set => field = value; } = string.Empty;
+    public string TargetKey { get; set => field = value; } = string.Empty;
+    /// <summary>
+    /// Payload defaults to an empty JSON object text rather than null.
+    /// </summary>
+    public string PayloadJson { get; set => field = value; } = "{}";
+}

@@ -1,0 +1,109 @@
+using System.Net.Http.Json;
+
+namespace PeldaTia.Shared.Services
+{
+    public class EngagementTrackingService : IEngagementTrackingService
+    {
+        private readonly HttpClient _httpClient;
+        private readonly IApiUrlBuilder _apiUrlBuilder;
+
+        public EngagementTrackingService(HttpClient httpClient, IApiUrlBuilder apiUrlBuilder)
+        {
+            _httpClient = httpClient;
+            _apiUrlBuilder = apiUrlBuilder;
+        }
+    }
+
+    /// <summary>
+    /// ResourceId is null for notifications that do not point at a resource.
+    /// </summary>
+    public class PushNotificationPayload
+    {
+        public string Title { get; set; }
+        public string Body { get; set; }
+        public string Type { get; set; }
+        public string DeepLink { get; set; }
+        public string BadgeKey { get; set; }
+        public int? ResourceId { get; set; }
+        public System.Collections.Generic.IDictionary<string, string> Data { get; set; }
+    }
+
+    /// <summary>
+    /// Reports download state; TotalBytes is null when the total size is unknown, so a percentage
+    /// cannot be derived from bytes alone.
+    /// </summary>
+    public class DownloadProgress
+    {
+        public DownloadState State { get; set; }
+        public int PercentComplete { get; set; }
+        public long BytesDownloaded { get; set; }
+        public long? TotalBytes { get; set; }
+        public string ErrorMessage { get; set; }
+        public string FilePath { get; set; }
+    }
+
+    /// <summary>
+    /// Compares LatestVersion and CurrentVersion as strings; IsMandatory and MinSupportedVersion
+    /// decide whether the update can be skipped.
+    /// </summary>
+    public class UpdateCheckResult
+    {
+        public bool UpdateAvailable { get; set; }
+        public string LatestVersion { get; set; }
+        public string CurrentVersion { get; set; }
+        public string DownloadUrl { get; set; }
+        public string ReleaseNotes { get; set; }
+        public bool IsMandatory { get; set; }
+        public string MinSupportedVersion { get; set; }
+    }
+
+    public class JwtAuthorizationHandler : DelegatingHandler
+    {
+        private readonly AuthService _authService;
+
+        public JwtAuthorizationHandler(AuthService authService)
+        {
+            _authService = authService;
+        }
+
+        /// <summary>
+        /// Runs on every request through this handler; authentication is checked first and the
+        /// token is fetched only for a signed-in user.
+        /// </summary>
+        protected override async Task<HttpResponseMessage> SendAsync(
+            HttpRequestMessage request, 
+            CancellationToken cancellationToken)
+        {
+            var isAuthenticated = await _authService.IsAuthenticatedAsync();
+            if (isAuthenticated)
+            {
+                System.Diagnostics.Debug.WriteLine("[JwtAuthHandler] User is authenticated");
+                var token = await _authService.GetTokenAsync();
+                // A signed-in user with a null or empty token gets no Authorization header, so the
+                // request still goes out unauthenticated rather than failing here.
+                if (!string.IsNullOrEmpty(token))
+                {
+                    // Logs only the token length and the target URI, never the token text.
+                    System.Diagnostics.Debug.WriteLine($"[JwtAuthHandler] Adding JWT token ({token.Length} chars) to {request.RequestUri}");
+                    // Overwrites any Authorization header the caller already set on this request.
+                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                }
+                else
+                {
+                    System.Diagnostics.Debug.WriteLine($"[JwtAuthHandler] Token is null or empty for {request.RequestUri}");
+                }
+            }
+            else
+            {
+                System.Diagnostics.Debug.WriteLine($"[JwtAuthHandler] User NOT authenticated for {request.RequestUri}");
+            }
+            // Always forwarded to the inner handler, whatever the authentication outcome.
+            return await base.SendAsync(request, cancellationToken);
+        }
+    }
+
+
+    public class TokenManager
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System.Runtime.CompilerServices;
+namespace PeldaTia.Shared.Services;
+
+public interface IAuthStateNotifier
+{
+    /// <summary>
+    /// Lets the UI update after sign-in, sign-out or token changes.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] Task NotifyAuthenticationStateChangedAsync();
+}

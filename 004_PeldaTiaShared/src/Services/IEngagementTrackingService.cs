@@ -1,0 +1,25 @@
+using System.Runtime.CompilerServices;
+namespace PeldaTia.Shared.Services;
+
+/// <summary>
+/// Client-side engagement tracking. Called from the UI (button clicks,
+/// download handlers, etc.) to record events.
+/// </summary>
+public interface IEngagementTrackingService
+{
+    /// <summary>
+    /// Track a typed event with optional payload object.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] Task TrackAsync(
+        string eventType,
+        int? messageId = null,
+        string? targetKey = null,
+        object? payload = null);
+
+    /// <summary>Track a typed event with a pre-serialized JSON payload string (or null).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] Task TrackRawAsync(
+        string eventType,
+        int? messageId = null,
+        string? targetKey = null,
+        string? payloadJson = null);
+}
