@@ -17,8 +17,9 @@ public class AppleReceiptVerificationService(
     IConfiguration configuration,
     ILogger<AppleReceiptVerificationService> logger) : IAppleReceiptVerificationService
 {
-    private const string ProductionUrl = "https://buy.itunes.apple.com/verifyReceipt";
-    private const string SandboxUrl = "https://sandbox.itunes.apple.com/verifyReceipt";
+    // Settings Apple:ProductionUrl and Apple:SandboxUrl can point these at another endpoint.
+    private string ProductionUrl => configuration["Apple:ProductionUrl"] ?? "https://buy.itunes.apple.com/verifyReceipt";
+    private string SandboxUrl => configuration["Apple:SandboxUrl"] ?? "https://sandbox.itunes.apple.com/verifyReceipt";
 
     /// <summary>
     /// Verify an Apple receipt with Apple's validation API
