@@ -1,13 +1,8 @@
-using BELDATIX.Shared.Models.Auth;
-using PeldaTia.Shared.Interfaces;
 using PeldaTia.Shared.Models;
 using PeldaTia.Shared.Models.Auth;
 using PeldaTia.Shared.Models.Contest;
-using PeldaTia.Shared.Models.Events;
-using PeldaTia.Shared.Models.Exceptions;
 using PeldaTia.Shared.Models.Gamification;
 using PeldaTia.Shared.Models.InAppEvents;
-using PeldaTia.Shared.Models.Storage;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -100,6 +95,326 @@ namespace PeldaTia.Shared.Services
                 _httpClient.DefaultRequestHeaders.Authorization =
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }
+        }
+
+        /// <summary>
+        /// Signs in with username and password and stores the tokens.
+        /// </summary>
+        public async Task<(bool Success, string? Error)> LoginAsync(string username, string password)
+        {
+            var request = new LoginRequest
+            {
+                Username = username,
+                Password = password,
+                AppType = _appType ?? string.Empty,
+                DeviceDetail = await _deviceInfoService.GetDeviceDetailAsync()
+            };
+            return await SignInAsync(_apiUrlBuilder.AuthLogin(), request);
+        }
+
+        /// <summary>
+        /// Signs in a domain (Windows) user; the server refuses an unknown domain key.
+        /// </summary>
+        public async Task<(bool Success, string? Error)> DomainLoginAsync(string email, string domainKey, string? username, string? accountEmail, string? displayName)
+        {
+            var request = new
+            {
+                Email = email,
+                DomainKey = domainKey,
+                Username = username,
+                AccountEmail = accountEmail,
+                DisplayName = displayName,
+                AppType = _appType ?? string.Empty,
+                DeviceDetail = await _deviceInfoService.GetDeviceDetailAsync()
+            };
+            return await SignInAsync(_apiUrlBuilder.AuthDomainLogin(), request);
+        }
+
+        /// <summary>
+        /// Creates an account and signs it in.
+        /// </summary>
+        public async Task<(bool Success, string? Error)> CreateAccountAsync(string username, string password, string email, string? firstName)
+        {
+            var request = new
+            {
+                Username = username,
+                Password = password,
+                Email = email,
+                FirstName = firstName,
+                AppType = _appType ?? string.Empty,
+                DeviceDetail = await _deviceInfoService.GetDeviceDetailAsync()
+            };
+            return await SignInAsync(_apiUrlBuilder.AuthCreateAccount(), request);
+        }
+
+        /// <summary>
+        /// A refused sign-in gives the server's message; null for a 401 without one.
+        /// </summary>
+        private async Task<(bool Success, string? Error)> SignInAsync(string url, object request)
+        {
+            using var response = await _httpClient.PostAsJsonAsync(url, request);
+            if (!response.IsSuccessStatusCode)
+            {
+                return (false, await ReadErrorAsync(response));
+            }
+            var login = await response.Content.ReadFromJsonAsync<LoginResponse>();
+            if (login is null || string.IsNullOrEmpty(login.AccessToken))
+            {
+                return (false, null);
+            }
+            await _tokenStorage.StoreTokensAsync(login);
+            IsLogoutInProgress = false;
+            await NotifyAuthStateAsync();
+            if (login.NewBadges is { Count: > 0 })
+            {
+                OnBadgesEarned?.Invoke(login.NewBadges);
+            }
+            return (true, null);
+        }
+
+        private static async Task<string?> ReadErrorAsync(HttpResponseMessage response)
+        {
+            try
+            {
+                using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+                if (json.RootElement.ValueKind == JsonValueKind.Object
+                    && (json.RootElement.TryGetProperty("message", out var message) || json.RootElement.TryGetProperty("error", out message)))
+                {
+                    return message.GetString();
+                }
+            }
+            catch (JsonException)
+            {
+            }
+            return response.StatusCode == HttpStatusCode.Unauthorized ? null : $"Sign-in failed ({(int)response.StatusCode}).";
+        }
+
+        /// <summary>
+        /// Signed in while an access token is stored that is still valid or can be refreshed.
+        /// </summary>
+        public async Task<bool> IsAuthenticatedAsync()
+        {
+            var accessToken = await _tokenStorage.GetAccessTokenAsync();
+            if (string.IsNullOrEmpty(accessToken))
+            {
+                return false;
+            }
+            return !_tokenManager.IsExpired(accessToken)
+                || !string.IsNullOrEmpty(await _tokenStorage.GetRefreshTokenAsync());
+        }
+
+        /// <summary>
+        /// The stored access token, refreshed first when it expires within a minute; null when
+        /// signed out or the refresh was refused.
+        /// </summary>
+        public async Task<string?> GetTokenAsync()
+        {
+            var accessToken = await _tokenStorage.GetAccessTokenAsync();
+            if (string.IsNullOrEmpty(accessToken))
+            {
+                return null;
+            }
+            if (_tokenManager.IsExpired(accessToken, TimeSpan.FromMinutes(1)))
+            {
+                await RefreshTokenAsync();
+                accessToken = await _tokenStorage.GetAccessTokenAsync();
+            }
+            return accessToken;
+        }
+
+        /// <summary>
+        /// Like <see cref="GetTokenAsync"/>, but a failed refresh gives null instead of an exception.
+        /// </summary>
+        public async Task<string?> TryGetAccessTokenAsync()
+        {
+            try
+            {
+                return await GetTokenAsync();
+            }
+            catch (HttpRequestException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Gets a new access token (with fresh claims) for the stored refresh token. One refresh
+        /// runs at a time; a caller that waited while another refresh replaced the token uses
+        /// that one, unless <paramref name="forceRefresh"/>. A refused refresh clears the tokens
+        /// and raises <see cref="OnAuthenticationFailed"/>.
+        /// </summary>
+        public async Task RefreshTokenAsync(bool forceRefresh = false)
+        {
+            var tokenBefore = await _tokenStorage.GetAccessTokenAsync();
+            var refused = false;
+            await _refreshSemaphore.WaitAsync();
+            try
+            {
+                var current = await _tokenStorage.GetAccessTokenAsync();
+                if (!forceRefresh && current != tokenBefore && !_tokenManager.IsExpired(current))
+                {
+                    return;
+                }
+                var refreshToken = await _tokenStorage.GetRefreshTokenAsync();
+                if (string.IsNullOrEmpty(refreshToken))
+                {
+                    refused = true;
+                }
+                else
+                {
+                    using var response = await _httpClient.PostAsJsonAsync(_apiUrlBuilder.AuthRefresh(), new { RefreshToken = refreshToken });
+                    var refreshed = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<LoginResponse>() : null;
+                    if (string.IsNullOrEmpty(refreshed?.AccessToken))
+                    {
+                        refused = true;
+                    }
+                    else
+                    {
+                        await _tokenStorage.UpdateAccessTokenAsync(refreshed.AccessToken);
+                    }
+                }
+                if (refused)
+                {
+                    await _tokenStorage.ClearTokensAsync();
+                    SetAuthorizationHeader(null);
+                }
+            }
+            finally
+            {
+                _refreshSemaphore.Release();
+            }
+            await NotifyAuthStateAsync();
+            if (refused && OnAuthenticationFailed is not null)
+            {
+                await OnAuthenticationFailed.Invoke();
+            }
+        }
+
+        /// <summary>
+        /// Signs out: asks the server to revoke the refresh token, then clears the stored tokens
+        /// whatever it answered. True when the server revoked it.
+        /// </summary>
+        public async Task<bool> RevokeTokenAsync()
+        {
+            IsLogoutInProgress = true;
+            var revoked = false;
+            var refreshToken = await _tokenStorage.GetRefreshTokenAsync();
+            try
+            {
+                if (!string.IsNullOrEmpty(refreshToken))
+                {
+                    using var response = await _httpClient.PostAsJsonAsync(_apiUrlBuilder.AuthRevoke(), new { RefreshToken = refreshToken });
+                    revoked = response.IsSuccessStatusCode;
+                }
+            }
+            catch (HttpRequestException ex)
+            {
+                System.Diagnostics.Debug.WriteLine($"[AuthService] Revoke failed: {ex.Message}");
+            }
+            await _tokenStorage.ClearTokensAsync();
+            SetAuthorizationHeader(null);
+            await NotifyAuthStateAsync();
+            return revoked;
+        }
+
+        private async Task NotifyAuthStateAsync()
+        {
+            if (_authStateNotifier is not null)
+            {
+                await _authStateNotifier.NotifyAuthenticationStateChangedAsync();
+            }
+        }
+
+        private async Task<string?> GetClaimAsync(string type) =>
+            _tokenManager.GetClaim(await GetTokenAsync(), type);
+
+        private async Task<bool> GetFlagAsync(string type) =>
+            bool.TryParse(await GetClaimAsync(type), out var value) && value;
+
+        public Task<bool> IsActiveMemberAsync() => GetFlagAsync(AuthClaimTypes.IsMember);
+        /// <summary>The web (Shopify) subscription.</summary>
+        public Task<bool> HasActiveSubscriptionAsync() => GetFlagAsync(AuthClaimTypes.HasSubscription);
+        public Task<bool> HasActiveAppleSubscriptionAsync() => GetFlagAsync(AuthClaimTypes.HasAppleSubscription);
+        public Task<bool> HasActiveInAppEventGrantAsync() => GetFlagAsync(AuthClaimTypes.HasInAppEventGrant);
+        public Task<bool> HasInAppEventResourceAccessAsync() => GetFlagAsync(AuthClaimTypes.HasInAppEventResourceAccess);
+        public Task<bool> HasAcceptedRequiredAgreementsAsync() => GetFlagAsync(AuthClaimTypes.AcceptedRequiredAgreements);
+        public Task<bool> IsGroupLicenseAdminAsync() => GetFlagAsync(AuthClaimTypes.GroupLicenseAdmin);
+        public Task<bool> IsGamificationEnabledAsync() => GetFlagAsync(AuthClaimTypes.GamificationEnabled);
+        public Task<bool> IsPersonaPromptingEnabledAsync() => GetFlagAsync(AuthClaimTypes.PersonaPromptingEnabled);
+
+        public async Task<string?> GetUserIdAsync() =>
+            await GetClaimAsync(AuthClaimTypes.UserId) ?? await _tokenStorage.GetUserIdAsync();
+        public Task<string?> GetFirstNameAsync() => GetClaimAsync(AuthClaimTypes.FirstName);
+        public Task<string?> GetInstitutionalAccessOrgAsync() => GetClaimAsync(AuthClaimTypes.InstitutionalAccessOrg);
+        public Task<string?> GetPersonaAsync() => GetClaimAsync(AuthClaimTypes.Persona);
+
+        /// <summary>Null when the token carries no limit.</summary>
+        public async Task<int?> GetRemainingMessagesAsync() =>
+            int.TryParse(await GetClaimAsync(AuthClaimTypes.RemainingMessages), out var remaining) ? remaining : null;
+
+        public Task<bool> HasUnreadAnnouncementsAsync() => GetFlagAsync(AuthClaimTypes.UnreadAnnouncements);
+
+        /// <summary>
+        /// The web page where the subscription is bought and managed, on the API's host.
+        /// </summary>
+        public Task<string> GetManageSubscriptionUrlAsync() =>
+            Task.FromResult(new Uri(_httpClient.BaseAddress!, "account/subscription").ToString());
+
+        public async Task<bool> SetGamificationEnabledAsync(bool enabled)
+        {
+            var result = await SendAuthorizedAsync<UpdateGamificationEnabledResponse>(HttpMethod.Put, _apiUrlBuilder.GamificationEnabledSetting(), new { Enabled = enabled });
+            return await StoreNewAccessTokenAsync(result?.AccessToken);
+        }
+
+        public async Task<bool> SetPersonaPromptingEnabledAsync(bool enabled)
+        {
+            var result = await SendAuthorizedAsync<UpdatePersonaPromptingEnabledResponse>(HttpMethod.Put, _apiUrlBuilder.PersonaPromptingEnabledSetting(), new { Enabled = enabled });
+            return await StoreNewAccessTokenAsync(result?.AccessToken);
+        }
+
+        private async Task<bool> StoreNewAccessTokenAsync(string? accessToken)
+        {
+            if (string.IsNullOrEmpty(accessToken))
+            {
+                return false;
+            }
+            await _tokenStorage.UpdateAccessTokenAsync(accessToken);
+            await NotifyAuthStateAsync();
+            return true;
+        }
+
+        public Task<List<VisibleInAppEvent>?> GetVisibleInAppEventsAsync() =>
+            SendAuthorizedAsync<List<VisibleInAppEvent>>(HttpMethod.Get, _apiUrlBuilder.InAppEventsVisible());
+
+        public Task<InAppEventContentDTO?> GetInAppEventContentAsync(string eventKey, string? locale) =>
+            SendAuthorizedAsync<InAppEventContentDTO>(HttpMethod.Get, _apiUrlBuilder.InAppEventContent(eventKey, locale));
+
+        public Task<ContestStatusDTO?> GetContestStatusAsync(string contestKey) =>
+            SendAuthorizedAsync<ContestStatusDTO>(HttpMethod.Get, _apiUrlBuilder.ContestStatus(contestKey));
+
+        public async Task<ContestEntryResultDTO?> EnterContestAsync(string contestKey)
+        {
+            var result = await SendAuthorizedAsync<ContestEntryResultDTO>(HttpMethod.Post, _apiUrlBuilder.ContestEnter(contestKey), new ContestEnterRequest { AppType = _appType ?? string.Empty });
+            if (result?.NewBadges is { Count: > 0 })
+            {
+                OnBadgesEarned?.Invoke(result.NewBadges);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Sends with the current access token (when signed in); null when the server refuses.
+        /// </summary>
+        private async Task<T?> SendAuthorizedAsync<T>(HttpMethod method, string url, object? body = null) where T : class
+        {
+            SetAuthorizationHeader(await GetTokenAsync());
+            using var request = new HttpRequestMessage(method, url);
+            if (body is not null)
+            {
+                request.Content = JsonContent.Create(body);
+            }
+            using var response = await _httpClient.SendAsync(request);
+            return response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<T>() : null;
         }
 
         // Private response classes for settings updates

@@ -1,4 +1,6 @@
+using PeldaTia.Shared.Models.Engagement;
 using System.Net.Http.Json;
+using System.Text.Json;
 
 namespace PeldaTia.Shared.Services
 {
@@ -11,6 +13,39 @@ namespace PeldaTia.Shared.Services
         {
             _httpClient = httpClient;
             _apiUrlBuilder = apiUrlBuilder;
+        }
+
+        public Task TrackAsync(string eventType, int? messageId = null, string? targetKey = null, object? metadata = null) =>
+            TrackRawAsync(eventType, messageId, targetKey, metadata is null ? null : JsonSerializer.Serialize(metadata));
+
+        /// <summary>
+        /// Posts one event through the authenticated client; a failure is logged and dropped, as
+        /// callers do not wait for tracking.
+        /// </summary>
+        public async Task TrackRawAsync(string eventType, int? messageId = null, string? targetKey = null, string? payloadJson = null)
+        {
+            var request = new TrackEngagementRequest
+            {
+                Events =
+                [
+                    new EngagementEventDto
+                    {
+                        EventType = eventType,
+                        MessageId = messageId,
+                        TargetKey = targetKey ?? string.Empty,
+                        PayloadJson = payloadJson ?? "{}"
+                    }
+                ]
+            };
+            try
+            {
+                using var response = await _httpClient.PostAsJsonAsync(_apiUrlBuilder.EngagementTrack(), request);
+                System.Diagnostics.Debug.WriteLine($"[Engagement] {eventType}: {(int)response.StatusCode}");
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                System.Diagnostics.Debug.WriteLine($"[Engagement] {eventType} not sent: {ex.Message}");
+            }
         }
     }
 
@@ -103,7 +138,53 @@ namespace PeldaTia.Shared.Services
     }
 
 
+    /// <summary>
+    /// Reads the claims and expiry of a JWT. Only the payload is read: the client cannot check the
+    /// signature, the server does.
+    /// </summary>
     public class TokenManager
     {
+        /// <summary>
+        /// The payload's claims (an array gives one claim per item; numbers and booleans as their
+        /// JSON text), or an empty list when the token is not a readable JWT.
+        /// </summary>
+        public IReadOnlyList<System.Security.Claims.Claim> ReadClaims(string? token)
+        {
+            var claims = new List<System.Security.Claims.Claim>();
+            var parts = token?.Split('.');
+            if (parts is not { Length: 3 })
+            {
+                return claims;
+            }
+            try
+            {
+                var payload = parts[1].Replace('-', '+').Replace('_', '/');
+                payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+                using var json = JsonDocument.Parse(Convert.FromBase64String(payload));
+                foreach (var property in json.RootElement.EnumerateObject())
+                {
+                    var values = property.Value.ValueKind == JsonValueKind.Array
+                        ? property.Value.EnumerateArray().ToList()
+                        : [property.Value];
+                    claims.AddRange(values.Select(v => new System.Security.Claims.Claim(property.Name,
+                        v.ValueKind == JsonValueKind.String ? v.GetString()! : v.GetRawText())));
+                }
+            }
+            catch (Exception ex) when (ex is FormatException or JsonException)
+            {
+                claims.Clear();
+            }
+            return claims;
+        }
+
+        public string? GetClaim(string? token, string type) =>
+            ReadClaims(token).FirstOrDefault(c => c.Type == type)?.Value;
+
+        /// <summary>
+        /// True when the token is unreadable, has no "exp", or expires within <paramref name="margin"/>.
+        /// </summary>
+        public bool IsExpired(string? token, TimeSpan margin = default) =>
+            !long.TryParse(GetClaim(token, "exp"), out var exp)
+            || DateTimeOffset.FromUnixTimeSeconds(exp) <= DateTimeOffset.UtcNow + margin;
     }
 }

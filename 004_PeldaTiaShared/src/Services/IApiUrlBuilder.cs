@@ -2,8 +2,8 @@ using System.Runtime.CompilerServices;
 namespace PeldaTia.Shared.Services;
 
 /// <summary>
-/// Builds fully-qualified URLs inside service code without hard-coding
-/// scheme/host/port.
+/// Builds endpoint paths inside service code without hard-coding
+/// scheme/host/port: the HttpClient's base address supplies those.
 ///
 /// Use this interface anywhere code needs a URL.
 /// </summary>
@@ -13,8 +13,8 @@ public interface IApiUrlBuilder
     string ApiBasePath { [MethodImpl(MethodImplOptions.NoInlining)] get; }
 
     /// <summary>
-    /// Every member returns a full URL for one endpoint, combining the configured scheme, host and
-    /// port with ApiBasePath.
+    /// Every member returns the path of one endpoint under ApiBasePath, relative to the
+    /// HttpClient's base address (no leading slash, no query string).
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)] string AuthLogin();
     /// <summary>

@@ -14,7 +14,7 @@ public interface IEngagementTrackingService
         string eventType,
         int? messageId = null,
         string? targetKey = null,
-        object? payload = null);
+        object? metadata = null);
 
     /// <summary>Track a typed event with a pre-serialized JSON payload string (or null).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] Task TrackRawAsync(

@@ -98,3 +98,15 @@ public enum SubscriptionSku
     /// <summary>Non-member subscription</summary>
     NonMember
 }
+
+/// <summary>
+/// A move of the user to another subscription platform; <see cref="None"/> when none is needed.
+/// </summary>
+public sealed class CrossgradeAction
+{
+    public static CrossgradeAction None { get; } = new();
+
+    private CrossgradeAction()
+    {
+    }
+}

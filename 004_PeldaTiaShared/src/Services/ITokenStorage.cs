@@ -1,4 +1,4 @@
-using BELDATIX.Shared.Models.Auth;
+using PeldaTia.Shared.Models.Auth;
 using System.Runtime.CompilerServices;
 
 namespace PeldaTia.Shared.Services;

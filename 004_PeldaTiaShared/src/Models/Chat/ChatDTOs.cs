@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using PeldaTia.ClassLibrary.Enums;
 using PeldaTia.Shared.Models.Gamification;
 
 namespace PeldaTia.Shared.Models.Chat;

@@ -1,6 +1,6 @@
 using PeldaTia.Shared.Models.Gamification;
 
-namespace BELDATIX.Shared.Models.Auth
+namespace PeldaTia.Shared.Models.Auth
 {
     public class LoginResponse
     {

@@ -1,6 +1,4 @@
-using PeldaTia.Shared.Models.Auth;
-
-namespace BELDATIX.Shared.Models.Auth
+namespace PeldaTia.Shared.Models.Auth
 {
     /// <summary>
     /// Sign-in payload. Every string defaults to empty and DeviceDetail to a new instance, so a

@@ -1,0 +1,11 @@
+namespace PeldaTia.Shared.Models.InAppEvents;
+
+/// <summary>
+/// Where an in-app event stands in its schedule.
+/// </summary>
+public enum InAppEventState
+{
+    Upcoming,
+    Active,
+    Ended
+}

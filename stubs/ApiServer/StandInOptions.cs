@@ -1,0 +1,14 @@
+// Stand-in for the product's backend API (not in the files): settings of the stand-in.
+namespace PeldaTia.Stubs.ApiServer;
+
+/// <summary>
+/// Bound from the "StandIn" configuration section (e.g. --StandIn:AccessTokenLifetime 00:01:00);
+/// a test may change them while the stand-in runs.
+/// </summary>
+public class StandInOptions
+{
+    public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromMinutes(15);
+    public TimeSpan RefreshTokenLifetime { get; set; } = TimeSpan.FromDays(30);
+    /// <summary>HMAC key of the tokens; random for each start when empty.</summary>
+    public string? SigningKey { get; set; }
+}
