@@ -140,7 +140,7 @@ public sealed class ChatSession : IDisposable
     public void BeginSend(MessageDTO userMessage)
     {
         Messages.Add(userMessage);
-        InProgressMessage = new MessageDTO(MessageRole.Agent, "");
+        InProgressMessage = new MessageDTO(MessageRole.Assistant, "");
         InProgressPhases = [];
         _streamId = Guid.NewGuid();
         ChatMessageItem.NotifyChanged(InProgressMessage);

@@ -64,7 +64,7 @@ namespace PeldaTia.UI.Shared.Services
             var subscriptionService = _serviceProvider.GetRequiredService<ISubscriptionService>();
             var platform = await subscriptionService.GetActiveSubscriptionPlatformAsync();
 
-            if (platform == SubscriptionPlatform.Apple)
+            if (platform == SubscriptionPlatform.AppleIAP)
             {
                 await ShowAppleSubscriptionModalAsync();
             }

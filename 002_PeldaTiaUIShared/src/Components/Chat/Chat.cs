@@ -4,7 +4,6 @@ using PeldaTia.Shared.Models.Topic;
 using PeldaTia.Shared.Services;
 using PeldaTia.UI.Shared.Components.Chat;
 using PeldaTia.UI.Shared.FeatureFlags;
-using PeldaTia.UI.Shared.Features.Chat.Services;
 using PeldaTia.UI.Shared.Localization;
 using PeldaTia.UI.Shared.Services;
 using Microsoft.AspNetCore.Components;

@@ -4,7 +4,7 @@ using Microsoft.JSInterop;
 
 namespace PeldaTia.UI.Shared.Components.Chat;
 
-public partial class ProgressChipStrip
+public partial class ProgressChipStrip : ComponentBase
 {
     private const int MaxVisible = 4;
 

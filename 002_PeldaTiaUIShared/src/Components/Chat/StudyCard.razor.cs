@@ -5,7 +5,7 @@ using Microsoft.Extensions.Localization;
 
 namespace PeldaTia.UI.Shared.Components.Chat;
 
-public partial class StudyCard
+public partial class StudyCard : ComponentBase
 {
     private ElementReference revealButton;
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)

@@ -1,6 +1,5 @@
 using PeldaTia.Shared.Models.Gamification;
 using PeldaTia.Shared.Services;
-using PeldaTia.Shared.ViewModels;
 using PeldaTia.UI.Shared.FeatureFlags;
 using PeldaTia.UI.Shared.Localization;
 using PeldaTia.UI.Shared.Services;

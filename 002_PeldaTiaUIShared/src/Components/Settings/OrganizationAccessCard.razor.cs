@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using PeldaTia.Shared.Models.GroupLicense;
-using PeldaTia.Shared.Models.UserSubscription;
 using PeldaTia.Shared.Services;
 using PeldaTia.UI.Shared.Localization;
 using PeldaTia.UI.Shared.Services;

@@ -1,0 +1,65 @@
+using System.Net;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using PeldaTia.Shared.Models.Configuration;
+using PeldaTia.Shared.Services;
+using PeldaTia.UI.Shared.Services;
+
+// Choosing a language sets the process-wide default culture, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PeldaTia.UI.Shared.Tests;
+
+/// <summary>
+/// A bunit context wired as the program wires 002: real localization (the library's resx),
+/// URL builder, data transfer and chat session; the "Authenticated" client answers through
+/// <see cref="Server"/>, which records each request.
+/// </summary>
+public class TestHost : BunitContext
+{
+    public RecordingHandler Server { get; } = new();
+    public TestLocalization Localization { get; } = new(new MemoryStorage());
+
+    public TestHost()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddLocalization();
+        Services.AddLogging();
+        Services.AddSingleton<ILocalizationService>(Localization);
+        Services.AddSingleton<IAppStorage>(new MemoryStorage());
+        Services.AddSingleton<IApiUrlBuilder>(new ApiUrlBuilder(Options.Create(new ApiConfiguration { Version = "1" })));
+        Services.AddScoped<DataTransferService>();
+        Services.AddScoped<ChatSession>();
+        Services.AddHttpClient("Authenticated", c => c.BaseAddress = new Uri("http://127.0.0.1/"))
+            .ConfigurePrimaryHttpMessageHandler(() => Server);
+    }
+}
+
+public sealed class MemoryStorage : IAppStorage
+{
+    public Dictionary<string, string> Items { get; } = [];
+    public Task<string?> GetItemAsync(string key) => Task.FromResult(Items.GetValueOrDefault(key));
+    public Task SetItemAsync(string key, string value) { Items[key] = value; return Task.CompletedTask; }
+    public Task RemoveItemAsync(string key) { Items.Remove(key); return Task.CompletedTask; }
+}
+
+public sealed class TestLocalization(IAppStorage storage) : LocalizationServiceBase(storage)
+{
+    public override Task<string> GetDeviceLocaleAsync() => Task.FromResult("en-US");
+}
+
+public sealed class RecordingHandler : HttpMessageHandler
+{
+    public List<(HttpMethod Method, string Path, string Body)> Requests { get; } = [];
+    public Dictionary<string, string> Answers { get; } = [];
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
+        var path = request.RequestUri!.AbsolutePath.TrimStart('/');
+        Requests.Add((request.Method, path, body));
+        return Answers.TryGetValue(path, out var json)
+            ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") }
+            : new HttpResponseMessage(HttpStatusCode.OK);
+    }
+}
