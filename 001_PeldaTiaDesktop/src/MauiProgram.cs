@@ -1,5 +1,7 @@
 using PeldaTia.Desktop.FeatureFlags;
+#if WINDOWS
 using PeldaTia.Desktop.Platforms.Windows;
+#endif
 using PeldaTia.Desktop.Services;
 using PeldaTia.Shared.Models.Configuration;
 using PeldaTia.Shared.Services;
@@ -38,6 +40,7 @@ public static class MauiProgram
 			})
 			.ConfigureLifecycleEvents(events =>
 			{
+#if WINDOWS
 				events.AddWindows(windows =>
 				{
 					windows.OnWindowCreated(window =>
@@ -82,6 +85,7 @@ public static class MauiProgram
 						catch (Exception) { }
 					});
 				});
+#endif
 			});
 		// Load configuration from embedded JSON resource
 		var assembly = System.Reflection.Assembly.GetExecutingAssembly();
@@ -114,6 +118,8 @@ public static class MauiProgram
 				builder.Configuration.AddInMemoryCollection(fallbackConfig);
 			}
 		}
+		// Environment variables (e.g. ApiConfiguration__BaseAddress) override the embedded settings
+		builder.Configuration.AddEnvironmentVariables();
 
 		// Bind configuration to model - reads from builder.Configuration which now includes embedded resource
 		builder.Services.Configure<ApiConfiguration>(builder.Configuration.GetSection("ApiConfiguration"));
@@ -141,7 +147,7 @@ public static class MauiProgram
 
 		builder.Services.AddMauiBlazorWebView();
 
-		var baseAddress = "https://portal.example/";
+		var baseAddress = builder.Configuration["ApiConfiguration:BaseAddress"]!;
 		builder.Services.AddHttpClient("Unauthenticated", client =>
 		{
 			client.BaseAddress = new Uri(baseAddress);
@@ -228,7 +234,7 @@ public static class MauiProgram
 
 		builder.Services.AddScoped<ChatSession>();
 		builder.Services.AddSingleton<INetworkConnectivityService, NetworkConnectivityService>();
-		builder.Services.AddScoped<IModalService, ModalService>();
+		builder.Services.AddScoped<IModalService, PeldaTia.Desktop.Services.ModalService>();
 		builder.Services.AddScoped<IImageUploadService, ImageUploadService>();
 		builder.Services.AddScoped<IAudioTranscriptionService, AudioTranscriptionService>();
 		builder.Services.AddSingleton<INativeAudioRecorder, DefaultNativeAudioRecorder>();
@@ -238,7 +244,9 @@ public static class MauiProgram
 		builder.Services.AddAuthorizationCore();
 		builder.Services.AddScoped<IUpdateService, DesktopUpdateService>();
 		builder.Services.AddSingleton<IInstallMenuService, InstallMenuServiceDesktop>();
+#if WINDOWS
 		builder.Services.AddSingleton<ISystemTrayService, SystemTrayService>();
+#endif
 
 		return builder.Build();
 	}

@@ -38,7 +38,7 @@ public class ModalService : IModalService
     {
         var activePlatform = await _subscriptionService.GetActiveSubscriptionPlatformAsync();
 
-        if (activePlatform == SubscriptionPlatform.Apple)
+        if (activePlatform == SubscriptionPlatform.AppleIAP)
         {
             // User is subscribed via Apple - open Apple subscription management
             await ShowAppleSubscriptionModalAsync();

@@ -1,6 +1,5 @@
 using PeldaTia.Shared.Services;
 using PeldaTia.Shared.Models;
-using PeldaTia.Shared.Models.Requests;
 using PeldaTia.UI.Shared.Services;
 using Sentry;
 using System.Net.Http.Json;
@@ -48,7 +47,7 @@ public class SubscriptionService : ISubscriptionService
             if (hasAppleSubscription)
             {
                 SentrySdk.AddBreadcrumb("Using Apple IAP platform for existing subscription", "subscription");
-                return SubscriptionPlatform.Apple;
+                return SubscriptionPlatform.AppleIAP;
             }
 
             // Check if user has existing Shopify subscription
@@ -63,7 +62,7 @@ public class SubscriptionService : ISubscriptionService
 
             // User has no subscription: default to Apple IAP on iOS
             SentrySdk.AddBreadcrumb("Defaulting to Apple IAP for new iOS subscription", "subscription");
-            return SubscriptionPlatform.Apple;
+            return SubscriptionPlatform.AppleIAP;
         }
 
         // All non-iOS platforms use Shopify
@@ -139,7 +138,7 @@ public class SubscriptionService : ISubscriptionService
             return platform switch
             {
                 SubscriptionPlatform.Shopify => "Active",
-                SubscriptionPlatform.Apple => "Active (Apple)",
+                SubscriptionPlatform.AppleIAP => "Active (Apple)",
                 _ => "Inactive"
             };
         }
@@ -208,7 +207,7 @@ public class SubscriptionService : ISubscriptionService
         var hasAppleSubscription = await _authService.HasActiveAppleSubscriptionAsync();
         if (hasAppleSubscription)
         {
-            return SubscriptionPlatform.Apple;
+            return SubscriptionPlatform.AppleIAP;
         }
 
         // Check Shopify subscription
@@ -218,7 +217,7 @@ public class SubscriptionService : ISubscriptionService
             return SubscriptionPlatform.Shopify;
         }
 
-        return SubscriptionPlatform.None;
+        return SubscriptionPlatform.Unknown;
     }
 
     public async Task<SubscriptionSku> GetAppropriateSkuAsync()
@@ -227,7 +226,7 @@ public class SubscriptionService : ISubscriptionService
         var isMember = await _authService.IsActiveMemberAsync();
         // Any non-member, including a failed membership check that returns false, gets the Student
         // SKU.
-        return isMember ? SubscriptionSku.Member : SubscriptionSku.Student;
+        return isMember ? SubscriptionSku.Member : SubscriptionSku.NonMember;
     }
 
     public async Task<CrossgradeAction> CheckCrossgradeRequiredAsync()
@@ -240,6 +239,12 @@ public class SubscriptionService : ISubscriptionService
     {
         // No crossgrade logic on this platform
         await Task.CompletedTask;
+    }
+
+    public Task<bool> RestorePurchasesAsync()
+    {
+        // Purchases are made in the browser on this platform, so there is nothing to restore
+        return Task.FromResult(false);
     }
 }
 

@@ -1,6 +1,5 @@
 using PeldaTia.UI.Shared.Localization;
 using PeldaTia.UI.Shared.Services;
-using PeldaTia.Shared.Models.Calendar;
 using PeldaTia.Shared.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;

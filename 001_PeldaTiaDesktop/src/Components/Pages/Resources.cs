@@ -167,7 +167,7 @@ public class Resources : ComponentBase, IDisposable
         StateHasChanged();
         try
         {
-            await SubscriptionService.HandleSubscriptionActionAsync(SubscriptionAction.Upgrade);
+            await SubscriptionService.HandleSubscriptionActionAsync(SubscriptionAction.Subscribe);
         }
         finally
         {

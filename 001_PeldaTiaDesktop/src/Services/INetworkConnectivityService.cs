@@ -1,0 +1,8 @@
+namespace PeldaTia.Desktop.Services;
+
+public interface INetworkConnectivityService
+{
+    bool IsConnected { get; }
+
+    event EventHandler<bool>? ConnectivityChanged;
+}
