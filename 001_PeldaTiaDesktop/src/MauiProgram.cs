@@ -193,6 +193,8 @@ public static class MauiProgram
 
 			var clientType = "blazor-maui-windows";
 			var authService = new AuthService(httpClient, tokenStorage, tokenManager, urlBuilder, clientType, deviceInfo, authStateNotifier);
+			// Badges reported by sign-in and contest entry go to the page's BadgeEarnedModal
+			authService.OnBadgesEarned += badges => sp.GetRequiredService<DataTransferService>().EnqueueBadgeNotifications(badges);
 			authService.OnAuthenticationFailed += async () =>
 			{
 				if (authService.IsLogoutInProgress)

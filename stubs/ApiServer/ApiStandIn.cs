@@ -89,6 +89,17 @@ public sealed class ApiStandIn : IAsyncDisposable
         app.MapSettingsRoutes();
         app.MapEngagementRoutes();
         app.MapTestingRoutes();
+        app.MapContentRoutes();
+        app.MapAccessRoutes();
+        app.MapChatRoutes();
+        app.MapChatExtrasRoutes();
+        app.MapAnnouncementRoutes();
+        app.MapCommunityRoutes();
+        app.MapGroupLicenseRoutes();
+        app.MapEventRoutes();
+        app.MapGamificationRoutes();
+        app.MapUpdateRoutes();
+        app.MapStakeholderFeedbackRoutes();
         return app;
     }
 

@@ -11,4 +11,11 @@ public class StandInOptions
     public TimeSpan RefreshTokenLifetime { get; set; } = TimeSpan.FromDays(30);
     /// <summary>HMAC key of the tokens; random for each start when empty.</summary>
     public string? SigningKey { get; set; }
+    /// <summary>The desktop version published (Routes/UpdateRoutes.cs); none when empty, e.g. --StandIn:LatestVersion 1.2.0.</summary>
+    public string? LatestVersion { get; set; }
+    /// <summary>Versions below this one must update (the update is mandatory).</summary>
+    public string? MinSupportedVersion { get; set; }
+    /// <summary>Size of the installer file the download route serves, and its speed (0: as fast as it goes).</summary>
+    public int UpdateFileSize { get; set; } = 3 * 1024 * 1024;
+    public int UpdateBytesPerSecond { get; set; }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the product's backend API (not in the files): its in-memory state, seeded from seed.json.
 using System.Security.Claims;
 using System.Text.Json;
+using PeldaTia.Shared.Models.Announcements;
 using PeldaTia.Shared.Models.Auth;
 using PeldaTia.Shared.Models.Engagement;
 using PeldaTia.Shared.Models.Gamification;
@@ -20,6 +21,17 @@ public class StandInState
     public List<GroupLicenseEntry> GroupLicenses { get; } = [];
     /// <summary>Engagement events as posted, with the id of the user who sent them.</summary>
     public List<(string UserId, EngagementEventDto Event)> EngagementEvents { get; } = [];
+    public List<AnnouncementDTO> Announcements { get; } = [];
+    /// <summary>The resource library (Routes/ContentRoutes.cs): versions with page texts, external links.</summary>
+    public List<Routes.StandInResource> Resources { get; } = [];
+    /// <summary>Community forms as posted (Routes/CommunityRoutes.cs).</summary>
+    public List<Routes.CommunitySubmission> CommunitySubmissions { get; } = [];
+    /// <summary>Invitation e-mails recorded instead of sent (Routes/GroupLicenseRoutes.cs).</summary>
+    public List<Routes.EmailInvite> EmailInvites { get; } = [];
+    /// <summary>Chat threads, chat settings and id counters (Routes/ChatRoutes.cs).</summary>
+    public Routes.ChatStore Chat { get; } = new();
+    /// <summary>In-app events, their grants and contest entries (Routes/EventRoutes.cs).</summary>
+    public Routes.EventStore Events { get; } = new();
 
     public StandInUser? FindByUsername(string? username) =>
         Users.FirstOrDefault(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase));
@@ -46,10 +58,12 @@ public class StandInState
             RemainingMessages = u.RemainingMessages
         }));
         state.DomainKeys.AddRange(seed.DomainKeys);
+        state.Announcements.AddRange(seed.Announcements ?? []);
+        state.Resources.AddRange(seed.Resources ?? []);
         return state;
     }
 
-    private sealed record Seed(List<SeedUser> Users, List<DomainKeyEntry> DomainKeys);
+    private sealed record Seed(List<SeedUser> Users, List<DomainKeyEntry> DomainKeys, List<AnnouncementDTO>? Announcements, List<Routes.StandInResource>? Resources);
 
     private sealed record SeedUser(string Id, string Username, string? Password, string Email, string? FirstName, string? Persona, int? RemainingMessages);
 }
@@ -73,6 +87,8 @@ public class StandInUser
     public bool HasInAppEventGrant { get; set; }
     public bool HasInAppEventResourceAccess { get; set; }
     public bool AcceptedRequiredAgreements { get; set; }
+    /// <summary>When the user accepted the required agreement through its route (not through a testing grant).</summary>
+    public DateTime? AgreementAcceptedUtc { get; set; }
     public bool GroupLicenseAdmin { get; set; }
     public bool GamificationEnabled { get; set; } = true;
     public bool PersonaPromptingEnabled { get; set; }
@@ -81,6 +97,10 @@ public class StandInUser
     public List<string> SignInAppTypes { get; } = [];
     /// <summary>Badges earned but not yet reported; the next sign-in answer carries and clears them.</summary>
     public List<BadgeEarnedResult> PendingBadges { get; } = [];
+    /// <summary>Keys of the badges earned, with when (Routes/GamificationRoutes.cs).</summary>
+    public Dictionary<string, DateTime> EarnedBadges { get; } = [];
+    /// <summary>May redeem in-app events; only the testing grant "event-eligible" sets it (Routes/EventRoutes.cs).</summary>
+    public bool InAppEventEligible { get; set; }
 }
 
 public record DomainKeyEntry(string Key, string Domain);
@@ -100,4 +120,5 @@ public class GroupLicenseEntry
     public int Seats { get; set; }
     public string? AdminUserId { get; set; }
     public HashSet<string> MemberUserIds { get; } = [];
+    public DateTime CreatedUtc { get; } = DateTime.UtcNow;
 }

@@ -81,6 +81,7 @@ public class TokenIssuer
     public LoginResponse SignIn(StandInUser user, string? appType)
     {
         user.SignInAppTypes.Add(appType ?? string.Empty);
+        user.PendingBadges.AddRange(Routes.GamificationRoutes.Award(user, _state));
         var badges = user.PendingBadges.ToList();
         user.PendingBadges.Clear();
         return new LoginResponse

@@ -2,6 +2,9 @@ using PeldaTia.Desktop;
 using PeldaTia.Stubs.ApiServer;
 using PeldaTia.Stubs.Maui.Essentials;
 
+// The fixtures set process-wide state (the API address variable, the Essentials data folder): one test class at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PeldaTia.Desktop.Tests;
 
 /// <summary>

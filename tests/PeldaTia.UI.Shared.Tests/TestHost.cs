@@ -1,8 +1,10 @@
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using PeldaTia.Shared.Models.Auth;
 using PeldaTia.Shared.Models.Configuration;
 using PeldaTia.Shared.Services;
+using PeldaTia.UI.Shared.FeatureFlags;
 using PeldaTia.UI.Shared.Services;
 
 // Choosing a language sets the process-wide default culture, so tests run one at a time.
@@ -32,7 +34,48 @@ public class TestHost : BunitContext
         Services.AddScoped<ChatSession>();
         Services.AddHttpClient("Authenticated", c => c.BaseAddress = new Uri("http://127.0.0.1/"))
             .ConfigurePrimaryHttpMessageHandler(() => Server);
+        // The chat's answer tools, attachments and voice input, as MauiProgram registers them.
+        Services.AddSingleton<IFeatureFlags>(new AllFeatures());
+        Services.AddScoped<IEngagementTrackingService>(sp => new EngagementTrackingService(
+            sp.GetRequiredService<IHttpClientFactory>().CreateClient("Authenticated"), sp.GetRequiredService<IApiUrlBuilder>()));
+        Services.AddScoped<IImageUploadService, ImageUploadService>();
+        Services.AddScoped<IAudioTranscriptionService, AudioTranscriptionService>();
+        Services.AddSingleton<INativeAudioRecorder, DefaultNativeAudioRecorder>();
+        Services.AddSingleton(sp => new AuthService(new HttpClient(Server) { BaseAddress = new Uri("http://127.0.0.1/") }, new MemoryTokens(),
+            new TokenManager(), sp.GetRequiredService<IApiUrlBuilder>(), "tests", new LinuxDevice()));
     }
+}
+
+public sealed class AllFeatures : IFeatureFlags
+{
+    public bool FdaDrugLookup => true;
+    public bool GuidanceWorkflows => true;
+    public bool ShowUpsell => true;
+    public bool AllowAccountCreation => true;
+    public bool ShowGamification => true;
+    public bool PatientHandout => true;
+    public bool ShowInAppEvents => true;
+}
+
+public sealed class LinuxDevice : IDeviceInfoService
+{
+    public Task<DeviceDetail> GetDeviceDetailAsync() => Task.FromResult(new DeviceDetail { Platform = "Linux" });
+}
+
+public sealed class MemoryTokens : ITokenStorage
+{
+    public string? Access, Refresh, UserId;
+    public Task<string?> GetAccessTokenAsync() => Task.FromResult(Access);
+    public Task<string?> GetRefreshTokenAsync() => Task.FromResult(Refresh);
+    public Task<string?> GetUserIdAsync() => Task.FromResult(UserId);
+    public Task StoreTokensAsync(LoginResponse r) { (Access, Refresh, UserId) = (r.AccessToken, r.RefreshToken, r.UserId); return Task.CompletedTask; }
+    public Task UpdateAccessTokenAsync(string accessToken) { Access = accessToken; return Task.CompletedTask; }
+    public Task ClearTokensAsync() { Access = Refresh = UserId = null; return Task.CompletedTask; }
+    public Task StoreApplePurchaseReceiptAsync(string receipt) => Task.CompletedTask;
+    public Task<string?> GetApplePurchaseReceiptAsync() => Task.FromResult<string?>(null);
+    public Task<string?> GetStoredApplePurchaseReceiptAsync() => Task.FromResult<string?>(null);
+    public Task SetAppleReceiptSyncStatusAsync(bool synced) => Task.CompletedTask;
+    public Task<bool> HasPendingAppleReceiptAsync() => Task.FromResult(false);
 }
 
 public sealed class MemoryStorage : IAppStorage

@@ -52,7 +52,10 @@ public partial class Routes : ComponentBase, IDisposable
     private async Task GuardNavigation(LocationChangingContext ctx)
     {
         if (ctx.TargetLocation.Contains("login", StringComparison.OrdinalIgnoreCase) ||
-            ctx.TargetLocation.Contains("register", StringComparison.OrdinalIgnoreCase))
+            ctx.TargetLocation.Contains("register", StringComparison.OrdinalIgnoreCase) ||
+            // The web view asks here about addresses outside the app too (the subscription page); they are not guarded.
+            (Uri.TryCreate(ctx.TargetLocation, UriKind.Absolute, out var target) &&
+             !target.AbsoluteUri.StartsWith(Nav.BaseUri, StringComparison.OrdinalIgnoreCase)))
         {
             return;
         }
@@ -68,6 +71,8 @@ public partial class Routes : ComponentBase, IDisposable
         var hasInAppEventGrant = await AuthService.HasActiveInAppEventGrantAsync();
         // Any one of the three grants is enough access.
         var hasAnyAccess = isActiveMember || hasActiveSubscription || hasInAppEventGrant;
+        // Reading the access may refresh the token; a refused refresh signs out and the sign-in page takes over.
+        isAuthenticated = await AuthService.IsAuthenticatedAsync();
 
         // Excluding access-required stops the redirect from re-triggering itself in a loop.
         if (isAuthenticated && !hasAnyAccess &&

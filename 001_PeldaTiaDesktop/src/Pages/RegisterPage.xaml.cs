@@ -20,7 +20,7 @@ public partial class RegisterPage : ContentPage
             HideSpinner();
             Dispatcher.Dispatch(async () =>
             {
-                await Shell.Current.GoToAsync("//login");
+                await Navigation.PopAsync(); // back to the sign-in page this page was pushed over
             });
         }
     }
@@ -67,6 +67,6 @@ public partial class RegisterPage : ContentPage
     private void BackToLogin(object sender, EventArgs e) =>
         Dispatcher.Dispatch(async () =>
         {
-            await Shell.Current.GoToAsync("//login");
+            await Navigation.PopAsync(); // back to the sign-in page this page was pushed over
         });
 }

@@ -264,7 +264,7 @@ public class DesktopUpdateService : IUpdateService
                     CreateNoWindow = true
                 };
             }
-            else
+            else if (OperatingSystem.IsWindows())
             {
                 // For Windows
                 startInfo = new ProcessStartInfo
@@ -273,6 +273,11 @@ public class DesktopUpdateService : IUpdateService
                     Arguments = "/SILENT",
                     UseShellExecute = true
                 };
+            }
+            else
+            {
+                // Neither installer runs elsewhere (e.g. Linux): the caller falls back to the browser
+                throw new PlatformNotSupportedException("The installer runs only on Windows or macOS.");
             }
 
             Process.Start(startInfo);

@@ -87,8 +87,9 @@ public class PdfCacheService : IPdfCacheService
     }
 
     /// <summary>
-    /// An empty stored key counts as missing and a new key is generated, which makes files
-    /// encrypted under any earlier key unreadable.
+    /// An empty stored key counts as missing; then the fallback key file is used if an earlier
+    /// start wrote one, else a new key is generated, which makes files encrypted under any earlier
+    /// key unreadable.
     /// </summary>
     private async Task<string> GetOrCreateEncryptionKeyAsync()
     {
@@ -104,6 +105,13 @@ public class PdfCacheService : IPdfCacheService
         }
         catch { /* SecureStorage might not be available */ }
 
+        // The key an earlier start stored in the hidden file because SecureStorage failed
+        var fallbackKeyFile = Path.Combine(_cacheDirectory, ".cache-key");
+        if (File.Exists(fallbackKeyFile))
+        {
+            return await File.ReadAllTextAsync(fallbackKeyFile).ConfigureAwait(false);
+        }
+
         // Generate new encryption key
         var newKey = EncryptionHelper.GenerateKey();
 
@@ -115,8 +123,6 @@ public class PdfCacheService : IPdfCacheService
         {
             // Fallback: Store in hidden file in cache directory
             var keyFile = Path.Combine(_cacheDirectory, ".cache-key");
-            // The hidden file is written here but never read back by this class, so a key stored
-            // only this way is regenerated on the next start.
             await File.WriteAllTextAsync(keyFile, newKey).ConfigureAwait(false);
         }
 

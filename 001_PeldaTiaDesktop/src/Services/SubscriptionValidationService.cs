@@ -91,9 +91,11 @@ public class SubscriptionValidationService
         {
             var isActiveMember = await _authService.IsActiveMemberAsync();
             var hasShopifySubscription = await _authService.HasActiveSubscriptionAsync();
+            // An in-app event grant is access too, as the route guard counts it
+            var hasInAppEventGrant = await _authService.HasActiveInAppEventGrantAsync();
             
             // Non-iOS platforms only have Shopify subscriptions
-            if (!isActiveMember && !hasShopifySubscription)
+            if (!isActiveMember && !hasShopifySubscription && !hasInAppEventGrant)
             {
                 return "access-required";
             }

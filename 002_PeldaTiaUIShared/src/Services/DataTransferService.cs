@@ -408,6 +408,7 @@ namespace PeldaTia.UI.Shared.Services
                 OpenResourcePageNumber = OpenResourcePageNumber,
                 OpenResourceCoverImageUrl = OpenResourceCoverImageUrl,
                 OpenResourceLastAccessed = OpenResourceLastAccessed,
+                ThreadId = ThreadId,
                 RemainingMessages = RemainingMessages,
                 HasUnreadAnnouncements = HasUnreadAnnouncements,
             };
@@ -438,6 +439,7 @@ namespace PeldaTia.UI.Shared.Services
             OpenResourcePageNumber = state.OpenResourcePageNumber;
             OpenResourceCoverImageUrl = state.OpenResourceCoverImageUrl;
             OpenResourceLastAccessed = state.OpenResourceLastAccessed;
+            ThreadId = state.ThreadId;
             // Assigning through the setters raises OnRemainingMessagesChanged and
             // OnUnreadAnnouncementsChanged when the loaded values differ.
             RemainingMessages = state.RemainingMessages;
@@ -515,9 +517,6 @@ namespace PeldaTia.UI.Shared.Services
             public int? OpenResourcePageNumber { get; set; }
             public string? OpenResourceCoverImageUrl { get; set; }
             public DateTime? OpenResourceLastAccessed { get; set; }
-            /// <summary>
-            /// ThreadId exists in the schema but is neither saved nor restored.
-            /// </summary>
             public int? ThreadId { get; set; }
             public int? RemainingMessages { get; set; }
             public bool? HasUnreadAnnouncements { get; set; }

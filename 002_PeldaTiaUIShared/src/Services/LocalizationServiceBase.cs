@@ -114,12 +114,12 @@ namespace PeldaTia.UI.Shared.Services
                 return false;
 
             // Validate that the server language is supported locally
-            if (!Cultures.Any(c => c.Code.Equals(serverLanguage, StringComparison.OrdinalIgnoreCase)))
+            var supported = Cultures.FirstOrDefault(c => c.Code.Equals(serverLanguage, StringComparison.OrdinalIgnoreCase));
+            if (supported == null)
                 return false;
 
-            // A value that passed the case-insensitive check but differs in case, like "FR",
-            // throws ArgumentException in SetCultureAsync.
-            await SetCultureAsync(serverLanguage);
+            // The supported code is applied, so a server value in another case, like "FR", sets "fr".
+            await SetCultureAsync(supported.Code);
             return true; // Language changed (AC-7.5)
         }
         /// <summary>

@@ -4,7 +4,8 @@ namespace PeldaTia.Stubs.ApiServer.Routes;
 /// <summary>
 /// A test (or a person trying the program) grants what billing and membership would:
 /// <c>POST {api}/testing/grant { "username": "alice", "grant": "subscription", "value": true }</c>;
-/// <c>POST {api}/testing/group-license { "organizationName": "...", "code": "...", "seats": 5, "adminUsername": "bob" }</c>.
+/// <c>POST {api}/testing/group-license { "organizationName": "...", "code": "...", "seats": 5, "adminUsername": "bob" }</c>;
+/// <c>POST {api}/testing/token-lifetimes { "accessTokenLifetime": "00:00:30" }</c>; <c>POST {api}/testing/end-sessions { "username": "alice" }</c>.
 /// The new access answers reach the client with its next token refresh.
 /// </summary>
 public static class TestingRoutes
@@ -19,7 +20,8 @@ public static class TestingRoutes
             ["event-resource-access"] = (u, v) => u.HasInAppEventResourceAccess = v,
             ["agreement-accepted"] = (u, v) => u.AcceptedRequiredAgreements = v,
             ["group-license-admin"] = (u, v) => u.GroupLicenseAdmin = v,
-            ["unread-announcements"] = (u, v) => u.UnreadAnnouncements = v
+            ["unread-announcements"] = (u, v) => u.UnreadAnnouncements = v,
+            ["event-eligible"] = (u, v) => u.InAppEventEligible = v
         };
 
     public static void MapTestingRoutes(this WebApplication app)
@@ -68,7 +70,34 @@ public static class TestingRoutes
                 return Results.Ok(new { license.Id, license.OrganizationName, license.Code, license.Seats });
             }
         });
+
+        // Shortens (or lengthens) the lifetime of the tokens issued from now on.
+        api.MapPost("token-lifetimes", (TokenLifetimesRequest request, StandInOptions options) =>
+        {
+            options.AccessTokenLifetime = request.AccessTokenLifetime ?? options.AccessTokenLifetime;
+            options.RefreshTokenLifetime = request.RefreshTokenLifetime ?? options.RefreshTokenLifetime;
+            return Results.Ok(new { options.AccessTokenLifetime, options.RefreshTokenLifetime });
+        });
+
+        // Ends every session of a user: the next refresh of its tokens is refused.
+        api.MapPost("end-sessions", (EndSessionsRequest request, StandInState state) =>
+        {
+            lock (state)
+            {
+                if (state.FindByUsername(request.Username) is not { } user)
+                {
+                    return Results.NotFound(new { message = $"No user '{request.Username}'." });
+                }
+                var sessions = state.RefreshTokens.Values.Where(t => t.UserId == user.Id && !t.Revoked).ToList();
+                sessions.ForEach(t => t.Revoked = true);
+                return Results.Ok(new { user.Username, ended = sessions.Count });
+            }
+        });
     }
+
+    public sealed record TokenLifetimesRequest(TimeSpan? AccessTokenLifetime, TimeSpan? RefreshTokenLifetime);
+
+    public sealed record EndSessionsRequest(string Username);
 
     public sealed record GrantRequest(string Username, string Grant, bool? Value);
 

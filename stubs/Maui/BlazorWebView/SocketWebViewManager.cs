@@ -62,7 +62,18 @@ internal sealed class SocketWebViewManager : WebViewManager
 		}
 	}
 
-	protected override void SendMessage(string message) => Volatile.Read(ref _current)?.Enqueue(message);
+	protected override void SendMessage(string message)
+	{
+		// As the native web views do by default, a navigation to an address outside the app opens in the system browser.
+		if (message.StartsWith("__bwv:[\"Navigate\",", StringComparison.Ordinal)
+			&& System.Text.Json.JsonDocument.Parse(message[6..]).RootElement[1].GetString() is { } uri
+			&& new Uri(_appBaseUri, uri) is var target && !_appBaseUri.IsBaseOf(target))
+		{
+			_ = Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync(target);
+			return;
+		}
+		Volatile.Read(ref _current)?.Enqueue(message);
+	}
 
 	protected override void NavigateCore(Uri absoluteUri) => Volatile.Read(ref _current)?.Enqueue(NavigateMarker + absoluteUri.AbsoluteUri);
 

@@ -128,7 +128,8 @@ internal sealed class WebViewServer : IAsyncDisposable
 
 	public async ValueTask DisposeAsync()
 	{
-		await _app.StopAsync();
+		// An open page keeps its WebSocket: stop within a few seconds rather than wait for it.
+		await _app.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(3)).Token);
 		if (Manager is not null)
 		{
 			await Manager.DisposeAsync();

@@ -85,6 +85,8 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
     protected override void OnInitialized()
     {
         Navigation.LocationChanged += HandleLocationChanged;
+        // A chosen language re-renders the layout: its direction and the right-to-left stylesheet
+        LocalizationService.OnCultureChanged += HandleCultureChanged;
 
         // Subscribe to authentication changes
         DataTransfer.OnAuthenticationChanged += async () =>
@@ -188,6 +190,8 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         StateHasChanged();
     }
 
+    private void HandleCultureChanged() => InvokeAsync(StateHasChanged);
+
     private void SetArticleCss()
     {
         var relative = Navigation.ToBaseRelativePath(Navigation.Uri).TrimStart('/').ToLowerInvariant();
@@ -208,6 +212,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
             // Notify DataTransferService about changes
             DataTransfer.NotifySubscriptionChanged();
             DataTransfer.RemainingMessages = await AuthService.GetRemainingMessagesAsync();
+            DataTransfer.HasUnreadAnnouncements = await AuthService.HasUnreadAnnouncementsAsync();
             DataTransfer.NotifyUnreadAnnouncementsChanged();
 
             await DataTransfer.SaveToStorage();
@@ -287,6 +292,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
     public ValueTask DisposeAsync()
     {
         _dotNetRef?.Dispose();
+        LocalizationService.OnCultureChanged -= HandleCultureChanged;
         return ValueTask.CompletedTask;
     }
 }

@@ -53,6 +53,11 @@ public class Home : ComponentBase
     {
         // A null or empty result means no redirect is needed and the chat stays on screen.
         var redirectUrl = await SubscriptionValidationService.ValidateSubscriptionStatusAsync();
+        // A start with stored tokens opens here without passing the route guard, so the agreement is checked here too.
+        if (string.IsNullOrEmpty(redirectUrl) && !await AuthService.HasAcceptedRequiredAgreementsAsync())
+        {
+            redirectUrl = "agreement";
+        }
         if (!string.IsNullOrEmpty(redirectUrl))
         {
             // This is client-side navigation with no full reload, and the start page stays in

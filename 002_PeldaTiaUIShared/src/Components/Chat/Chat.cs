@@ -867,7 +867,17 @@ namespace PeldaTia.UI.Shared.Components.Chat
                     return;
 
                 DataTransfer.ThreadId = threadId;
+                // Cleared before the session's change reaches the input, which would otherwise stay in its sending state.
+                threadLoadingPlaceholder = null;
                 Session.LoadConversation(threadId, messages);
+                await DataTransfer.SaveToStorage();
+            }
+            catch (HttpRequestException ex)
+            {
+                // A thread that can no longer be fetched (deleted elsewhere) is forgotten rather than retried.
+                Logger.LogWarning(ex, "Failed to load thread {ThreadId}.", threadId);
+                DataTransfer.ThreadId = null;
+                return;
             }
             finally
             {
@@ -876,8 +886,8 @@ namespace PeldaTia.UI.Shared.Components.Chat
                     threadLoadingPlaceholder = null;
             }
 
-            // Reached only when the messages were applied. The early return inside try skips these
-            // steps, and a failed fetch throws past them.
+            // Reached only when the messages were applied. A superseded or failed load returns early
+            // inside try and skips these steps.
             chatSuggestions?.Update(Session.Messages);
             await InvokeAsync(StateHasChanged);
             await ScrollChatToBottomAsync();
@@ -935,6 +945,7 @@ namespace PeldaTia.UI.Shared.Components.Chat
             chatSuggestions?.Clear();
             chatInput?.Clear();
             DataTransfer.ThreadId = null;
+            await DataTransfer.SaveToStorage();
             await InvokeAsync(StateHasChanged);
             // Assumes the input reference was captured by an earlier render.
             await chatInput!.FocusAsync();

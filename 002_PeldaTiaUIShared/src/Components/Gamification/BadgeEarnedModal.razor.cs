@@ -127,6 +127,8 @@ public class BadgeEarnedModal : ComponentBase, IDisposable
         DataTransfer.OnBadgeEarned += HandleBadgeEarned;
         DataTransfer.OnChatStreamEnded += HandleChatStreamEnded;
         DataTransfer.OnBadgePreviewRequested += HandleBadgePreviewRequested;
+        // Badges queued while no modal was on the page (the sign-in page has none) show now.
+        HandleBadgeEarned();
     }
 
     private void HandleBadgeEarned()
@@ -297,9 +299,7 @@ public class BadgeEarnedModal : ComponentBase, IDisposable
         var key = previewBadge?.BadgeKey ?? currentBadge?.BadgeKey;
         if (!string.IsNullOrEmpty(key))
         {
-            // This uses the "_Description" suffix, while BadgeCard looks up "_Desc", so the two
-            // read different resource keys.
-            var translated = Loc[$"Badge_{key}_Description"];
+            var translated = Loc[$"Badge_{key}_Desc"];
             if (!translated.ResourceNotFound)
                 return translated.Value;
         }
