@@ -82,7 +82,7 @@ public sealed class AnnouncementsManageTests : IClassFixture<DesktopAppFixture>,
         page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".update-card").Count), Wait);
         Assert.Single(_ctx.JSInterop.Invocations["confettiInterop.basicDisplay"]);
         page.Find("h1").Click();
-        Assert.Equal(4, _ctx.JSInterop.Invocations["confettiInterop.basicDisplay"].Count);
+        page.WaitForAssertion(() => Assert.Equal(4, _ctx.JSInterop.Invocations["confettiInterop.basicDisplay"].Count), Wait);
     }
 
     [Fact]

@@ -122,15 +122,15 @@ public sealed class UpdateTests : IClassFixture<DesktopAppFixture>, IDisposable
     }
 
     [Fact]
-    public void SettingsCheckNowAndTurnOffAutomaticChecks()
+    public async Task SettingsCheckNowAndTurnOffAutomaticChecks()
     {
         var settings = _ctx.Render<UpdateSettings>();
         Assert.Contains("Current version: " + AppInfo.VersionString, settings.Markup);
 
         settings.FindAll("button").Single(b => b.TextContent.Contains("Check now")).Click();
         settings.WaitForAssertion(() => Assert.Contains($"Version {Major(1)}.0.0 is ready to download.", settings.Markup), Wait);
-        settings.InvokeAsync(() => settings.Find("#autoUpdateCheck").Change(false));
-        Assert.False(Preferences.Get("update_check_enabled", true));
+        await settings.InvokeAsync(() => settings.Find("#autoUpdateCheck").Change(false));
+        settings.WaitForAssertion(() => Assert.False(Preferences.Get("update_check_enabled", true)), Wait);
         Assert.Empty(_ctx.Render<UpdateNotification>(p => p.Add(x => x.Enabled, true)).FindAll(".optional-notification"));
     }
 

@@ -278,6 +278,9 @@ public class ChatExtrasTests : TestHost, IAsyncLifetime
 
         Assert.True(await cut.InvokeAsync(() => cut.Instance.OpenCitationInViewer(102, null, 4, "\"sleep diary.\"", "Insomnia Assessment Guide")));
         Assert.EndsWith("/viewresource?id=102&page=4&search=sleep+diary&origin=citation", Services.GetRequiredService<NavigationManager>().Uri);
+
+        Assert.Contains("\"figureId\":502", await cut.InvokeAsync(() => cut.Instance.FetchFigureAnnotations(102, 2)));
+        Assert.Null(await cut.InvokeAsync(() => cut.Instance.FetchFigureAnnotations(102, 3)));
     }
 
     [Fact]

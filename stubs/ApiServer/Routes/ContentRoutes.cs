@@ -194,8 +194,7 @@ public class StandInFigure
 }
 
 /// <summary>
-/// A small PDF 1.4 writer: Helvetica text (WinAnsi), one outline entry per page, a figure box with its callout
-/// markers, and a footer "title - page n".
+/// A small PDF 1.4 writer: Helvetica text (WinAnsi), one outline entry per page, a figure box, and a footer "title - page n".
 /// </summary>
 internal static class PdfWriter
 {
@@ -259,7 +258,7 @@ internal static class PdfWriter
 
         if (page.Figure is { } figure)
         {
-            // The figure box; callout markers sit at their fractional positions (y measured from the top).
+            // The figure box; its callouts come from the annotations route and the viewer draws them over the page.
             const int boxWidth = Width - 2 * Margin, boxHeight = 180;
             var bottom = y - 10 - boxHeight;
             s.Append($"0.92 0.95 1 rg {Margin} {bottom} {boxWidth} {boxHeight} re f 0.2 0.3 0.5 RG 1 w {Margin} {bottom} {boxWidth} {boxHeight} re S\n");
@@ -267,14 +266,6 @@ internal static class PdfWriter
             {
                 var level = (i * 7 + 3) % 4 + 1;
                 s.Append($"0.55 0.65 0.85 rg {Margin + 20 + i * 36} {bottom + 20} 24 {level * 30} re f\n");
-            }
-            foreach (var callout in figure.Callouts)
-            {
-                var cx = Margin + callout.XPct * boxWidth;
-                var cy = bottom + (1 - callout.YPct) * boxHeight;
-                // Labels of markers near the right edge go to their left, inside the box.
-                var lx = callout.XPct > 0.7 ? cx - 6 - callout.Label.Length * 5 : cx + 6;
-                s.Append(FormattableString.Invariant($"0.8 0.1 0.1 rg {cx - 4:0.#} {cy - 4:0.#} 8 8 re f BT /F2 9 Tf {lx:0.#} {cy - 3:0.#} Td {Str(callout.Label)} Tj ET\n"));
             }
             s.Append($"0 0 0 rg BT /F2 10 Tf {Margin} {bottom - 16} Td {Str(figure.Caption)} Tj ET\n");
         }

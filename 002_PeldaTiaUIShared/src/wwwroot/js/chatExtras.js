@@ -48,7 +48,11 @@
 
     renderer.engagement = {
         init: ref => { refs.engagement = ref; },
-        dispose: () => { refs.engagement = null; }
+        dispose: () => { refs.engagement = null; },
+        // The figure callouts of a resource page (pdfViewer.js): the API's JSON, or null without a bridge or callouts.
+        figureAnnotations: (resourceId, pageNumber) => refs.engagement
+            ? refs.engagement.invokeMethodAsync('FetchFigureAnnotations', resourceId, pageNumber).catch(() => null)
+            : Promise.resolve(null)
     };
 
     // A ```guidance-workflow block holds { workflow, answers, questions: [{ key, question, options: [{ value, label }] }] };

@@ -46,6 +46,39 @@
         viewer = new viewerLib.PDFViewer({ container, viewer: document.getElementById('viewer'), eventBus, linkService, findController });
         linkService.setViewer(viewer);
         eventBus.on('pagechanging', notifyPage);
+        eventBus.on('pagechanging', function (e) { clearCallouts(); showCallouts(e.pageNumber); });
+        eventBus.on('pagerendered', function (e) {
+            if (e.pageNumber === viewer.currentPageNumber) {
+                showCallouts(e.pageNumber);
+            }
+        });
+    }
+
+    function clearCallouts() {
+        document.querySelectorAll('#viewer .figure-callout').forEach(function (c) { c.remove(); });
+    }
+
+    // Figure callouts of the current page (FigureAnnotationsByLocation, fetched by the EngagementBridge of the
+    // ChatBubble's chat): a marker with its label at its fractional place on the page, the explanation on hover/click.
+    async function showCallouts(pageNumber) {
+        const resourceId = parseInt(new URLSearchParams(location.search).get('id'), 10);
+        const json = await window.chatRenderer?.engagement?.figureAnnotations(resourceId, pageNumber);
+        const div = viewer?.getPageView(pageNumber - 1)?.div;
+        if (!json || !div || viewer.currentPageNumber !== pageNumber) {
+            return;
+        }
+        clearCallouts();
+        for (const c of JSON.parse(json).callouts) {
+            const marker = document.createElement('button');
+            marker.type = 'button';
+            marker.className = 'figure-callout badge rounded-pill text-bg-danger';
+            marker.style.left = c.x_pct * 100 + '%';
+            marker.style.top = c.y_pct * 100 + '%';
+            marker.textContent = c.label;
+            marker.appendChild(document.createElement('span')).textContent = c.explanation;
+            marker.addEventListener('click', function () { marker.classList.toggle('open'); });
+            div.appendChild(marker);
+        }
     }
 
     function find(type, findPrevious) {
