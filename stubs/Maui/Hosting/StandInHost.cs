@@ -45,7 +45,8 @@ public static class StandInHost
 		using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
 		Console.WriteLine($"Open {app.Address} in a browser (Ctrl+C stops).");
 		app.Stopped.GetAwaiter().GetResult();
-		app.DisposeAsync().AsTask().GetAwaiter().GetResult();
+		// Disposing waits for the page's renderer and scopes; a page left open must not keep the process alive.
+		app.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5));
 		return 0;
 
 		void Stop(PosixSignalContext context)
