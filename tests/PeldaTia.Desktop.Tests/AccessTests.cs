@@ -125,7 +125,7 @@ public sealed class AccessTests : IClassFixture<DesktopAppFixture>, IDisposable
         Redeem(page, code);
         page.WaitForAssertion(() => Assert.Contains("All seats of this access code are taken.", page.Markup), Wait);
         page.WaitForAssertion(() => page.Find("input.form-control").Input("  "), Wait);
-        Assert.True(page.FindAll("button").Single(b => b.TextContent.Trim() == "Redeem").HasAttribute("disabled"));
+        page.WaitForAssertion(() => Assert.True(page.FindAll("button").Single(b => b.TextContent.Trim() == "Redeem").HasAttribute("disabled")), Wait);
         Assert.False(await Auth.IsActiveMemberAsync());
     }
 

@@ -96,7 +96,7 @@ public sealed class AnnouncementsManageTests : IClassFixture<DesktopAppFixture>,
         await layout.InvokeAsync(layout.Instance.NotifyTabFocus);
 
         layout.WaitForAssertion(() => Assert.NotEmpty(layout.FindAll(".unread-dot")), Wait);
-        _ctx.JSInterop.VerifyInvoke("registerTabFocus");
+        layout.WaitForAssertion(() => _ctx.JSInterop.VerifyInvoke("registerTabFocus"), Wait);
     }
 
     [Fact]
@@ -136,7 +136,7 @@ public sealed class AnnouncementsManageTests : IClassFixture<DesktopAppFixture>,
         Assert.Equal("1 / 5", page.Find(".stat-value").TextContent);
         Assert.Contains("Mia", page.Find("tbody").TextContent);
 
-        page.Find(".code-actions .btn-outline-secondary").Click();
+        await page.Find(".code-actions .btn-outline-secondary").ClickAsync(new());
         Assert.Equal("#regenerateConfirmModal", _ctx.JSInterop.VerifyInvoke("bootstrapInterop.showModal").Arguments[0]);
         page.Find("#regenerateConfirmModal .btn-warning").Click();
         page.WaitForAssertion(() => Assert.NotEqual("C" + _user, page.Find(".code-value").TextContent), Wait);

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Microsoft.JSInterop.Infrastructure;
+using PeldaTia.Desktop.Components.Layout;
 using PeldaTia.Desktop.Services;
 using PeldaTia.Shared.Services;
 using PeldaTia.Stubs.ApiServer.Routes;
@@ -204,16 +205,46 @@ public sealed class ChatTests : IClassFixture<DesktopAppFixture>, IAsyncLifetime
         Assert.Equal(0, Get<DataTransferService>().RemainingMessages);
 
         Ask(chat, "And children?");
+        Settle(chat);
         Assert.Equal(2, Get<ChatSession>().Messages.Count);
         Assert.Single(_browser.Invocations["streamSSE"]);
 
         // A count the client still thinks positive meets the server's limit event: the send ends without an answer.
         Get<DataTransferService>().RemainingMessages = 5;
         Ask(chat, "And children?");
-        chat.WaitForAssertion(() => Assert.False(Get<ChatSession>().IsSending), Wait);
-        Assert.Equal(0, Get<DataTransferService>().RemainingMessages);
+        chat.WaitForAssertion(() => Assert.Equal(0, Get<DataTransferService>().RemainingMessages), Wait);
+        Settle(chat);
+        Assert.False(Get<ChatSession>().IsSending);
         Assert.Null(Get<ChatSession>().FailedSend);
         Assert.Equal(0, ServerUser.RemainingMessages);
+    }
+
+    [Fact]
+    public void SettingsSaveTheLanguage_AndTheLayoutAppliesTheServersOnAnotherStart()
+    {
+        var localization = Get<ILocalizationService>();
+        var chat = RenderChat();
+        Click(chat, ".chat-input button[title]");
+        chat.WaitForAssertion(() => Assert.Equal("auto", chat.Find("#chatSettingsLanguage").GetAttribute("value")), Wait);
+        chat.Find("#chatSettingsLanguage").Change("de");
+        Click(chat, ".modal-footer .btn-primary");
+        try
+        {
+            chat.WaitForAssertion(() => Assert.Equal("de", localization.CurrentCulture), Wait);
+
+            // On another device the language is still English until the layout reads the server's.
+            localization.SetCultureAsync("en").GetAwaiter().GetResult();
+            var layout = _ctx.Render<MainLayout>();
+            layout.WaitForAssertion(() => Assert.Equal("de", localization.CurrentCulture), Wait);
+            // The layout reads it again on its first tab focus, without waiting; that too ends before the culture is put back.
+            layout.WaitForAssertion(() => _ctx.JSInterop.VerifyInvoke("registerTabFocus"), Wait);
+            Thread.Sleep(500);
+        }
+        finally
+        {
+            lock (_fixture.Api.State) _fixture.Api.State.Chat.PreferredLanguages.Remove(ServerUser.Id);
+            localization.SetCultureAsync("en").GetAwaiter().GetResult();
+        }
     }
 
     [Fact]
@@ -226,12 +257,12 @@ public sealed class ChatTests : IClassFixture<DesktopAppFixture>, IAsyncLifetime
 
         Click(chat, ".alert-warning button");
         Assert.Contains("STOP-BANG", Answers(chat, 1));
-        chat.WaitForAssertion(() => Assert.Equal(1, _browser.Finished), Wait);
+        Settle(chat);
 
         // A reload gets a new scope: the thread is found again through the stored state and fetched from the server.
         using var reload = _fixture.App.Services.CreateScope();
         var (ctx, _) = Page(reload);
-        using var _ = ctx;
+        using var page = ctx;
         ctx.Services.GetRequiredService<DataTransferService>().LoadFromStorage().GetAwaiter().GetResult();
         var again = ctx.Render<Chat>(p => p.Add(c => c.ShowSurvey, false));
         again.WaitForAssertion(() => Assert.Contains("STOP-BANG", again.Find("assistant-message").GetAttribute("markdown")), Wait);
@@ -248,9 +279,7 @@ public sealed class ChatTests : IClassFixture<DesktopAppFixture>, IAsyncLifetime
     {
         public bool FailNext { get; set; }
 
-        /// <summary>Streams played to their end (the session has saved what it keeps), and those playing now.</summary>
-        public int Finished { get; private set; }
-
+        /// <summary>Streams playing now (when none, the session has saved what it keeps).</summary>
         public int Running { get; private set; }
 
         protected override async Task<IJSVoidResult> HandleAsync(JSRuntimeInvocation invocation)
@@ -309,7 +338,6 @@ public sealed class ChatTests : IClassFixture<DesktopAppFixture>, IAsyncLifetime
                     _ => session.OnStreamUpdate(data, streamId)
                 });
             }
-            Finished++;
         }
     }
 }

@@ -90,13 +90,13 @@ public sealed class UpdateTests : IClassFixture<DesktopAppFixture>, IDisposable
     }
 
     [Fact]
-    public void TheNotificationShowsANewVersion_AndADismissedOneStaysHidden()
+    public async Task TheNotificationShowsANewVersion_AndADismissedOneStaysHidden()
     {
         var banner = _ctx.Render<UpdateNotification>(p => p.Add(x => x.Enabled, true));
         banner.WaitForAssertion(() => Assert.Contains($"Version {Major(1)}.0.0 is now available.", banner.Markup), Wait);
         Assert.Contains($"You have version {AppInfo.VersionString}.", banner.Markup);
 
-        banner.Find(".btn-close").Click();
+        await banner.Find(".btn-close").ClickAsync(new());
         Assert.Empty(banner.FindAll(".optional-notification"));
         Assert.Equal(Options.LatestVersion, Preferences.Get("dismissed_update_version", ""));
         banner = _ctx.Render<UpdateNotification>(p => p.Add(x => x.Enabled, true));

@@ -134,7 +134,7 @@ public class EventsRewardsTests : TestHost, IAsyncLifetime
             page.WaitForAssertion(() => Assert.Contains("pregunte sobre el sueño sin límites", page.Markup));
             Assert.Equal(2, page.FindAll(".s26-tile").Count);
             Assert.NotEmpty(page.FindAll(".s26-contest--howto")); // open, not entered
-            page.Find(".s26-pill").Click();
+            await page.Find(".s26-pill").ClickAsync(new());
             Assert.Equal("¿Cómo tomo la historia del sueño en el insomnio?", Services.GetRequiredService<DataTransferService>().PendingChatQuestion);
         }
         finally

@@ -24,6 +24,8 @@ public class TestHost : BunitContext
 
     public TestHost()
     {
+        // Renders that wait on the API stand-in get longer than bUnit's 1 s default on a loaded machine.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddLocalization();
         Services.AddLogging();

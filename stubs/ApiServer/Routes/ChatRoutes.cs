@@ -214,9 +214,9 @@ public static class ChatRoutes
             return $"I found nothing about \u201c{question}\u201d in the library's resources. The library covers:\n\n{string.Join("\n", titles)}";
         }
         var text = new StringBuilder("Here is what the library's resources say:\n\n");
-        foreach (var (resource, page, number, _) in matches)
+        foreach (var match in matches)
         {
-            text.Append($"### {page.Heading}\n\n{string.Join("\n\n", page.Paragraphs)}\n\n");
+            text.Append($"### {match.Page.Heading}\n\n{string.Join("\n\n", match.Page.Paragraphs)}\n\n");
         }
         text.Append("**Sources**\n\n");
         text.AppendJoin("\n", matches.Select(m => $"- *{m.Resource.Title}*, page {m.Number}"));
