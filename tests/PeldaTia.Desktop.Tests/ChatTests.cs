@@ -231,20 +231,24 @@ public sealed class ChatTests : IClassFixture<DesktopAppFixture>, IAsyncLifetime
         try
         {
             chat.WaitForAssertion(() => Assert.Equal("de", localization.CurrentCulture), Wait);
-
-            // On another device the language is still English until the layout reads the server's.
-            localization.SetCultureAsync("en").GetAwaiter().GetResult();
-            var layout = _ctx.Render<MainLayout>();
-            layout.WaitForAssertion(() => Assert.Equal("de", localization.CurrentCulture), Wait);
-            // The layout reads it again on its first tab focus, without waiting; that too ends before the culture is put back.
-            layout.WaitForAssertion(() => _ctx.JSInterop.VerifyInvoke("registerTabFocus"), Wait);
-            Thread.Sleep(500);
         }
         finally
         {
-            lock (_fixture.Api.State) _fixture.Api.State.Chat.PreferredLanguages.Remove(ServerUser.Id);
-            localization.SetCultureAsync("en").GetAwaiter().GetResult();
+            chat.InvokeAsync(() => localization.SetCultureAsync("en")).GetAwaiter().GetResult();
         }
+
+        // On another device the language is English until the layout reads the server's. The layout reads it again,
+        // unawaited, on its first tab focus, so that device keeps its language to itself (not this process's culture).
+        var (device, _) = Page(_scope);
+        using var page = device;
+        var deviceLanguage = new OtherDevice(Get<IAppStorage>());
+        device.Services.AddSingleton<ILocalizationService>(deviceLanguage);
+        device.Render<MainLayout>().WaitForAssertion(() => Assert.Equal("de", deviceLanguage.CurrentCulture), Wait);
+    }
+
+    private sealed class OtherDevice(IAppStorage storage) : LocalizationServiceDesktop(storage)
+    {
+        protected override void ApplyCulture(string cultureCode) { }
     }
 
     [Fact]
