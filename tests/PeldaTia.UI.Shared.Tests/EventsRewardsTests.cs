@@ -25,22 +25,6 @@ namespace PeldaTia.UI.Shared.Tests;
 /// </summary>
 public class EventsRewardsTests : TestHost, IAsyncLifetime
 {
-    private sealed class Device : IDeviceInfoService
-    {
-        public Task<DeviceDetail> GetDeviceDetailAsync() => Task.FromResult(new DeviceDetail { Platform = "Linux" });
-    }
-
-    private sealed class Flags : IFeatureFlags
-    {
-        public bool FdaDrugLookup => true;
-        public bool GuidanceWorkflows => true;
-        public bool ShowUpsell => true;
-        public bool AllowAccountCreation => true;
-        public bool ShowGamification => true;
-        public bool PatientHandout => true;
-        public bool ShowInAppEvents => true;
-    }
-
     private sealed class NoModal : IModalService
     {
         public Task ShowAppleSubscriptionModalAsync() => Task.CompletedTask;
@@ -61,9 +45,9 @@ public class EventsRewardsTests : TestHost, IAsyncLifetime
     {
         api = await ApiStandIn.StartAsync();
         http = new HttpClient { BaseAddress = api.BaseAddress };
-        auth = new AuthService(http, new MemoryTokens(), new TokenManager(), urls, "blazor-maui-windows", new Device());
+        auth = new AuthService(http, new MemoryTokens(), new TokenManager(), urls, "blazor-maui-windows", new LinuxDevice());
         Services.AddSingleton(auth);
-        Services.AddSingleton<IFeatureFlags>(new Flags());
+        Services.AddSingleton<IFeatureFlags>(new AllFeatures());
         Services.AddSingleton<IInstallMenuService>(new NoInstallMenu());
         Services.AddSingleton<IModalService>(new NoModal());
         Services.AddHttpClient("Authenticated", c => c.BaseAddress = api.BaseAddress)
@@ -252,21 +236,5 @@ public class EventsRewardsTests : TestHost, IAsyncLifetime
         form.WaitForAssertion(() => Assert.Contains("Feedback received.", form.Markup));
         var sent = Assert.Single(api.State.CommunitySubmissions);
         Assert.Equal("stakeholder-feedback", sent.Kind);
-    }
-
-    private sealed class MemoryTokens : ITokenStorage
-    {
-        private LoginResponse? tokens;
-        public Task<string?> GetAccessTokenAsync() => Task.FromResult(tokens?.AccessToken);
-        public Task<string?> GetRefreshTokenAsync() => Task.FromResult(tokens?.RefreshToken);
-        public Task<string?> GetUserIdAsync() => Task.FromResult(tokens?.UserId);
-        public Task StoreTokensAsync(LoginResponse r) { tokens = r; return Task.CompletedTask; }
-        public Task UpdateAccessTokenAsync(string accessToken) { tokens!.AccessToken = accessToken; return Task.CompletedTask; }
-        public Task ClearTokensAsync() { tokens = null; return Task.CompletedTask; }
-        public Task StoreApplePurchaseReceiptAsync(string receipt) => Task.CompletedTask;
-        public Task<string?> GetApplePurchaseReceiptAsync() => Task.FromResult<string?>(null);
-        public Task<string?> GetStoredApplePurchaseReceiptAsync() => Task.FromResult<string?>(null);
-        public Task SetAppleReceiptSyncStatusAsync(bool synced) => Task.CompletedTask;
-        public Task<bool> HasPendingAppleReceiptAsync() => Task.FromResult(false);
     }
 }

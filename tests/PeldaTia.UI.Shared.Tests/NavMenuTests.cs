@@ -12,35 +12,14 @@ namespace PeldaTia.UI.Shared.Tests;
 
 public class NavMenuTests : TestHost
 {
-    private sealed class Device : IDeviceInfoService
-    {
-        public Task<DeviceDetail> GetDeviceDetailAsync() => Task.FromResult(new DeviceDetail { Platform = "Linux" });
-    }
-
-    private sealed class Tokens : ITokenStorage
-    {
-        public string? Access, Refresh, UserId;
-        public Task<string?> GetAccessTokenAsync() => Task.FromResult(Access);
-        public Task<string?> GetRefreshTokenAsync() => Task.FromResult(Refresh);
-        public Task<string?> GetUserIdAsync() => Task.FromResult(UserId);
-        public Task StoreTokensAsync(LoginResponse r) { (Access, Refresh, UserId) = (r.AccessToken, r.RefreshToken, r.UserId); return Task.CompletedTask; }
-        public Task UpdateAccessTokenAsync(string accessToken) { Access = accessToken; return Task.CompletedTask; }
-        public Task ClearTokensAsync() { Access = Refresh = UserId = null; return Task.CompletedTask; }
-        public Task StoreApplePurchaseReceiptAsync(string receipt) => Task.CompletedTask;
-        public Task<string?> GetApplePurchaseReceiptAsync() => Task.FromResult<string?>(null);
-        public Task<string?> GetStoredApplePurchaseReceiptAsync() => Task.FromResult<string?>(null);
-        public Task SetAppleReceiptSyncStatusAsync(bool synced) => Task.CompletedTask;
-        public Task<bool> HasPendingAppleReceiptAsync() => Task.FromResult(false);
-    }
-
     [Fact]
     public async Task ShowsManageOnlyToGroupLicenseAdmins_AndSignsOut()
     {
         await using var api = await ApiStandIn.StartAsync();
         var http = new HttpClient { BaseAddress = api.BaseAddress };
         var urls = new ApiUrlBuilder(Options.Create(new ApiConfiguration { Version = "6.0" }));
-        var tokens = new Tokens();
-        var auth = new AuthService(http, tokens, new TokenManager(), urls, "tests", new Device());
+        var tokens = new MemoryTokens();
+        var auth = new AuthService(http, tokens, new TokenManager(), urls, "tests", new LinuxDevice());
         Services.AddSingleton(auth);
         await auth.LoginAsync("bob", "bob-pass-2");
 
