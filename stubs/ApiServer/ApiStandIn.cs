@@ -100,6 +100,7 @@ public sealed class ApiStandIn : IAsyncDisposable
         app.MapGamificationRoutes();
         app.MapUpdateRoutes();
         app.MapStakeholderFeedbackRoutes();
+        app.MapWebsiteRoutes();
         return app;
     }
 

@@ -28,6 +28,8 @@ public class StandInState
     public List<Routes.CommunitySubmission> CommunitySubmissions { get; } = [];
     /// <summary>Invitation e-mails recorded instead of sent (Routes/GroupLicenseRoutes.cs).</summary>
     public List<Routes.EmailInvite> EmailInvites { get; } = [];
+    /// <summary>Account mails recorded instead of sent (Routes/WebsiteRoutes.cs).</summary>
+    public List<Routes.SentMail> Mails { get; } = [];
     /// <summary>Chat threads, chat settings and id counters (Routes/ChatRoutes.cs).</summary>
     public Routes.ChatStore Chat { get; } = new();
     /// <summary>In-app events, their grants and contest entries (Routes/EventRoutes.cs).</summary>

@@ -38,7 +38,7 @@ public sealed class AccessTests : IClassFixture<DesktopAppFixture>, IDisposable
         _ctx.Services.AddSingleton(Get<IAuthorizationPolicyProvider>());
         _ctx.Services.AddScoped<IAuthNavigationService, CustomLoginNavigationService>();
         _ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
-        Assert.True(Auth.CreateAccountAsync(_user, "pass-" + _user, _user + "@example.org", "Test").GetAwaiter().GetResult().Success);
+        fixture.SignUpAsync(Auth, _user).GetAwaiter().GetResult();
     }
 
     private T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
@@ -78,16 +78,16 @@ public sealed class AccessTests : IClassFixture<DesktopAppFixture>, IDisposable
     }
 
     [Theory]
-    [InlineData("", "access-required")]
-    [InlineData("subscription", "agreement")]
-    [InlineData("member agreement-accepted", "contribute")]
-    public async Task TheGuardSendsTheUserWhereTheirAccessAllows(string grants, string expected)
+    [InlineData("", "/contribute", "access-required")]
+    [InlineData("subscription", "contribute", "agreement")]
+    [InlineData("member agreement-accepted", "contribute", "contribute")]
+    public async Task TheGuardSendsTheUserWhereTheirAccessAllows(string grants, string target, string expected)
     {
         await Grant(grants.Split(' ', StringSplitOptions.RemoveEmptyEntries));
         Nav.NavigateTo("announcements");
         var routes = _ctx.Render<Routes>();
 
-        Nav.NavigateTo("contribute");
+        Nav.NavigateTo(target);
 
         routes.WaitForAssertion(() => Assert.Equal(expected, LastNavigation), Wait);
     }

@@ -31,7 +31,7 @@ public sealed class AnnouncementsManageTests : IClassFixture<DesktopAppFixture>,
         _scope = fixture.App.Services.CreateScope();
         _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         _ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
-        Assert.True(Auth.CreateAccountAsync(_user, "pass-" + _user, _user + "@example.org", "Admin").GetAwaiter().GetResult().Success);
+        fixture.SignUpAsync(Auth, _user, "Admin").GetAwaiter().GetResult();
     }
 
     private AuthService Auth => Get<AuthService>();
@@ -52,7 +52,8 @@ public sealed class AnnouncementsManageTests : IClassFixture<DesktopAppFixture>,
     {
         var code = "C" + _user;
         await Post("testing/group-license", new { organizationName, code, seats = 5, adminUsername = _user });
-        var member = await (await Post("auth/create-account", new { username = "m" + _user, password = "pass", email = $"m{_user}@example.org", firstName = "Mia" }))
+        lock (_fixture.Api.State) _fixture.Api.State.Users.Add(new() { Id = "m" + _user, Username = "m" + _user, Password = "pass", Email = $"m{_user}@example.org", FirstName = "Mia" });
+        var member = await (await Post("auth/login", new { username = "m" + _user, password = "pass" }))
             .Content.ReadFromJsonAsync<PeldaTia.Shared.Models.Auth.LoginResponse>();
         await Post("group-license/redeem-code", new { code }, member!.AccessToken);
         await Auth.RefreshTokenAsync(forceRefresh: true);

@@ -54,7 +54,7 @@ public sealed class ChatTests : IClassFixture<DesktopAppFixture>, IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Assert.True((await Get<AuthService>().CreateAccountAsync(_user, "pass-" + _user, _user + "@example.org", "Test")).Success);
+        await _fixture.SignUpAsync(Get<AuthService>(), _user);
         lock (_fixture.Api.State) ServerUser.RemainingMessages = 25;
         using var http = new HttpClient { BaseAddress = _fixture.Api.BaseAddress };
         foreach (var grant in new[] { "member", "agreement-accepted" })

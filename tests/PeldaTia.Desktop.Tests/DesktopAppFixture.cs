@@ -25,6 +25,15 @@ public sealed class DesktopAppFixture : IAsyncLifetime
         App = MauiProgram.CreateMauiApp();
     }
 
+    /// <summary>Makes the account on the website's create-account form, as a new user does, and signs it in through the program.</summary>
+    public async Task SignUpAsync(PeldaTia.Shared.Services.AuthService auth, string user, string firstName = "Test")
+    {
+        using var http = new HttpClient { BaseAddress = Api.BaseAddress };
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = user, ["password"] = "pass-" + user, ["email"] = user + "@example.org", ["firstName"] = firstName });
+        (await http.PostAsync("account/register", form)).EnsureSuccessStatusCode();
+        Assert.True((await auth.LoginAsync(user, "pass-" + user)).Success);
+    }
+
     public async Task DisposeAsync()
     {
         await App.DisposeAsync();

@@ -9,6 +9,7 @@ using PeldaTia.Desktop.Components.Pages;
 using PeldaTia.Desktop.Services;
 using PeldaTia.Shared.Models.Auth;
 using PeldaTia.Shared.Services;
+using PeldaTia.UI.Shared.Components.InAppEvents.Sleep2026;
 using PeldaTia.UI.Shared.Localization;
 using PeldaTia.UI.Shared.Services;
 
@@ -95,6 +96,22 @@ public sealed class SignInTests : IClassFixture<DesktopAppFixture>, IDisposable
 
         page.WaitForAssertion(() => Assert.Equal("login", LastNavigation), Wait);
         Assert.False((await Get<AuthenticationStateProvider>().GetAuthenticationStateAsync()).User.Identity!.IsAuthenticated);
+
+        // Back to a protected page once the sign-out has ended: the router's redirect reaches the sign-in page again.
+        Nav.NavigateTo("resources");
+        _ctx.Render<RedirectToLogin>();
+        Assert.Equal("login", LastNavigation);
+    }
+
+    [Fact]
+    public async Task TheContestLinksReturnAddressServesOneSignInOnly()
+    {
+        // Signed out, the contest entry link keeps its address for after the sign-in.
+        _ctx.Render<Sleep2026ContestEntry>();
+        SignIn("alice", "alice-pass-1").WaitForAssertion(() => Assert.Equal("/sleep2026/enter", LastNavigation), Wait);
+        await Get<AuthService>().RevokeTokenAsync();
+
+        SignIn("alice", "alice-pass-1").WaitForAssertion(() => Assert.Equal("/", LastNavigation), Wait);
     }
 
     [Fact]

@@ -139,7 +139,7 @@ public sealed class UpdateTests : IClassFixture<DesktopAppFixture>, IDisposable
     {
         var auth = _scope.ServiceProvider.GetRequiredService<AuthService>();
         var user = "u" + Guid.NewGuid().ToString("N")[..10];
-        Assert.True((await auth.CreateAccountAsync(user, "pass-" + user, user + "@example.org", "Test")).Success);
+        await _fixture.SignUpAsync(auth, user);
         using (var http = new HttpClient { BaseAddress = _fixture.Api.BaseAddress })
             (await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, "api/v6.0/testing/grant", new { username = user, grant = "member" })).EnsureSuccessStatusCode();
         await auth.RefreshTokenAsync(forceRefresh: true);

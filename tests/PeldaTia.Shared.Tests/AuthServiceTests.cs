@@ -97,7 +97,7 @@ public class AuthServiceTests : StandInTestBase
 
         Assert.True(await Auth.RevokeTokenAsync());
 
-        Assert.True(Auth.IsLogoutInProgress);
+        Assert.False(Auth.IsLogoutInProgress);
         Assert.False(await Auth.IsAuthenticatedAsync());
         var reuse = await Http.PostAsJsonAsync(Urls.AuthRefresh(), new { refreshToken });
         Assert.Equal(HttpStatusCode.Unauthorized, reuse.StatusCode);

@@ -1,12 +1,14 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Options;
 using PeldaTia.Shared.Models.Auth;
 using PeldaTia.Shared.Models.Configuration;
 using PeldaTia.Shared.Services;
 using PeldaTia.Stubs.ApiServer;
 using PeldaTia.UI.Shared.Layout;
+using PeldaTia.UI.Shared.Localization;
 
 namespace PeldaTia.UI.Shared.Tests;
 
@@ -35,5 +37,25 @@ public class NavMenuTests : TestHost
         cut.WaitForAssertion(() => Assert.EndsWith("/login", Services.GetRequiredService<NavigationManager>().Uri));
         Assert.Null(tokens.Refresh);
         Assert.False(await auth.IsAuthenticatedAsync());
+    }
+
+    [Fact]
+    public async Task ShowsARunningEventUntilItsMenuHides()
+    {
+        await using var api = await ApiStandIn.StartAsync();
+        var http = new HttpClient { BaseAddress = api.BaseAddress };
+        var urls = new ApiUrlBuilder(Options.Create(new ApiConfiguration { Version = "6.0" }));
+        var auth = new AuthService(http, new MemoryTokens(), new TokenManager(), urls, "tests", new LinuxDevice());
+        Services.AddSingleton(auth);
+        (await http.PostAsJsonAsync(urls.BuildEndpoint("testing/grant"), new { username = "alice", grant = "subscription" })).EnsureSuccessStatusCode();
+        await auth.LoginAsync("alice", "alice-pass-1");
+
+        var link = Render<NavMenu>().WaitForElement("a[href=sleep2026]");
+        Assert.Equal(Services.GetRequiredService<IStringLocalizer<SharedResource>>()["Nav_Sleep2026"].Value, link.TextContent.Trim());
+
+        (await http.PostAsJsonAsync(urls.BuildEndpoint("testing/in-app-event"), new { key = "SLEEP2026", menuHideUtc = DateTime.UtcNow.AddMinutes(-1) })).EnsureSuccessStatusCode();
+        var cut = Render<NavMenu>();
+        cut.WaitForState(() => cut.RenderCount > 1);
+        Assert.DoesNotContain("sleep2026", cut.FindAll("a").Select(a => a.GetAttribute("href")));
     }
 }

@@ -53,8 +53,8 @@ public partial class Routes : ComponentBase, IDisposable
     {
         if (ctx.TargetLocation.Contains("login", StringComparison.OrdinalIgnoreCase) ||
             ctx.TargetLocation.Contains("register", StringComparison.OrdinalIgnoreCase) ||
-            // The web view asks here about addresses outside the app too (the subscription page); they are not guarded.
-            (Uri.TryCreate(ctx.TargetLocation, UriKind.Absolute, out var target) &&
+            // The web view asks here about web addresses outside the app too (the subscription page); they are not guarded.
+            (Nav.ToAbsoluteUri(ctx.TargetLocation) is { Scheme: "http" or "https" } target &&
              !target.AbsoluteUri.StartsWith(Nav.BaseUri, StringComparison.OrdinalIgnoreCase)))
         {
             return;

@@ -7,6 +7,8 @@ namespace PeldaTia.Desktop.Pages
         public ForgotUsernamePage()
         {
             InitializeComponent();
+            // The website's page, on the host of the configured API address (ApiConfiguration:BaseAddress)
+            ForgotUsernameWebView.Source = new Uri(new Uri(IPlatformApplication.Current!.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()["ApiConfiguration:BaseAddress"]!), "account/forgot-username").AbsoluteUri;
         }
 
         private void OnNavigating(object sender, WebNavigatingEventArgs e)

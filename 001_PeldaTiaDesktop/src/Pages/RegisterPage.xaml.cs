@@ -5,6 +5,8 @@ public partial class RegisterPage : ContentPage
     public RegisterPage()
     {
         InitializeComponent();
+        // The website's page, on the host of the configured API address (ApiConfiguration:BaseAddress)
+        RegisterWebView.Source = new Uri(new Uri(IPlatformApplication.Current!.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()["ApiConfiguration:BaseAddress"]!), "account/register").AbsoluteUri;
     }
 
     private void OnNavigating(object sender, WebNavigatingEventArgs e)

@@ -501,7 +501,7 @@ public class UpdateNotification : ComponentBase, IDisposable
         color: #2563eb;
     }
 
-    .btn-close {
+    .notification-header .btn-close {
         display: flex;
         align-items: center;
         justify-content: center;
@@ -515,7 +515,7 @@ public class UpdateNotification : ComponentBase, IDisposable
         transition: all 0.15s;
     }
 
-    .btn-close:hover {
+    .notification-header .btn-close:hover {
         background: #f3f4f6;
         color: #6b7280;
     }
@@ -744,7 +744,7 @@ public class UpdateNotification : ComponentBase, IDisposable
             border-bottom-color: #374151;
         }
 
-        .btn-close:hover {
+        .notification-header .btn-close:hover {
             background: #374151;
         }
 

@@ -1,3 +1,4 @@
+using PeldaTia.Shared.Models.InAppEvents;
 using PeldaTia.Shared.Services;
 using PeldaTia.UI.Shared.Localization;
 using PeldaTia.UI.Shared.Services;
@@ -7,8 +8,8 @@ using Microsoft.Extensions.Localization;
 namespace PeldaTia.UI.Shared.Layout;
 
 /// <summary>
-/// The sidebar of a signed-in user: the app's pages, a marker for unread announcements, the
-/// group-licence dashboard for its admins, and sign-out.
+/// The sidebar of a signed-in user: the app's pages, a marker for unread announcements, a link to
+/// each in-app event until its menu hides, the group-licence dashboard for its admins, and sign-out.
 /// </summary>
 public partial class NavMenu : ComponentBase, IDisposable
 {
@@ -19,6 +20,7 @@ public partial class NavMenu : ComponentBase, IDisposable
     [Inject] private IStringLocalizer<SharedResource> Loc { get; set; } = default!;
 
     private bool isGroupLicenseAdmin;
+    private List<VisibleInAppEvent> visibleEvents = [];
     private bool isSigningOut;
 
     protected override async Task OnInitializedAsync()
@@ -29,10 +31,11 @@ public partial class NavMenu : ComponentBase, IDisposable
         try
         {
             isGroupLicenseAdmin = await AuthService.IsGroupLicenseAdminAsync();
+            visibleEvents = await AuthService.GetVisibleInAppEventsAsync() ?? [];
         }
         catch (Exception ex) when (SessionExpiredException.IsTokenFailure(ex))
         {
-            // A stale session shows the menu without the admin link.
+            // A stale session shows the menu without the admin and event links.
         }
     }
 

@@ -131,23 +131,6 @@ namespace PeldaTia.Shared.Services
         }
 
         /// <summary>
-        /// Creates an account and signs it in.
-        /// </summary>
-        public async Task<(bool Success, string? Error)> CreateAccountAsync(string username, string password, string email, string? firstName)
-        {
-            var request = new
-            {
-                Username = username,
-                Password = password,
-                Email = email,
-                FirstName = firstName,
-                AppType = _appType ?? string.Empty,
-                DeviceDetail = await _deviceInfoService.GetDeviceDetailAsync()
-            };
-            return await SignInAsync(_apiUrlBuilder.AuthCreateAccount(), request);
-        }
-
-        /// <summary>
         /// A refused sign-in gives the server's message; null for a 401 without one.
         /// </summary>
         private async Task<(bool Success, string? Error)> SignInAsync(string url, object request)
@@ -314,6 +297,7 @@ namespace PeldaTia.Shared.Services
             await _tokenStorage.ClearTokensAsync();
             SetAuthorizationHeader(null);
             await NotifyAuthStateAsync();
+            IsLogoutInProgress = false;
             return revoked;
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the product's backend API (not in the files): sign-in, account, refresh and revoke routes.
+// Stand-in for the product's backend API (not in the files): sign-in, refresh and revoke routes.
 using PeldaTia.Shared.Models.Auth;
 
 namespace PeldaTia.Stubs.ApiServer.Routes;
@@ -47,32 +47,6 @@ public static class AuthRoutes
             }
         });
 
-        api.MapPost("auth/create-account", (CreateAccountRequest request, StandInState state, TokenIssuer issuer) =>
-        {
-            if (string.IsNullOrWhiteSpace(request.Username) || string.IsNullOrWhiteSpace(request.Password) || string.IsNullOrWhiteSpace(request.Email))
-            {
-                return Results.BadRequest(new { message = "Username, password and e-mail are required." });
-            }
-            lock (state)
-            {
-                if (state.FindByUsername(request.Username) is not null
-                    || state.Users.Any(u => string.Equals(u.Email, request.Email, StringComparison.OrdinalIgnoreCase)))
-                {
-                    return Results.Conflict(new { message = "An account with this username or e-mail already exists." });
-                }
-                var user = new StandInUser
-                {
-                    Id = $"u-{Guid.NewGuid():N}",
-                    Username = request.Username,
-                    Password = request.Password,
-                    Email = request.Email,
-                    FirstName = request.FirstName
-                };
-                state.Users.Add(user);
-                return Results.Ok(issuer.SignIn(user, request.AppType));
-            }
-        });
-
         api.MapPost("auth/refresh", (RefreshRequest request, StandInState state, TokenIssuer issuer) =>
         {
             lock (state)
@@ -106,8 +80,6 @@ public static class AuthRoutes
             : null;
 
     public sealed record DomainLoginRequest(string Email, string DomainKey, string? Username, string? AccountEmail, string? DisplayName, string? AppType);
-
-    public sealed record CreateAccountRequest(string Username, string Password, string Email, string? FirstName, string? AppType);
 
     public sealed record RefreshRequest(string? RefreshToken);
 }

@@ -102,7 +102,8 @@ public static class StandInHost
 		return element?.GetVisualChildren().SelectMany(FindWebViews) ?? [];
 	}
 
-	// No native renderer shows a pushed page here, so the push is written to standard output.
+	// No native renderer shows a pushed page here, so the push is written to standard output, with the address of
+	// the page's WebView if it has one.
 	static void ReportPushes(NavigationPage navigationPage)
 	{
 		var depth = navigationPage.Navigation.NavigationStack.Count;
@@ -116,7 +117,9 @@ public static class StandInHost
 			if (count > depth)
 			{
 				var page = navigationPage.CurrentPage;
-				Console.WriteLine($"[stand-in] Navigation.PushAsync: {page.GetType().FullName} \"{page.Title}\"");
+				// A page's WebView shows its address in no window here: it is printed to be opened in a browser.
+				var address = page.GetVisualTreeDescendants().OfType<WebView>().Select(w => w.Source).OfType<UrlWebViewSource>().FirstOrDefault()?.Url;
+				Console.WriteLine($"[stand-in] Navigation.PushAsync: {page.GetType().FullName} \"{page.Title}\"" + (address is null ? "" : $", its web view shows {address}"));
 			}
 			depth = count;
 		};

@@ -389,9 +389,9 @@ namespace PeldaTia.Desktop.Components.Pages
             // Notify all listeners about authentication change
             DataTransfer.NotifyAuthenticationChanged();
 
-            // Use the pending return URL, falling back to the persisted one.
-            var returnUrl = DataTransfer.PostLoginReturnUrl
-                            ?? await DataTransfer.ConsumePersistentReturnUrlAsync();
+            // Use the pending return URL, falling back to the persisted one, which is consumed either way.
+            var persistedReturnUrl = await DataTransfer.ConsumePersistentReturnUrlAsync();
+            var returnUrl = DataTransfer.PostLoginReturnUrl ?? persistedReturnUrl;
             if (!string.IsNullOrEmpty(returnUrl))
             {
                 DataTransfer.PostLoginReturnUrl = null;

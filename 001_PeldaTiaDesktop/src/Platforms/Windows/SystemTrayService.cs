@@ -4,6 +4,8 @@ using System.Linq;
 using Microsoft.Win32;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Windowing;
+// MAUI's implicit global usings bring a Window of their own.
+using Window = Microsoft.UI.Xaml.Window;
 
 namespace PeldaTia.Desktop.Platforms.Windows;
 

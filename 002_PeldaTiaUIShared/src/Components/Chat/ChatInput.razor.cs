@@ -81,7 +81,7 @@ public partial class ChatInput : ComponentBase
     private async Task AttachImagesAsync(InputFileChangeEventArgs e)
     {
         uploadError = null;
-        foreach (var file in e.GetMultipleFiles())
+        foreach (var file in e.GetMultipleFiles(e.FileCount))
         {
             var result = await ImageUpload.UploadImageAsync(file.OpenReadStream(long.MaxValue), file.Name, file.ContentType);
             if (result.Success)
