@@ -194,16 +194,17 @@ public class StandInFigure
 }
 
 /// <summary>
-/// A small PDF 1.4 writer: Helvetica text (WinAnsi), one outline entry per page, a figure box, and a footer "title - page n".
+/// A small PDF 1.4 writer: Helvetica text (WinAnsi), one outline entry per page, a figure image, and a footer "title - page n".
 /// </summary>
 internal static class PdfWriter
 {
     private const int Width = 612, Height = 792, Margin = 72;
+    private const int FigureWidth = Width - 2 * Margin, FigureHeight = 180;
 
     /// <param name="firstPageNumber">Page number in the whole document of the first page written (for excerpts).</param>
     public static byte[] Write(string title, IReadOnlyList<StandInPage> pages, int firstPageNumber)
     {
-        // 1 catalog, 2 page tree, 3-4 fonts, 5 info, 6 outline root; then page, contents, outline item per page.
+        // 1 catalog, 2 page tree, 3-4 fonts, 5 info, 6 outline root; then page, contents, outline item per page; last the figure image.
         int PageObj(int i) => 7 + 3 * i;
         var objects = new List<string>
         {
@@ -217,11 +218,13 @@ internal static class PdfWriter
         for (var i = 0; i < pages.Count; i++)
         {
             var content = Content(title, pages[i], firstPageNumber + i);
-            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {Width} {Height}] /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents {PageObj(i) + 1} 0 R >>");
+            var image = pages[i].Figure is null ? "" : $" /XObject << /Fig {PageObj(pages.Count)} 0 R >>";
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {Width} {Height}] /Resources << /Font << /F1 3 0 R /F2 4 0 R >>{image} >> /Contents {PageObj(i) + 1} 0 R >>");
             objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
             objects.Add($"<< /Title {Str(pages[i].Heading)} /Parent 6 0 R /Dest [{PageObj(i)} 0 R /XYZ 0 {Height} null]"
                 + (i > 0 ? $" /Prev {PageObj(i - 1) + 2} 0 R" : "") + (i < pages.Count - 1 ? $" /Next {PageObj(i + 1) + 2} 0 R" : "") + " >>");
         }
+        if (pages.Any(p => p.Figure is not null)) objects.Add(FigureImage());
 
         var pdf = new StringBuilder("%PDF-1.4\n");
         var offsets = new List<int>();
@@ -258,20 +261,37 @@ internal static class PdfWriter
 
         if (page.Figure is { } figure)
         {
-            // The figure box; its callouts come from the annotations route and the viewer draws them over the page.
-            const int boxWidth = Width - 2 * Margin, boxHeight = 180;
-            var bottom = y - 10 - boxHeight;
-            s.Append($"0.92 0.95 1 rg {Margin} {bottom} {boxWidth} {boxHeight} re f 0.2 0.3 0.5 RG 1 w {Margin} {bottom} {boxWidth} {boxHeight} re S\n");
-            for (var i = 0; i < 12; i++)
-            {
-                var level = (i * 7 + 3) % 4 + 1;
-                s.Append($"0.55 0.65 0.85 rg {Margin + 20 + i * 36} {bottom + 20} 24 {level * 30} re f\n");
-            }
+            // The figure image in its framed box; its callouts (fractions of the image) come from the annotations route and
+            // the viewer draws them over the place where it finds the image drawn.
+            var bottom = y - 10 - FigureHeight;
+            s.Append($"q {FigureWidth} 0 0 {FigureHeight} {Margin} {bottom} cm /Fig Do Q 0.2 0.3 0.5 RG 1 w {Margin} {bottom} {FigureWidth} {FigureHeight} re S\n");
             s.Append($"0 0 0 rg BT /F2 10 Tf {Margin} {bottom - 16} Td {Str(figure.Caption)} Tj ET\n");
         }
 
         s.Append($"0.4 0.4 0.4 rg BT /F1 9 Tf {Margin} 40 Td {Str($"{title} - page {pageNumber.ToString(CultureInfo.InvariantCulture)}")} Tj ET");
         return s.ToString();
+    }
+
+    /// <summary>
+    /// The figure: 12 bars on a light ground, as an RGB image (ASCIIHex) of one pixel per 4 x 10 points of its box, so
+    /// the bars' edges fall on pixel edges.
+    /// </summary>
+    private static string FigureImage()
+    {
+        const int columns = FigureWidth / 4, rows = FigureHeight / 10;
+        var hex = new StringBuilder();
+        for (var row = 0; row < rows; row++)
+        {
+            for (var column = 0; column < columns; column++)
+            {
+                // Points from the first bar's foot, 20 right of and 20 up from the box's corner; bar i stands 36 i along, 24 wide.
+                int x = column * 4 - 20, y = (rows - 1 - row) * 10 - 20, i = x / 36;
+                var bar = x >= 0 && i < 12 && x % 36 < 24 && y >= 0 && y < ((i * 7 + 3) % 4 + 1) * 30;
+                hex.Append(bar ? "8CA6D9" : "EBF2FF");
+            }
+        }
+        hex.Append('>');
+        return $"<< /Type /XObject /Subtype /Image /Width {columns} /Height {rows} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /ASCIIHexDecode /Length {hex.Length} >>\nstream\n{hex}\nendstream";
     }
 
     /// <summary>A PDF literal string; characters outside Latin-1 become '?'.</summary>
