@@ -58,26 +58,51 @@
         document.querySelectorAll('#viewer .figure-callout').forEach(function (c) { c.remove(); });
     }
 
+    // The transform in effect where the page first paints an image XObject (the unit square in PDF space), or null.
+    async function imageTransform(pdfPage) {
+        const { OPS, Util } = globalThis.pdfjsLib;
+        const { fnArray, argsArray } = await pdfPage.getOperatorList();
+        const saved = [];
+        let m = [1, 0, 0, 1, 0, 0];
+        for (let i = 0; i < fnArray.length; i++) {
+            if (fnArray[i] === OPS.save) {
+                saved.push(m);
+            } else if (fnArray[i] === OPS.restore) {
+                m = saved.pop() ?? m;
+            } else if (fnArray[i] === OPS.transform) {
+                m = Util.transform(m, argsArray[i]);
+            } else if (fnArray[i] === OPS.paintImageXObject) {
+                return m;
+            }
+        }
+        return null;
+    }
+
     // Figure callouts of the current page (FigureAnnotationsByLocation, fetched by the EngagementBridge of the
-    // ChatBubble's chat): a marker with its label at its fractional place on the page, the explanation on hover/click.
+    // ChatBubble's chat): a marker with its label at its fractional place on the figure's image (the first image the
+    // page draws; none, no markers), the explanation on hover/click.
     async function showCallouts(pageNumber) {
         const resourceId = parseInt(new URLSearchParams(location.search).get('id'), 10);
         const json = await window.chatRenderer?.engagement?.figureAnnotations(resourceId, pageNumber);
-        const div = viewer?.getPageView(pageNumber - 1)?.div;
-        if (!json || !div || viewer.currentPageNumber !== pageNumber) {
+        const pageView = viewer?.getPageView(pageNumber - 1);
+        const m = json && pageView?.pdfPage ? await imageTransform(pageView.pdfPage) : null;
+        if (!m || viewer.currentPageNumber !== pageNumber) {
             return;
         }
         clearCallouts();
         for (const c of JSON.parse(json).callouts) {
+            // Image row 0 is its top, at y = 1 of the unit square.
+            const x = c.x_pct, y = 1 - c.y_pct;
+            const [left, top] = pageView.viewport.convertToViewportPoint(m[0] * x + m[2] * y + m[4], m[1] * x + m[3] * y + m[5]);
             const marker = document.createElement('button');
             marker.type = 'button';
             marker.className = 'figure-callout badge rounded-pill text-bg-danger';
-            marker.style.left = c.x_pct * 100 + '%';
-            marker.style.top = c.y_pct * 100 + '%';
+            marker.style.left = left / pageView.viewport.width * 100 + '%';
+            marker.style.top = top / pageView.viewport.height * 100 + '%';
             marker.textContent = c.label;
             marker.appendChild(document.createElement('span')).textContent = c.explanation;
             marker.addEventListener('click', function () { marker.classList.toggle('open'); });
-            div.appendChild(marker);
+            pageView.div.appendChild(marker);
         }
     }
 
