@@ -464,10 +464,10 @@ public static class ChatExtrasRoutes
     }
 
     /// <summary>The progress events sent before an answer's text (MessageDTO metadata, as ChatSession reads them).</summary>
-    public static IEnumerable<string> ProgressEvents(string question, string answer)
+    public static IEnumerable<string> ProgressEvents(string question, int pagesFound)
     {
         var phases = new List<(string Phase, object? Payload)> { ("processing", null), ("searching", new { query = question }),
-            ("retrieved", new { count = Regex.Matches(answer, "^### ", RegexOptions.Multiline).Count }) };
+            ("retrieved", new { count = pagesFound }) };
         foreach (var drug in DrugsMentioned(question))
         {
             phases.Add(("drug-lookup", new { name = drug.GenericName }));

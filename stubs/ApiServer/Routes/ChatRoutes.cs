@@ -51,6 +51,7 @@ public static class ChatRoutes
             ChatThread? thread = null;
             MessageDTO? answer = null;
             int? remaining = null;
+            var found = 0;
             var limited = false;
             lock (state)
             {
@@ -73,6 +74,7 @@ public static class ChatRoutes
                         }
                         var question = new MessageDTO(MessageRole.User, request.Message.Trim(), request.ImageUrls ?? []) { MessageId = ++chat.LastMessageId };
                         answer = new MessageDTO(MessageRole.Assistant, Answer(state, question.Text)) { MessageId = ++chat.LastMessageId };
+                        found = Match(state, question.Text).Count;
                         // Issue 7 (ChatExtrasRoutes): workflow questions, study cards, source and drug label links.
                         answer.Text = ChatExtrasRoutes.ExtendAnswer(state, request.Answers, question.Text, answer.Text);
                         thread.Messages.AddRange([question, answer]);
@@ -98,7 +100,7 @@ public static class ChatRoutes
             }
             await WriteEventAsync(context, null, JsonSerializer.Serialize(new MessageDTO { Type = MessageType.Metadata, Role = MessageRole.Assistant, MessageId = answer!.MessageId }, EventJson));
             // Issue 7 (ChatExtrasRoutes): progress phases before the text.
-            foreach (var progress in ChatExtrasRoutes.ProgressEvents(request.Message, answer.Text))
+            foreach (var progress in ChatExtrasRoutes.ProgressEvents(request.Message, found))
             {
                 await Task.Delay(150, context.RequestAborted);
                 await WriteEventAsync(context, null, progress);
