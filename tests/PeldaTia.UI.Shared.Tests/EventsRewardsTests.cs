@@ -99,6 +99,9 @@ public class EventsRewardsTests : TestHost, IAsyncLifetime
         modal = Render<UnlimitedAccessModal>();
         await modal.InvokeAsync(modal.Instance.MaybeShowAsync);
         Assert.Empty(modal.Markup.Trim()); // an ended event is not active
+        Assert.True(await auth.HasActiveInAppEventGrantAsync());
+        await auth.RefreshTokenAsync();
+        Assert.False(await auth.HasActiveInAppEventGrantAsync()); // the grant ended with the event's access
     }
 
     [Fact]
