@@ -30,7 +30,7 @@ public class StandInState
     public List<Routes.EmailInvite> EmailInvites { get; } = [];
     /// <summary>Chat threads, chat settings and id counters (Routes/ChatRoutes.cs).</summary>
     public Routes.ChatStore Chat { get; } = new();
-    /// <summary>In-app events, their grants and contest entries (Routes/EventRoutes.cs).</summary>
+    /// <summary>In-app events and contest entries (Routes/EventRoutes.cs).</summary>
     public Routes.EventStore Events { get; } = new();
 
     public StandInUser? FindByUsername(string? username) =>
@@ -99,8 +99,6 @@ public class StandInUser
     public List<BadgeEarnedResult> PendingBadges { get; } = [];
     /// <summary>Keys of the badges earned, with when (Routes/GamificationRoutes.cs).</summary>
     public Dictionary<string, DateTime> EarnedBadges { get; } = [];
-    /// <summary>May redeem in-app events; only the testing grant "event-eligible" sets it (Routes/EventRoutes.cs).</summary>
-    public bool InAppEventEligible { get; set; }
 }
 
 public record DomainKeyEntry(string Key, string Domain);

@@ -1,4 +1,4 @@
-// Stand-in for the product's backend API (not in the files): in-app events (SLEEP 2026), their redeemed grants and the contest.
+// Stand-in for the product's backend API (not in the files): in-app events (SLEEP 2026) and the contest.
 using System.Security.Claims;
 using PeldaTia.Shared.Models.Chat;
 using PeldaTia.Shared.Models.Contest;
@@ -9,11 +9,10 @@ namespace PeldaTia.Stubs.ApiServer.Routes;
 /// <summary>
 /// Rules: an event is Upcoming before it starts, Active until its access ends, then Ended; it is
 /// visible (listed, with its thank-you page once ended) until its menu hides, to an account that
-/// holds its grant, was made eligible (testing grant "event-eligible") or subscribes. Redeeming
-/// grants access until the event's access ends, only to an eligible account of an active event;
-/// otherwise the answer says why. The contest of an event is open while the event is active; an
-/// entrant qualifies by asking <see cref="QuestionsToQualify"/> questions since the event began, and
-/// a sign-in from the mobile app is recorded as the stage before that.
+/// holds its grant (testing grant "event-grant") or subscribes. The contest of an event is open
+/// while the event is active; an entrant qualifies by asking <see cref="QuestionsToQualify"/>
+/// questions since the event began, and a sign-in from the mobile app is recorded as the stage
+/// before that.
 /// </summary>
 public static class EventRoutes
 {
@@ -26,8 +25,8 @@ public static class EventRoutes
 
         api.MapGet("in-app-events/visible", (ClaimsPrincipal principal, StandInState state) =>
             AsUser(principal, state, user => Results.Ok(state.Events.Events
-                .Where(e => IsVisible(e, user, state, DateTime.UtcNow))
-                .Select(e => ToVisible(e, user, state, DateTime.UtcNow))
+                .Where(e => IsVisible(e, user, DateTime.UtcNow))
+                .Select(e => ToVisible(e, user, DateTime.UtcNow))
                 .ToList())));
 
         api.MapGet("in-app-events/content/{eventKey}/{locale?}", (string eventKey, string? locale, StandInState state) =>
@@ -39,37 +38,6 @@ public static class EventRoutes
                     : Results.NotFound(new { message = $"No in-app event '{eventKey}'." });
             }
         });
-
-        api.MapPost("in-app-events/redeem/{eventKey}", (string eventKey, ClaimsPrincipal principal, StandInState state, TokenIssuer issuer) =>
-            AsUser(principal, state, user =>
-            {
-                var now = DateTime.UtcNow;
-                if (state.Events.Find(eventKey) is not { } e)
-                {
-                    return Results.NotFound(new { message = $"No in-app event '{eventKey}'." });
-                }
-                var grant = state.Events.Grants.FirstOrDefault(g => g.UserId == user.Id && g.EventKey == e.Key);
-                if (grant is null)
-                {
-                    if (e.StateAt(now) != InAppEventState.Active)
-                    {
-                        return Results.Conflict(new { message = e.StateAt(now) == InAppEventState.Upcoming ? $"{e.Key} has not started yet." : $"{e.Key} has ended." });
-                    }
-                    if (!user.InAppEventEligible)
-                    {
-                        return Results.Json(new { message = $"This account is not eligible for {e.Key}: nothing on record makes it eligible." }, statusCode: StatusCodes.Status403Forbidden);
-                    }
-                    grant = new InAppEventGrantEntry(user.Id, e.Key, now, e.AccessEndsUtc);
-                    state.Events.Grants.Add(grant);
-                    user.HasInAppEventGrant = true;
-                }
-                return Results.Ok(new RedeemInAppEventResult
-                {
-                    EventKey = e.Key,
-                    ExpiresAtUtc = grant.ExpiresAtUtc,
-                    AccessToken = issuer.CreateAccessToken(user)
-                });
-            }));
 
         api.MapPost("contest/enter/{contestKey}", (string contestKey, ContestEnterRequest request, ClaimsPrincipal principal, StandInState state) =>
             AsUser(principal, state, user =>
@@ -143,18 +111,17 @@ public static class EventRoutes
         }
     }
 
-    public static bool IsVisible(InAppEventEntry e, StandInUser user, StandInState state, DateTime now) =>
+    public static bool IsVisible(InAppEventEntry e, StandInUser user, DateTime now) =>
         now >= e.StartsUtc && now < e.MenuHideUtc
-        && (user.HasInAppEventGrant || user.InAppEventEligible || user.HasSubscription || user.HasAppleSubscription
-            || state.Events.Grants.Any(g => g.UserId == user.Id && g.EventKey == e.Key));
+        && (user.HasInAppEventGrant || user.HasSubscription || user.HasAppleSubscription);
 
-    private static VisibleInAppEvent ToVisible(InAppEventEntry e, StandInUser user, StandInState state, DateTime now) => new()
+    private static VisibleInAppEvent ToVisible(InAppEventEntry e, StandInUser user, DateTime now) => new()
     {
         Key = e.Key,
         RouteSlug = e.RouteSlug,
         NavLabelResxKey = e.NavLabelResxKey,
         State = e.StateAt(now),
-        AccessExpiresUtc = state.Events.Grants.FirstOrDefault(g => g.UserId == user.Id && g.EventKey == e.Key)?.ExpiresAtUtc ?? e.AccessEndsUtc,
+        AccessExpiresUtc = e.AccessEndsUtc,
         MenuHideUtc = e.MenuHideUtc,
         ShowSubscribeCta = !(user.HasSubscription || user.HasAppleSubscription)
     };
@@ -188,13 +155,10 @@ public static class EventRoutes
 public sealed class EventStore
 {
     public List<InAppEventEntry> Events { get; } = [InAppEventEntry.Sleep2026(DateTime.UtcNow.AddDays(-2))];
-    public List<InAppEventGrantEntry> Grants { get; } = [];
     public List<ContestEntryRecord> ContestEntries { get; } = [];
 
     public InAppEventEntry? Find(string key) => Events.FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
 }
-
-public sealed record InAppEventGrantEntry(string UserId, string EventKey, DateTime RedeemedAtUtc, DateTime ExpiresAtUtc);
 
 public sealed class ContestEntryRecord
 {

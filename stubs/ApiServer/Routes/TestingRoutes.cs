@@ -20,8 +20,7 @@ public static class TestingRoutes
             ["event-resource-access"] = (u, v) => u.HasInAppEventResourceAccess = v,
             ["agreement-accepted"] = (u, v) => u.AcceptedRequiredAgreements = v,
             ["group-license-admin"] = (u, v) => u.GroupLicenseAdmin = v,
-            ["unread-announcements"] = (u, v) => u.UnreadAnnouncements = v,
-            ["event-eligible"] = (u, v) => u.InAppEventEligible = v
+            ["unread-announcements"] = (u, v) => u.UnreadAnnouncements = v
         };
 
     public static void MapTestingRoutes(this WebApplication app)
