@@ -38,6 +38,9 @@ public class StandInState
     public StandInUser? FindByUsername(string? username) =>
         Users.FirstOrDefault(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase));
 
+    public StandInUser? FindByEmail(string? email) =>
+        Users.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
+
     public StandInUser? FindById(string? id) => Users.FirstOrDefault(u => u.Id == id);
 
     /// <summary>The user of a validated bearer token.</summary>

@@ -31,7 +31,7 @@ public static class AuthRoutes
                 {
                     return Results.Json(new { message = "Domain sign-in is not allowed for this account." }, statusCode: StatusCodes.Status401Unauthorized);
                 }
-                var user = state.Users.FirstOrDefault(u => string.Equals(u.Email, request.Email, StringComparison.OrdinalIgnoreCase));
+                var user = state.FindByEmail(request.Email);
                 if (user is null)
                 {
                     user = new StandInUser

@@ -26,8 +26,7 @@ public static class WebsiteRoutes
             }
             lock (state)
             {
-                if (state.FindByUsername(username) is not null
-                    || state.Users.Any(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase)))
+                if (state.FindByUsername(username) is not null || state.FindByEmail(email) is not null)
                 {
                     return Page("Create account", RegisterForm("An account with this username or e-mail already exists."), StatusCodes.Status409Conflict);
                 }
@@ -53,7 +52,7 @@ public static class WebsiteRoutes
             var email = (await request.ReadFormAsync())["email"].ToString().Trim();
             lock (state)
             {
-                if (state.Users.FirstOrDefault(u => email.Length > 0 && string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase)) is { } user)
+                if (email.Length > 0 && state.FindByEmail(email) is { } user)
                 {
                     Send(app, state, user.Email, "Your username", $"Your username is {user.Username}.");
                 }
@@ -68,8 +67,7 @@ public static class WebsiteRoutes
             var login = (await request.ReadFormAsync())["login"].ToString().Trim();
             lock (state)
             {
-                if (state.Users.FirstOrDefault(u => login.Length > 0
-                        && (string.Equals(u.Username, login, StringComparison.OrdinalIgnoreCase) || string.Equals(u.Email, login, StringComparison.OrdinalIgnoreCase))) is { } user)
+                if (login.Length > 0 && (state.FindByUsername(login) ?? state.FindByEmail(login)) is { } user)
                 {
                     Send(app, state, user.Email, "Reset your password", $"A password reset was asked for the account {user.Username}.");
                 }
