@@ -48,6 +48,9 @@ public class StandInState
 
     public GroupLicenseEntry? LicenseOf(StandInUser user) => GroupLicenses.FirstOrDefault(l => l.MemberUserIds.Contains(user.Id));
 
+    /// <summary>The user's in-app event grant is in force while an event's access runs (the token's claim, unlimited chat).</summary>
+    public bool EventGrantInForce(StandInUser user) => user.HasInAppEventGrant && Events.Events.Any(e => DateTime.UtcNow < e.AccessEndsUtc);
+
     public static StandInState FromSeed(Stream json)
     {
         var seed = JsonSerializer.Deserialize<Seed>(json, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;

@@ -39,7 +39,7 @@ public class TokenIssuer
             [AuthClaimTypes.IsMember] = user.IsMember || license is not null,
             [AuthClaimTypes.HasSubscription] = user.HasSubscription,
             [AuthClaimTypes.HasAppleSubscription] = user.HasAppleSubscription,
-            [AuthClaimTypes.HasInAppEventGrant] = user.HasInAppEventGrant && _state.Events.Events.Any(e => DateTime.UtcNow < e.AccessEndsUtc),
+            [AuthClaimTypes.HasInAppEventGrant] = _state.EventGrantInForce(user),
             [AuthClaimTypes.HasInAppEventResourceAccess] = user.HasInAppEventResourceAccess,
             [AuthClaimTypes.AcceptedRequiredAgreements] = user.AcceptedRequiredAgreements,
             [AuthClaimTypes.GroupLicenseAdmin] = user.GroupLicenseAdmin || _state.GroupLicenses.Any(l => l.AdminUserId == user.Id),

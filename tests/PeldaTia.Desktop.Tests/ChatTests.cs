@@ -220,6 +220,23 @@ public sealed class ChatTests : IClassFixture<DesktopAppFixture>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnEventGrantLiftsTheAllowance_UntilTheEventsAccessEnds()
+    {
+        using var http = new HttpClient { BaseAddress = _fixture.Api.BaseAddress };
+        (await http.PostAsJsonAsync("api/v6.0/testing/grant", new { username = _user, grant = "event-grant" })).EnsureSuccessStatusCode();
+        var chat = RenderChat();
+
+        Ask(chat, "How much sleep do adults need?");
+        Answers(chat, 1);
+        Assert.Null(Get<DataTransferService>().RemainingMessages);
+
+        (await http.PostAsJsonAsync("api/v6.0/testing/in-app-event", new { key = "SLEEP2026", accessEndsUtc = DateTime.UtcNow.AddMinutes(-1) })).EnsureSuccessStatusCode();
+        Ask(chat, "And children?");
+        Answers(chat, 2);
+        Assert.Equal(24, Get<DataTransferService>().RemainingMessages);
+    }
+
+    [Fact]
     public void SettingsSaveTheLanguage_AndTheLayoutAppliesTheServersOnAnotherStart()
     {
         var localization = Get<ILocalizationService>();

@@ -43,7 +43,7 @@ public class NavMenuTests : TestHost
     public async Task ShowsARunningEventUntilItsMenuHides()
     {
         await using var api = await ApiStandIn.StartAsync();
-        var http = new HttpClient { BaseAddress = api.BaseAddress };
+        var http = new HttpClient(new AnswersAfterTheCallerGoesOn()) { BaseAddress = api.BaseAddress };
         var urls = new ApiUrlBuilder(Options.Create(new ApiConfiguration { Version = "6.0" }));
         var auth = new AuthService(http, new MemoryTokens(), new TokenManager(), urls, "tests", new LinuxDevice());
         Services.AddSingleton(auth);
@@ -55,7 +55,20 @@ public class NavMenuTests : TestHost
 
         (await http.PostAsJsonAsync(urls.BuildEndpoint("testing/in-app-event"), new { key = "SLEEP2026", menuHideUtc = DateTime.UtcNow.AddMinutes(-1) })).EnsureSuccessStatusCode();
         var cut = Render<NavMenu>();
-        cut.WaitForState(() => cut.RenderCount > 1);
+        cut.WaitForState(() => cut.RenderCount > 1); // the render after the events came
         Assert.DoesNotContain("sleep2026", cut.FindAll("a").Select(a => a.GetAttribute("href")));
+    }
+
+    /// <summary>
+    /// Answers only after the caller has gone on, so the menu's events always come after its first render. Over
+    /// loopback they could otherwise be read before it, and that first render would be the only one.
+    /// </summary>
+    private sealed class AnswersAfterTheCallerGoesOn() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            await Task.Yield();
+            return await base.SendAsync(request, cancellationToken);
+        }
     }
 }

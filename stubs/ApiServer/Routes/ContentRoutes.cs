@@ -69,6 +69,7 @@ public static class ContentRoutes
             }
         });
 
+        // pageNumber: the page in the whole document (an excerpt's pages carry theirs as page labels).
         api.MapGet("figure/annotations/{resourceId:int}/{pageNumber:int}", (int resourceId, int pageNumber, StandInState state) =>
         {
             lock (state)
@@ -201,14 +202,17 @@ internal static class PdfWriter
     private const int Width = 612, Height = 792, Margin = 72;
     private const int FigureWidth = Width - 2 * Margin, FigureHeight = 180;
 
-    /// <param name="firstPageNumber">Page number in the whole document of the first page written (for excerpts).</param>
+    /// <param name="firstPageNumber">
+    /// Page number in the whole document of the first page written (for excerpts); the pages are labelled with these
+    /// numbers, by which the viewer asks for their figure callouts.
+    /// </param>
     public static byte[] Write(string title, IReadOnlyList<StandInPage> pages, int firstPageNumber)
     {
         // 1 catalog, 2 page tree, 3-4 fonts, 5 info, 6 outline root; then page, contents, outline item per page; last the figure image.
         int PageObj(int i) => 7 + 3 * i;
         var objects = new List<string>
         {
-            "<< /Type /Catalog /Pages 2 0 R /Outlines 6 0 R /PageMode /UseOutlines >>",
+            $"<< /Type /Catalog /Pages 2 0 R /Outlines 6 0 R /PageMode /UseOutlines /PageLabels << /Nums [0 << /S /D /St {firstPageNumber} >>] >> >>",
             $"<< /Type /Pages /Kids [{string.Join(" ", pages.Select((_, i) => $"{PageObj(i)} 0 R"))}] /Count {pages.Count} >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>",

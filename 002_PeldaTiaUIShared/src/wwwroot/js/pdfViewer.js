@@ -80,10 +80,13 @@
 
     // Figure callouts of the current page (FigureAnnotationsByLocation, fetched by the EngagementBridge of the
     // ChatBubble's chat): a marker with its label at its fractional place on the figure's image (the first image the
-    // page draws; none, no markers), the explanation on hover/click.
+    // page draws; none, no markers), the explanation on hover/click. They are asked for by the page's number in the
+    // whole document: its label where the PDF labels its pages (a member's excerpt), else its place in the PDF.
     async function showCallouts(pageNumber) {
         const resourceId = parseInt(new URLSearchParams(location.search).get('id'), 10);
-        const json = await window.chatRenderer?.engagement?.figureAnnotations(resourceId, pageNumber);
+        const labels = await pdfDoc?.getPageLabels();
+        const documentPage = parseInt(labels?.[pageNumber - 1], 10) || pageNumber;
+        const json = await window.chatRenderer?.engagement?.figureAnnotations(resourceId, documentPage);
         const pageView = viewer?.getPageView(pageNumber - 1);
         const m = json && pageView?.pdfPage ? await imageTransform(pageView.pdfPage) : null;
         if (!m || viewer.currentPageNumber !== pageNumber) {
