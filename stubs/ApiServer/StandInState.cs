@@ -51,6 +51,9 @@ public class StandInState
     /// <summary>The user's in-app event grant is in force while an event's access runs (the token's claim, unlimited chat).</summary>
     public bool EventGrantInForce(StandInUser user) => user.HasInAppEventGrant && Events.Events.Any(e => DateTime.UtcNow < e.AccessEndsUtc);
 
+    /// <summary>The user's questions and refines are not counted off the allowance.</summary>
+    public bool HasUnlimitedChat(StandInUser user) => user.HasSubscription || user.HasAppleSubscription || EventGrantInForce(user);
+
     public static StandInState FromSeed(Stream json)
     {
         var seed = JsonSerializer.Deserialize<Seed>(json, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;

@@ -140,7 +140,7 @@ public static class ChatExtrasRoutes
                 refined = new MessageDTO(MessageRole.Assistant, text) { MessageId = ++state.Chat.LastMessageId };
                 thread.Messages.AddRange([question, refined]);
                 thread.LastUpdated = DateTime.UtcNow;
-                remaining = user.HasSubscription || user.HasAppleSubscription || state.EventGrantInForce(user) ? null : user.RemainingMessages;
+                remaining = state.HasUnlimitedChat(user) ? null : user.RemainingMessages;
             }
             context.Response.ContentType = "text/event-stream";
             await WriteEventAsync(context, null, JsonSerializer.Serialize(new MessageDTO { Type = MessageType.Metadata, Role = MessageRole.Assistant, MessageId = refined.MessageId }, EventJson));

@@ -58,7 +58,7 @@ public static class ChatRoutes
                 user = state.FindUser(context.User);
                 if (user is not null && !string.IsNullOrWhiteSpace(request.Message))
                 {
-                    var unlimited = user.HasSubscription || user.HasAppleSubscription || state.EventGrantInForce(user) || user.RemainingMessages is null;
+                    var unlimited = state.HasUnlimitedChat(user) || user.RemainingMessages is null;
                     limited = !unlimited && user.RemainingMessages <= 0;
                     if (!limited)
                     {
