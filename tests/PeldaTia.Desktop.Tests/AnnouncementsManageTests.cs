@@ -98,6 +98,14 @@ public sealed class AnnouncementsManageTests : IClassFixture<DesktopAppFixture>,
 
         layout.WaitForAssertion(() => Assert.NotEmpty(layout.FindAll(".unread-dot")), Wait);
         layout.WaitForAssertion(() => _ctx.JSInterop.VerifyInvoke("registerTabFocus"), Wait);
+
+        // A torn-down layout no longer reloads the session when the sign-in changes.
+        await _ctx.DisposeComponentsAsync();
+        var data = Get<DataTransferService>();
+        data.HasUnreadAnnouncements = false;
+        data.NotifyAuthenticationChanged();
+        await Task.Delay(1000);
+        Assert.False(data.HasUnreadAnnouncements);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Bunit;
 using Bunit.TestDoubles;
 using Microsoft.AspNetCore.Components;
@@ -90,12 +91,18 @@ public sealed class SignInTests : IClassFixture<DesktopAppFixture>, IDisposable
     {
         SignIn("bob", "bob-pass-2").WaitForAssertion(() => Assert.Equal("/", LastNavigation), Wait);
         var page = _ctx.Render<AccessRequired>();
+        // The server refuses the revoke (the session has already ended there); the stored session goes all the same.
+        using (var http = new HttpClient { BaseAddress = _fixture.Api.BaseAddress })
+        {
+            (await http.PostAsJsonAsync("api/v6.0/testing/end-sessions", new { username = "bob" })).EnsureSuccessStatusCode();
+        }
 
         var signOut = Get<IStringLocalizer<SharedResource>>()["Subscribe_SignOut"].Value;
         page.FindAll("a").Single(a => a.TextContent == signOut).Click();
 
         page.WaitForAssertion(() => Assert.Equal("login", LastNavigation), Wait);
         Assert.False((await Get<AuthenticationStateProvider>().GetAuthenticationStateAsync()).User.Identity!.IsAuthenticated);
+        Assert.Null(Get<DataTransferService>().UserId);
 
         // Back to a protected page once the sign-out has ended: the router's redirect reaches the sign-in page again.
         Nav.NavigateTo("resources");

@@ -42,7 +42,7 @@ public partial class NavMenu : ComponentBase, IDisposable
     private void HandleChanged() => InvokeAsync(StateHasChanged);
 
     /// <summary>
-    /// Signs out as the access-required page does: the stored state is cleared only when the
+    /// Signs out as the access-required page does: the stored state is cleared whether or not the
     /// server revoked the token, and the sign-in page follows either way.
     /// </summary>
     private async Task SignOutAsync()
@@ -50,10 +50,8 @@ public partial class NavMenu : ComponentBase, IDisposable
         isSigningOut = true;
         try
         {
-            if (await AuthService.RevokeTokenAsync())
-            {
-                await DataTransfer.ClearStorageAndResetState();
-            }
+            await AuthService.RevokeTokenAsync();
+            await DataTransfer.ClearStorageAndResetState();
 
             DataTransfer.NotifyAuthenticationChanged();
         }

@@ -290,7 +290,7 @@ namespace PeldaTia.Shared.Services
                     revoked = response.IsSuccessStatusCode;
                 }
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             {
                 System.Diagnostics.Debug.WriteLine($"[AuthService] Revoke failed: {ex.Message}");
             }

@@ -33,6 +33,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
     private bool hasCompletedInitialAfterRender = false;
     private UI.Shared.Components.InAppEvents.UnlimitedAccessModal? unlimitedAccessModal;
     private bool _forceShowUpdate;
+    private Action? _authenticationChanged;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -89,7 +90,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         LocalizationService.OnCultureChanged += HandleCultureChanged;
 
         // Subscribe to authentication changes
-        DataTransfer.OnAuthenticationChanged += async () =>
+        DataTransfer.OnAuthenticationChanged += _authenticationChanged = async () =>
         {
             try
             {
@@ -292,7 +293,9 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
     public ValueTask DisposeAsync()
     {
         _dotNetRef?.Dispose();
+        Navigation.LocationChanged -= HandleLocationChanged;
         LocalizationService.OnCultureChanged -= HandleCultureChanged;
+        DataTransfer.OnAuthenticationChanged -= _authenticationChanged;
         return ValueTask.CompletedTask;
     }
 }

@@ -548,14 +548,10 @@ public class AccessRequired : ComponentBase, IDisposable
             isLoggingOut = true;
             StateHasChanged();
 
-            bool revokeSucceeded = await AuthService.RevokeTokenAsync();
+            await AuthService.RevokeTokenAsync();
 
-            // Local storage is cleared only when revocation succeeded; otherwise the stored state
-            // is left as it was.
-            if (revokeSucceeded)
-            {
-                await DataTransfer.ClearStorageAndResetState();
-            }
+            // Local storage is cleared whether or not the server confirmed the revocation.
+            await DataTransfer.ClearStorageAndResetState();
             
             // Brief delay to allow spinner to render
             await Task.Delay(100);
