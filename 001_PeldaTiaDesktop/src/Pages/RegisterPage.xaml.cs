@@ -19,6 +19,7 @@ public partial class RegisterPage : ContentPage
         // instead of letting the browser show the web sign-in.
         if (url.Contains("/login"))
         {
+            e.Cancel = true;
             HideSpinner();
             Dispatcher.Dispatch(async () =>
             {

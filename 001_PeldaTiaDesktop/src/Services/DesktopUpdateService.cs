@@ -158,7 +158,7 @@ public class DesktopUpdateService : IUpdateService
             await Task.Delay(100, cancellationToken);
 
             // Report download complete
-            downloadProgress.BytesDownloaded = totalBytes ?? 0;
+            downloadProgress.BytesDownloaded = totalBytes ?? new FileInfo(filePath).Length;
             downloadProgress.PercentComplete = 100;
             downloadProgress.State = DownloadState.Completed;
             downloadProgress.FilePath = filePath;

@@ -53,7 +53,7 @@ public class DeviceInfoServiceDesktop : IDeviceInfoService
     
     private string GetPlatform()
     {
-        return "Windows";
+        return OperatingSystem.IsMacCatalyst() ? "MacCatalyst" : "Windows";
     }
     
     private bool IsPhysicalDevice()

@@ -48,7 +48,10 @@ namespace PeldaTia.Desktop.Components.Pages
         [Inject] private NavigationManager Navigation { get; set; } = default!;
         [Inject] private System.Net.Http.HttpClient Http { get; set; } = default!;
 
-        private const string DomainKey = "YOUR_DOMAIN_AUTH_KEY";
+        [Inject] private Microsoft.Extensions.Configuration.IConfiguration Configuration { get; set; } = default!;
+
+        // The domain sign-in key is the deployment's setting (DomainAuth:Key), not built into the program.
+        private string DomainKey => Configuration["DomainAuth:Key"] ?? string.Empty;
 
         private const string PageStyles = @"<style>
     html::after {
@@ -271,7 +274,7 @@ namespace PeldaTia.Desktop.Components.Pages
 
             try
             {
-                var identity = WindowsIdentity.GetCurrent();
+                using var identity = WindowsIdentity.GetCurrent();
                 var email = identity?.User != null ? GetUserPrincipalName(identity) : null;
 
                 if (!string.IsNullOrEmpty(email) &&
@@ -288,7 +291,14 @@ namespace PeldaTia.Desktop.Components.Pages
 
                     if (success)
                     {
-                        await HandleSuccessfulLogin();
+                        try
+                        {
+                            await HandleSuccessfulLogin();
+                        }
+                        catch (Exception ex)
+                        {
+                            errorMessage = $"Login failed: {ex.Message}";
+                        }
                         return;
                     }
 
@@ -346,14 +356,14 @@ namespace PeldaTia.Desktop.Components.Pages
         {
             try
             {
-                var identity = WindowsIdentity.GetCurrent();
+                using var identity = WindowsIdentity.GetCurrent();
 
                 if (identity?.Name != null && identity.Name.Contains('\\'))
                 {
                     var username = identity.Name.Split('\\')[1];
                     var displayName = char.ToUpper(username[0]) + username.Substring(1);
 
-                    return (displayName, null, displayName);
+                    return (username, null, displayName);
                 }
             }
             catch (Exception)

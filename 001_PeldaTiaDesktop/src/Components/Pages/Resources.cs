@@ -180,5 +180,8 @@ public class Resources : ComponentBase, IDisposable
         // Unsubscribing keeps the longer-lived DataTransfer service from holding on to this page
         // and calling it after disposal.
         DataTransfer.OnSubscriptionChanged -= HandleSubscriptionChanged;
+        // A fetch still running when the user leaves is cancelled with its token source.
+        cancellation?.Cancel();
+        cancellation?.Dispose();
     }
 }

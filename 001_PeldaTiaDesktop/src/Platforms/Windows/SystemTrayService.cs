@@ -130,7 +130,8 @@ public class SystemTrayService : ISystemTrayService, IDisposable
     {
         if (_isExiting) return;
 
-        if (IsMinimizeToTrayEnabled)
+        // Without a tray icon the window closes as usual: hidden, it could not be reached again.
+        if (IsMinimizeToTrayEnabled && _notifyIcon != null)
         {
             args.Cancel = true;
             HideToTray();
@@ -150,7 +151,7 @@ public class SystemTrayService : ISystemTrayService, IDisposable
         }
         catch (Exception)
         {
-            // Falls back gracefully if icon creation fails
+            // Falls back gracefully if icon creation fails: with no icon the window is never hidden
         }
     }
 
@@ -275,7 +276,7 @@ public class SystemTrayService : ISystemTrayService, IDisposable
     {
         try
         {
-            if (_mainWindow == null) return;
+            if (_mainWindow == null || _notifyIcon == null) return;
 
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(_mainWindow);
             NativeMethods.ShowWindow(hwnd, NativeMethods.SW_HIDE);
@@ -331,6 +332,8 @@ internal class NotifyIconHelper : IDisposable
     private NativeMethods.NOTIFYICONDATA _iconData;
     private readonly MessageWindow _messageWindow;
     private bool _disposed;
+    // The stock application icon from LoadIcon is shared and must not be destroyed.
+    private readonly bool _ownsIcon;
 
     public NotifyIconHelper(IntPtr appHwnd, string tooltip, Action? onClick, Action? onRightClick)
     {
@@ -348,6 +351,10 @@ internal class NotifyIconHelper : IDisposable
         {
             hIcon = NativeMethods.LoadIcon(IntPtr.Zero, NativeMethods.IDI_APPLICATION);
         }
+        else
+        {
+            _ownsIcon = true;
+        }
 
         _iconData = new NativeMethods.NOTIFYICONDATA
         {
@@ -360,7 +367,11 @@ internal class NotifyIconHelper : IDisposable
             szTip = tooltip
         };
 
-        NativeMethods.Shell_NotifyIcon(0x00000000, ref _iconData); // NIM_ADD
+        if (!NativeMethods.Shell_NotifyIcon(0x00000000, ref _iconData)) // NIM_ADD
+        {
+            Dispose();
+            throw new InvalidOperationException("The tray icon could not be added.");
+        }
     }
 
     private void OnMessage(int msg, IntPtr wParam, IntPtr lParam)
@@ -386,7 +397,7 @@ internal class NotifyIconHelper : IDisposable
 
         NativeMethods.Shell_NotifyIcon(0x00000002, ref _iconData); // NIM_DELETE
 
-        if (_iconData.hIcon != IntPtr.Zero)
+        if (_ownsIcon)
         {
             NativeMethods.DestroyIcon(_iconData.hIcon);
         }
