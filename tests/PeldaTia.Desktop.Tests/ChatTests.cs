@@ -220,6 +220,21 @@ public sealed class ChatTests : IClassFixture<DesktopAppFixture>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task AQuestionAskedAfterTheSessionEnded_IsKeptForLater_AndNotSent()
+    {
+        var chat = RenderChat();
+        using var http = new HttpClient { BaseAddress = _fixture.Api.BaseAddress };
+        (await http.PostAsJsonAsync("api/v6.0/testing/end-sessions", new { username = _user })).EnsureSuccessStatusCode();
+        await Get<AuthService>().RefreshTokenAsync(forceRefresh: true);
+
+        Ask(chat, "How much sleep do adults need?");
+        Settle(chat);
+
+        Assert.Equal("How much sleep do adults need?", _ctx.JSInterop.Invocations["sessionStorage.setItem"][0].Arguments[1]);
+        Assert.Empty(Get<ChatSession>().Messages);
+    }
+
+    [Fact]
     public async Task AnEventGrantLiftsTheAllowance_UntilTheEventsAccessEnds()
     {
         using var http = new HttpClient { BaseAddress = _fixture.Api.BaseAddress };

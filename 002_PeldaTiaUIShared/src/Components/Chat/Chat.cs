@@ -630,11 +630,11 @@ namespace PeldaTia.UI.Shared.Components.Chat
             // prevent answer during authentication transition
             if (!await AuthService.IsAuthenticatedAsync())
             {
-                // Unauthenticated users still go on to the send below. The text and thread are
-                // kept in sessionStorage so RestoreTemporarilyStoredMessageAsync can put them back
-                // after the token refresh.
+                // Nothing is sent. The text and thread are kept in sessionStorage so
+                // RestoreTemporarilyStoredMessageAsync can put them back after the token refresh.
                 await JS.InvokeVoidAsync("sessionStorage.setItem", "storedMessage", userMsg.Text);
                 await JS.InvokeVoidAsync("sessionStorage.setItem", "storedThreadId", DataTransfer.ThreadId);
+                return;
             }
 
             try
