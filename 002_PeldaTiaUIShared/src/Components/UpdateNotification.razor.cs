@@ -33,6 +33,7 @@ public class UpdateNotification : ComponentBase, IDisposable
     private bool _isDownloading;
     private string? _errorMessage;
     private Timer? _updateCheckTimer;
+    private bool _disposed;
     private DownloadProgress? _downloadProgress;
     private CancellationTokenSource? _downloadCts;
 
@@ -812,6 +813,8 @@ public class UpdateNotification : ComponentBase, IDisposable
         {
             // Normal mode: Check for updates
             await CheckForUpdates();
+            // Disposed while the check ran: no timer is started.
+            if (_disposed) return;
 
             // Check periodically (every 4 hours)
             _updateCheckTimer = new Timer(async _ =>
@@ -1044,6 +1047,7 @@ public class UpdateNotification : ComponentBase, IDisposable
     public void Dispose()
     {
         LocalizationService.OnCultureChanged -= HandleCultureChanged;
+        _disposed = true;
         // Stops the periodic check. A download that is still running is not cancelled here.
         _updateCheckTimer?.Dispose();
     }
