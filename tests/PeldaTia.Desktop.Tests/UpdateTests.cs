@@ -107,10 +107,34 @@ public sealed class UpdateTests : IClassFixture<DesktopAppFixture>, IDisposable
         banner.WaitForAssertion(() => Assert.Contains($"Version {Major(1)}.1.0 is now available.", banner.Markup), Wait);
     }
 
+    /// <summary>The program's update service, whose in-app download, once <see cref="Fail"/> is set, reports that it is downloading and then throws.</summary>
+    private sealed class FailingDownload(IUpdateService inner) : IUpdateService
+    {
+        public bool Fail { get; set; }
+        public async Task<bool> DownloadUpdateWithProgressAsync(string downloadUrl, IProgress<DownloadProgress>? progress = null, CancellationToken cancellationToken = default)
+        {
+            if (!Fail) return await inner.DownloadUpdateWithProgressAsync(downloadUrl, progress, cancellationToken);
+            progress?.Report(new DownloadProgress { State = DownloadState.Downloading });
+            await Task.Yield();
+            throw new IOException("The disk is full.");
+        }
+        public Task<UpdateCheckResult> CheckForUpdatesAsync() => inner.CheckForUpdatesAsync();
+        public Task<bool> DownloadUpdateAsync(string downloadUrl) => inner.DownloadUpdateAsync(downloadUrl);
+        public Task<bool> InstallUpdateAsync() => inner.InstallUpdateAsync();
+        public bool SupportsInAppDownload => inner.SupportsInAppDownload;
+        public string GetCurrentVersion() => inner.GetCurrentVersion();
+        public Task SetUpdateCheckEnabled(bool enabled) => inner.SetUpdateCheckEnabled(enabled);
+        public Task<bool> IsUpdateCheckEnabled() => inner.IsUpdateCheckEnabled();
+        public Task SetDismissedVersion(string version) => inner.SetDismissedVersion(version);
+        public Task<string?> GetDismissedVersion() => inner.GetDismissedVersion();
+    }
+
     [Fact]
     public void UpdateNowShowsTheDownload_ThenOffersTheUpdateAgain()
     {
         Options.UpdateBytesPerSecond = 256 * 1024;
+        var updates = new FailingDownload(Updates);
+        _ctx.Services.AddSingleton<IUpdateService>(updates);
         var banner = _ctx.Render<UpdateNotification>(p => p.Add(x => x.Enabled, true));
         banner.WaitForAssertion(() => Assert.Contains("Update now", banner.Find(".btn-primary").TextContent), Wait);
 
@@ -119,6 +143,13 @@ public sealed class UpdateTests : IClassFixture<DesktopAppFixture>, IDisposable
         banner.WaitForAssertion(() => Assert.NotEmpty(banner.FindAll(".download-progress-container")), Wait);
         banner.WaitForAssertion(() => Assert.Contains("Update now", banner.Find(".btn-primary").TextContent), Wait);
         Assert.Empty(banner.FindAll(".error-message"));
+
+        // A download that throws partway shows its error and offers the update again too.
+        updates.Fail = true;
+        banner.Find(".btn-primary").Click();
+        banner.WaitForAssertion(() => Assert.NotEmpty(banner.FindAll(".error-message")), Wait);
+        Assert.Contains("Update now", banner.Find(".btn-primary").TextContent);
+        Assert.Empty(banner.FindAll(".download-progress-container"));
     }
 
     [Fact]

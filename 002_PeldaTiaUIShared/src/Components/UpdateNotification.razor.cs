@@ -925,14 +925,17 @@ public class UpdateNotification : ComponentBase, IDisposable
         {
             Logger.LogError(ex, "Error downloading update");
             _errorMessage = Loc["Update_ErrorOccurred"];
+            // The download has ended, whatever state its last progress report gave.
+            _downloadProgress = null;
         }
         finally
         {
             // Stays true only if the last progress report left the state at Downloading. That
             // happens when the download call returns while the installer is still being fetched,
             // which keeps the progress bar and Cancel button on screen. For any other state
-            // (Launching, Cancelled, failed) the button is enabled again. The token source is
-            // disposed and cleared either way, so a later Cancel click does nothing.
+            // (Launching, Cancelled, failed, or a download that threw) the button is enabled
+            // again. The token source is disposed and cleared either way, so a later Cancel click
+            // does nothing.
             _isDownloading = _downloadProgress?.State == DownloadState.Downloading;
             _downloadCts?.Dispose();
             _downloadCts = null;
