@@ -153,6 +153,22 @@ public sealed class UpdateTests : IClassFixture<DesktopAppFixture>, IDisposable
     }
 
     [Fact]
+    public async Task AMandatoryUpdateStays_WhenALaterCheckFindsNone()
+    {
+        (Options.LatestVersion, Options.MinSupportedVersion) = (Major(1) + ".0.0", Major(1) + ".0.0");
+        var banner = _ctx.Render<UpdateNotification>(p => p.Add(x => x.Enabled, true));
+        banner.WaitForAssertion(() => Assert.NotEmpty(banner.FindAll(".mandatory-modal")), Wait);
+
+        // The periodic check (its timer's callback) finds nothing published, as a failed check reports.
+        Options.LatestVersion = null;
+        var check = typeof(UpdateNotification).GetMethod("CheckForUpdates", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        await banner.InvokeAsync(() => (Task)check.Invoke(banner.Instance, null)!);
+        banner.Render();
+
+        Assert.Contains($"Version {Major(1)}.0.0", banner.Find(".mandatory-modal").TextContent);
+    }
+
+    [Fact]
     public async Task SettingsCheckNowAndTurnOffAutomaticChecks()
     {
         var settings = _ctx.Render<UpdateSettings>();

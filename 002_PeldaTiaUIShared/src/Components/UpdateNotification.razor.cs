@@ -835,12 +835,13 @@ public class UpdateNotification : ComponentBase, IDisposable
         try
         {
             Logger.LogInformation("Checking for updates...");
-            _updateResult = await UpdateService.CheckForUpdatesAsync();
+            var result = await UpdateService.CheckForUpdatesAsync();
 
-            // A null result or no available update leaves the current visibility untouched. A
-            // notice already on screen stays until it is dismissed or postponed.
-            if (_updateResult?.UpdateAvailable == true)
+            // A null result or no available update leaves the current result and visibility
+            // untouched. A notice already on screen stays until it is dismissed or postponed.
+            if (result?.UpdateAvailable == true)
             {
+                _updateResult = result;
                 // Mandatory update - always show, ignore dismiss
                 if (_updateResult.IsMandatory)
                 {
