@@ -955,7 +955,7 @@ namespace PeldaTia.UI.Shared.Components
                                 // A version other than the resource's current one is stored with
                                 // version number 0, which keeps it distinct from the numbered
                                 // current version.
-                                if (ResourceVersionId.HasValue && ResourceVersionId.Value != resourceForCache.CurrentResourceVersionId)
+                                if (versionIdForCache != resourceForCache.CurrentResourceVersionId)
                                 {
                                     versionNumberForCache = 0;
                                 }
