@@ -138,6 +138,19 @@ public sealed class ResourcesTests : IClassFixture<DesktopAppFixture>, IDisposab
     }
 
     [Fact]
+    public async Task ALoadThatTimesOutRemovesTheOverlay_AndSaysSo()
+    {
+        await SignInAsync("alice", "subscription");
+        _ctx.Services.AddHttpClient("Authenticated", c => (c.BaseAddress, c.Timeout) = (_fixture.Api.BaseAddress, TimeSpan.FromMilliseconds(300)))
+            .ConfigurePrimaryHttpMessageHandler(() => new SlowNetwork());
+
+        var viewer = Open(101);
+
+        viewer.WaitForAssertion(() => Assert.Empty(viewer.FindAll(".resource-loading-overlay")), Wait);
+        Assert.StartsWith("[ResourceViewer] Load failed", (string)_ctx.JSInterop.VerifyInvoke("console.error").Arguments[0]!);
+    }
+
+    [Fact]
     public async Task EvictionDropsTheLeastRecentlyUsedUntilTheCacheFits()
     {
         var cache = new PdfCacheService();
@@ -199,6 +212,16 @@ public sealed class ResourcesTests : IClassFixture<DesktopAppFixture>, IDisposab
         public Task<bool> OpenAsync(Uri uri) { Opened.Add(uri); return Task.FromResult(true); }
         public Task<bool> OpenAsync(OpenFileRequest request) => Task.FromResult(false);
         public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
+    }
+
+    /// <summary>A network on which no answer comes in time.</summary>
+    private sealed class SlowNetwork : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+            return new HttpResponseMessage();
+        }
     }
 
     /// <summary>Secure storage that fails for the PDF cache key only (as when the platform store is unavailable).</summary>

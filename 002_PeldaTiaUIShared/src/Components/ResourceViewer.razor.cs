@@ -998,7 +998,7 @@ namespace PeldaTia.UI.Shared.Components
                 IsLoading = false;
                 await InvokeAsync(StateHasChanged);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (loadToken.IsCancellationRequested)
             {
                 // Cancelled because the user switched resources mid-load.
             }
