@@ -33,6 +33,7 @@ public class UpdateNotification : ComponentBase, IDisposable
     private bool _isDownloading;
     private string? _errorMessage;
     private Timer? _updateCheckTimer;
+    private bool _disposed;
     private DownloadProgress? _downloadProgress;
     private CancellationTokenSource? _downloadCts;
 
@@ -812,6 +813,8 @@ public class UpdateNotification : ComponentBase, IDisposable
         {
             // Normal mode: Check for updates
             await CheckForUpdates();
+            // Disposed while the check ran: no timer is started.
+            if (_disposed) return;
 
             // Check periodically (every 4 hours)
             _updateCheckTimer = new Timer(async _ =>
@@ -832,12 +835,13 @@ public class UpdateNotification : ComponentBase, IDisposable
         try
         {
             Logger.LogInformation("Checking for updates...");
-            _updateResult = await UpdateService.CheckForUpdatesAsync();
+            var result = await UpdateService.CheckForUpdatesAsync();
 
-            // A null result or no available update leaves the current visibility untouched. A
-            // notice already on screen stays until it is dismissed or postponed.
-            if (_updateResult?.UpdateAvailable == true)
+            // A null result or no available update leaves the current result and visibility
+            // untouched. A notice already on screen stays until it is dismissed or postponed.
+            if (result?.UpdateAvailable == true)
             {
+                _updateResult = result;
                 // Mandatory update - always show, ignore dismiss
                 if (_updateResult.IsMandatory)
                 {
@@ -922,14 +926,17 @@ public class UpdateNotification : ComponentBase, IDisposable
         {
             Logger.LogError(ex, "Error downloading update");
             _errorMessage = Loc["Update_ErrorOccurred"];
+            // The download has ended, whatever state its last progress report gave.
+            _downloadProgress = null;
         }
         finally
         {
             // Stays true only if the last progress report left the state at Downloading. That
             // happens when the download call returns while the installer is still being fetched,
             // which keeps the progress bar and Cancel button on screen. For any other state
-            // (Launching, Cancelled, failed) the button is enabled again. The token source is
-            // disposed and cleared either way, so a later Cancel click does nothing.
+            // (Launching, Cancelled, failed, or a download that threw) the button is enabled
+            // again. The token source is disposed and cleared either way, so a later Cancel click
+            // does nothing.
             _isDownloading = _downloadProgress?.State == DownloadState.Downloading;
             _downloadCts?.Dispose();
             _downloadCts = null;
@@ -1044,6 +1051,7 @@ public class UpdateNotification : ComponentBase, IDisposable
     public void Dispose()
     {
         LocalizationService.OnCultureChanged -= HandleCultureChanged;
+        _disposed = true;
         // Stops the periodic check. A download that is still running is not cancelled here.
         _updateCheckTimer?.Dispose();
     }
