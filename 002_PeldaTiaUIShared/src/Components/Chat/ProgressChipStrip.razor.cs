@@ -17,12 +17,12 @@ public partial class ProgressChipStrip : ComponentBase
         var all = Phases;
         if (all == null || all.Count == 0) return;
 
-        // Deduplication runs only when ShowAll is set. The collapsed view instead shows the last
-        // four raw phases, repeats included.
-        var deduped = ShowAll ? DeduplicateByLabel(all) : all;
+        // Deduplication runs in both views, so the collapsed view shows the last four distinct
+        // chips and counts only deduplicated phases as hidden.
+        var deduped = DeduplicateByLabel(all);
         var visible = ShowAll ? deduped : deduped.TakeLast(MaxVisible).ToList();
         // Counts chips left out of view. It is always zero under ShowAll, and for seven phases
-        // collapsed it is 7 - 4 = 3, shown as "+3".
+        // left after deduplication, collapsed, it is 7 - 4 = 3, shown as "+3".
         var hidden = deduped.Count - visible.Count;
         var lastIdx = visible.Count - 1;
 
@@ -197,9 +197,10 @@ public partial class ProgressChipStrip : ComponentBase
         if (payload is null || payload.Value.ValueKind != JsonValueKind.Object) return null;
         if (!payload.Value.TryGetProperty("query", out var prop)) return null;
         if (prop.ValueKind != JsonValueKind.String) return null;
-        // Unlike TryGetString, an empty query is returned as "" rather than null, which yields the
-        // label "Searching: ".
-        var s = prop.GetString() ?? "";
+        // As in TryGetString, an empty query counts as missing, so the label falls back to
+        // "Searching resources" instead of "Searching: ".
+        var s = prop.GetString();
+        if (string.IsNullOrEmpty(s)) return null;
         return s.Length <= 40 ? s : s.Substring(0, 37) + "...";
     }
 
