@@ -231,18 +231,19 @@ public class BadgeEarnedModal : ComponentBase, IDisposable
     {
         try
         {
-            var instance = await JS.InvokeAsync<IJSObjectReference>("bootstrap.Modal.getInstance", "#badgeEarnedModal");
+            // Released when the block ends, so no JS object is left tracked per dismissal.
+            await using var instance = await JS.InvokeAsync<IJSObjectReference>("bootstrap.Modal.getInstance", "#badgeEarnedModal");
             await instance.InvokeVoidAsync("hide");
         }
         catch { /* ignore */ }
 
-        // Preview mode: just clear, don't process deferred queue
+        // Preview mode: clear it, then go on to the deferred queue below, so badges earned while
+        // the preview was open are shown.
         if (previewBadge != null)
         {
             previewBadge = null;
             previewIsEarned = false;
             StateHasChanged();
-            return;
         }
 
         currentBadge = null;
@@ -250,6 +251,10 @@ public class BadgeEarnedModal : ComponentBase, IDisposable
 
         // Gives the hide animation time to finish before the next badge is rendered and shown.
         await Task.Delay(300);
+
+        // A handler may have shown a badge or preview during the delay; that one stays.
+        if (currentBadge != null || previewBadge != null)
+            return;
 
         // Prefer the deferred queue, and only fall through to the global queue when not
         // streaming. Otherwise HandleChatStreamEnded shows the next badge later.
