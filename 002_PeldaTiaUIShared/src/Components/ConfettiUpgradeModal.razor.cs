@@ -141,8 +141,8 @@ namespace PeldaTia.UI.Shared.Components
         private async Task Close()
         {
             // Uses the Bootstrap instance the interop script created for the same selector as in
-            // OnAfterRenderAsync.
-            var modal = await JS.InvokeAsync<IJSObjectReference>("bootstrap.Modal.getInstance", "#upgradeCongratsModal");
+            // OnAfterRenderAsync. The reference is released when the method ends.
+            await using var modal = await JS.InvokeAsync<IJSObjectReference>("bootstrap.Modal.getInstance", "#upgradeCongratsModal");
             await modal.InvokeVoidAsync("hide");
         }
 
