@@ -84,6 +84,10 @@ public class GamificationToggleCard : Microsoft.AspNetCore.Components.ComponentB
 
         // Anything other than a boolean true, including null, counts as off.
         var enabled = e.Value is bool b && b;
+        var saved = gamificationEnabled;
+        // Follows the switch at once, so that putting the saved value back after a failed save is
+        // a change the render applies to the switch.
+        gamificationEnabled = enabled;
         isSaving = true;
         // Renders the disabled state before the await so the switch locks at once.
         StateHasChanged();
@@ -97,6 +101,10 @@ public class GamificationToggleCard : Microsoft.AspNetCore.Components.ComponentB
                 // A full reload is needed so other components pick up the new setting; the local
                 // field is set first in case the reload does not happen at once.
                 Navigation.NavigateTo(Navigation.Uri, forceLoad: true);
+            }
+            else
+            {
+                gamificationEnabled = saved;
             }
         }
         finally

@@ -76,6 +76,10 @@ public class PersonaPromptingToggleCard : ComponentBase
 
         // Anything that is not a boolean true, including null, is treated as off.
         bool enabled = e.Value is bool value && value;
+        bool saved = personaPromptingEnabled;
+        // Follows the switch at once, so that putting the saved value back after a failed save is
+        // a change the render applies to the switch.
+        personaPromptingEnabled = enabled;
         isSaving = true;
         // Renders now so the switch shows as disabled before the save call yields.
         StateHasChanged();
@@ -83,13 +87,17 @@ public class PersonaPromptingToggleCard : ComponentBase
         try
         {
             bool success = await AuthService.SetPersonaPromptingEnabledAsync(enabled);
-            // A false result leaves the field unchanged and skips the reload, so the user stays on
+            // A false result puts the saved value back and skips the reload, so the user stays on
             // the page with the old setting.
             if (success)
             {
                 personaPromptingEnabled = enabled;
                 // Force a full page reload so the new setting is picked up everywhere.
                 Navigation.NavigateTo(Navigation.Uri, forceLoad: true);
+            }
+            else
+            {
+                personaPromptingEnabled = saved;
             }
         }
         finally
