@@ -159,12 +159,12 @@ namespace PeldaTia.UI.Shared.Components.Chat
                 builder.AddAttribute(31, "class", "btn btn-close");
                 builder.AddAttribute(32, "type", "button");
                 builder.AddAttribute(33, "aria-label", Loc["Common_Close"].Value);
-                builder.AddAttribute(34, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
+                builder.AddAttribute(34, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () =>
                 {
                     // Hides locally at once. A parent re-render that passes IsVisible again
                     // overrides this.
                     IsVisible = false;
-                    OnDismiss.InvokeAsync();
+                    await OnDismiss.InvokeAsync();
                 }));
                 builder.CloseElement();
 
