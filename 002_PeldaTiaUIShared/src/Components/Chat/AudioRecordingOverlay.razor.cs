@@ -14,7 +14,7 @@ namespace PeldaTia.UI.Shared.Components.Chat;
 /// StartRecordingAsync after making it visible; Done transcribes and reports text, Cancel stops
 /// capture and reports cancellation.
 /// </summary>
-public class AudioRecordingOverlay : ComponentBase
+public class AudioRecordingOverlay : ComponentBase, IAsyncDisposable
 {
     /// <summary>
     /// Scope attribute added to every element so the component's scoped CSS rules match; it must
@@ -273,8 +273,9 @@ public class AudioRecordingOverlay : ComponentBase
                 // Use JavaScript recording (browser/desktop)
                 try
                 {
-                    // Try to load ES module for Blazor Hybrid
-                    audioRecorderModule = await JS.InvokeAsync<IJSObjectReference>(
+                    // Try to load ES module for Blazor Hybrid. It is loaded once and reused by
+                    // later sessions, and released in DisposeAsync.
+                    audioRecorderModule ??= await JS.InvokeAsync<IJSObjectReference>(
                         "import", 
                         $"/_content/PeldaTia.UI.Shared/js/audioRecorder.js?v=3");
                     
@@ -284,6 +285,8 @@ public class AudioRecordingOverlay : ComponentBase
                 catch
                 {
                     // Fallback: use global function if available
+                    if (audioRecorderModule != null)
+                        await audioRecorderModule.DisposeAsync();
                     audioRecorderModule = null;
                     // If loading the module or starting through it fails, the global function is
                     // tried instead; a null module also sends Done and Cancel down the global
@@ -292,7 +295,8 @@ public class AudioRecordingOverlay : ComponentBase
                 }
             }
             
-            // Start elapsed timer
+            // Start elapsed timer, stopping one a previous session left running
+            StopTimer();
             elapsedTimer = new System.Timers.Timer(1000);
             // The timer fires on a thread-pool thread, so the re-render is marshalled through
             // InvokeAsync to refresh the elapsed time shown.
@@ -467,8 +471,8 @@ public class AudioRecordingOverlay : ComponentBase
     }
     
     /// <summary>
-    /// Safe to call repeatedly; Done and Cancel both call it, and the field is cleared so the timer
-    /// is disposed only once.
+    /// Safe to call repeatedly; Done, Cancel, a restart and DisposeAsync all call it, and the field
+    /// is cleared so the timer is disposed only once.
     /// </summary>
     private void StopTimer()
     {
@@ -480,6 +484,22 @@ public class AudioRecordingOverlay : ComponentBase
         }
     }
     
+    public async ValueTask DisposeAsync()
+    {
+        StopTimer();
+        if (audioRecorderModule != null)
+        {
+            try
+            {
+                await audioRecorderModule.DisposeAsync();
+            }
+            catch (JSDisconnectedException)
+            {
+                // The web view is already gone, and the module with it.
+            }
+        }
+    }
+
     private string FormatElapsedTime()
     {
         var elapsed = DateTime.Now - recordingStartTime;
