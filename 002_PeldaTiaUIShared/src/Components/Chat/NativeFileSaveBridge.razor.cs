@@ -51,6 +51,9 @@ public partial class NativeFileSaveBridge : ComponentBase, IAsyncDisposable
         }
         catch (JSException ex)
         {
+            // Nothing was registered, so DisposeAsync must not unregister.
+            _dotNetRef?.Dispose();
+            _dotNetRef = null;
             Logger.LogWarning(ex, "Could not register the native file saver; exports fall back to browser downloads.");
         }
     }
