@@ -218,7 +218,7 @@ public class OrganizationAccessCard : Microsoft.AspNetCore.Components.ComponentB
         {
             try
             {
-                var doc = System.Text.Json.JsonDocument.Parse(rawBody);
+                using var doc = System.Text.Json.JsonDocument.Parse(rawBody);
                 if (doc.RootElement.TryGetProperty("errorMessage", out var errorMessageProp))
                 {
                     // A non-string value makes GetString throw, which the catch turns into the
