@@ -102,6 +102,8 @@ public class WorkflowCatalogTests
             Assert.Empty(WorkflowCatalogValidator.Validate(d));
             var json = JsonSerializer.Serialize(d, WorkflowCatalogDefinition.JsonOptions);
             Assert.Empty(WorkflowCatalogValidator.Validate(JsonSerializer.Deserialize<WorkflowCatalogDefinition>(json, WorkflowCatalogDefinition.JsonOptions)));
+            d.Actions = null!; // actions are optional
+            Assert.Empty(WorkflowCatalogValidator.Validate(d));
         }
     }
 

@@ -208,11 +208,11 @@ public static class WorkflowCatalogValidator {
     }
     /// <summary>
     /// Checks the count is between min and max, reports null entries, and returns at most max
-    /// non-null items, so later checks never see nulls or the overflow; a null list returns empty
-    /// after one count error.
+    /// non-null items, so later checks never see nulls or the overflow; a null list counts as empty,
+    /// so it gets a count error only where entries are required.
     /// </summary>
     private static List<T> Items<T>(List<T>? items, string label, int min, int max, List<string> errors) where T : class {
-        if (items is null || items.Count < min || items.Count > max) errors.Add($"{label}: requires {min}–{max} entries.");
+        if ((items?.Count ?? 0) < min || items?.Count > max) errors.Add($"{label}: requires {min}–{max} entries.");
         if (items is null) return [];
         if (items.Take(max).Any(x => x is null)) errors.Add(label + ": entries cannot be null.");
         return items.Take(max).Where(x => x is not null).ToList();
