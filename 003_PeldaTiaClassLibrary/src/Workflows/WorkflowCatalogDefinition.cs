@@ -109,7 +109,7 @@ public static class WorkflowCatalogValidator {
     /// characters rather than bytes.
     /// </summary>
     public const int MaximumJsonLength = 250_000;
-    private static readonly Regex KeyPattern = new("^[a-z][a-z0-9_-]{0,79}$", RegexOptions.CultureInvariant);
+    private static readonly Regex KeyPattern = new("^[a-z][a-z0-9_-]{0,79}\\z", RegexOptions.CultureInvariant);
     private static readonly HashSet<string> Statuses = new(["applies", "potentially_applies", "needs_info", "not_applicable"], StringComparer.Ordinal);
     private static readonly HashSet<string> Operators = new(["eq", "neq", "contains", "missing", "known", "gte", "gt", "lte", "lt"], StringComparer.Ordinal);
     public static IReadOnlyList<string> Validate(WorkflowCatalogDefinition? definition) {
