@@ -17,9 +17,8 @@ public static class ExampleServices
     {
         var connection = new SqliteConnection(configuration.GetConnectionString("Identity"));
         connection.Open();
-        // The model's default values are SQL Server's getdate() and SYSUTCDATETIME(); SQLite has
-        // neither, so this connection gets both.
-        connection.CreateFunction("getdate", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF"));
+        // The model's default values are SQL Server's SYSUTCDATETIME(); SQLite has none, so this
+        // connection gets it.
         connection.CreateFunction("SYSUTCDATETIME", () => DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF"));
 
         var services = new ServiceCollection();

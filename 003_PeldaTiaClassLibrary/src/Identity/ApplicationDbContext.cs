@@ -174,11 +174,10 @@ namespace PeldaTia.ClassLibrary.Identity
                 .Property(d => d.UserId)
                 .IsRequired();
 
-            // The default is getdate(), which is server local time, while the other tables use
-            // SYSUTCDATETIME().
+            // UTC, as in the other tables, since clicks are deduped per UTC day.
             builder.Entity<DownloadClickEvent>()
                 .Property(d => d.ClickedAt)
-                .HasDefaultValueSql("getdate()");
+                .HasDefaultValueSql("SYSUTCDATETIME()");
 
             builder.Entity<DownloadClickEvent>()
                 .HasIndex(d => d.UserId);
