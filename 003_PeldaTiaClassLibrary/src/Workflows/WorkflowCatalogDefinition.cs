@@ -109,7 +109,7 @@ public static class WorkflowCatalogValidator {
     /// characters rather than bytes.
     /// </summary>
     public const int MaximumJsonLength = 250_000;
-    private static readonly Regex KeyPattern = new("^[a-z][a-z0-9_-]{0,79}$", RegexOptions.CultureInvariant);
+    private static readonly Regex KeyPattern = new("^[a-z][a-z0-9_-]{0,79}\\z", RegexOptions.CultureInvariant);
     private static readonly HashSet<string> Statuses = new(["applies", "potentially_applies", "needs_info", "not_applicable"], StringComparer.Ordinal);
     private static readonly HashSet<string> Operators = new(["eq", "neq", "contains", "missing", "known", "gte", "gt", "lte", "lt"], StringComparer.Ordinal);
     public static IReadOnlyList<string> Validate(WorkflowCatalogDefinition? definition) {
@@ -208,11 +208,11 @@ public static class WorkflowCatalogValidator {
     }
     /// <summary>
     /// Checks the count is between min and max, reports null entries, and returns at most max
-    /// non-null items, so later checks never see nulls or the overflow; a null list returns empty
-    /// after one count error.
+    /// non-null items, so later checks never see nulls or the overflow; a null list counts as empty,
+    /// so it gets a count error only where entries are required.
     /// </summary>
     private static List<T> Items<T>(List<T>? items, string label, int min, int max, List<string> errors) where T : class {
-        if (items is null || items.Count < min || items.Count > max) errors.Add($"{label}: requires {min}–{max} entries.");
+        if ((items?.Count ?? 0) < min || items?.Count > max) errors.Add($"{label}: requires {min}–{max} entries.");
         if (items is null) return [];
         if (items.Take(max).Any(x => x is null)) errors.Add(label + ": entries cannot be null.");
         return items.Take(max).Where(x => x is not null).ToList();
