@@ -9,7 +9,7 @@ using PeldaTia.Desktop.Services;
 using PeldaTia.Shared.Services;
 using PeldaTia.UI.Shared.Localization;
 using PeldaTia.UI.Shared.Services;
-using Manage = PeldaTia.Desktop.PeldaTia_Desktop.Components.Pages.Manage;
+using Manage = PeldaTia.Desktop.Components.Pages.Manage;
 
 namespace PeldaTia.Desktop.Tests;
 
