@@ -173,22 +173,21 @@ public class SystemTrayService : ISystemTrayService, IDisposable
         var hMenu = NativeMethods.CreatePopupMenu();
 
         NativeMethods.AppendMenu(hMenu, 0x0000, 1, "Open");
-        NativeMethods.AppendMenu(hMenu, 0x0800, 0, null); // Separator
+        NativeMethods.AppendMenu(hMenu, NativeMethods.MF_SEPARATOR, 0, null); // Separator
 
-        int startupFlags = _isStartWithWindowsEnabled ? 0x0008 : 0x0000;
+        int startupFlags = _isStartWithWindowsEnabled ? NativeMethods.MF_CHECKED : 0x0000;
         NativeMethods.AppendMenu(hMenu, startupFlags, 2, "Start with Windows");
 
-        int minimizeFlags = IsMinimizeToTrayEnabled ? 0x0008 : 0x0000;
+        int minimizeFlags = IsMinimizeToTrayEnabled ? NativeMethods.MF_CHECKED : 0x0000;
         NativeMethods.AppendMenu(hMenu, minimizeFlags, 3, "Minimize to tray when closed");
 
-        NativeMethods.AppendMenu(hMenu, 0x0800, 0, null); // Separator
+        NativeMethods.AppendMenu(hMenu, NativeMethods.MF_SEPARATOR, 0, null); // Separator
         NativeMethods.AppendMenu(hMenu, 0x0000, 4, "Exit");
 
         NativeMethods.GetCursorPos(out var point);
         NativeMethods.SetForegroundWindow(hwnd);
 
-        // TPM_RETURNCMD (0x0100) | TPM_NONOTIFY (0x0080)
-        int cmd = NativeMethods.TrackPopupMenu(hMenu, 0x0100 | 0x0080, point.X, point.Y, 0, hwnd, IntPtr.Zero);
+        int cmd = NativeMethods.TrackPopupMenu(hMenu, NativeMethods.TPM_RETURNCMD | NativeMethods.TPM_NONOTIFY, point.X, point.Y, 0, hwnd, IntPtr.Zero);
 
         NativeMethods.DestroyMenu(hMenu);
 
@@ -343,7 +342,7 @@ internal class NotifyIconHelper : IDisposable
         _messageWindow = new MessageWindow(OnMessage);
 
         var exePath = Environment.ProcessPath ?? System.Reflection.Assembly.GetExecutingAssembly().Location;
-        int iconSize = NativeMethods.GetSystemMetrics(49); // SM_CXSMICON
+        int iconSize = NativeMethods.GetSystemMetrics(NativeMethods.SM_CXSMICON);
 
         IntPtr hIcon;
         int piconId;
@@ -361,13 +360,13 @@ internal class NotifyIconHelper : IDisposable
             cbSize = Marshal.SizeOf<NativeMethods.NOTIFYICONDATA>(),
             hWnd = _messageWindow.Handle,
             uID = 1,
-            uFlags = 0x00000001 | 0x00000002 | 0x00000004, // NIF_MESSAGE | NIF_ICON | NIF_TIP
+            uFlags = NativeMethods.NIF_MESSAGE | NativeMethods.NIF_ICON | NativeMethods.NIF_TIP,
             uCallbackMessage = WM_TRAYICON,
             hIcon = hIcon,
             szTip = tooltip
         };
 
-        if (!NativeMethods.Shell_NotifyIcon(0x00000000, ref _iconData)) // NIM_ADD
+        if (!NativeMethods.Shell_NotifyIcon(NativeMethods.NIM_ADD, ref _iconData))
         {
             Dispose();
             throw new InvalidOperationException("The tray icon could not be added.");
@@ -395,7 +394,7 @@ internal class NotifyIconHelper : IDisposable
         if (_disposed) return;
         _disposed = true;
 
-        NativeMethods.Shell_NotifyIcon(0x00000002, ref _iconData); // NIM_DELETE
+        NativeMethods.Shell_NotifyIcon(NativeMethods.NIM_DELETE, ref _iconData);
 
         if (_ownsIcon)
         {
