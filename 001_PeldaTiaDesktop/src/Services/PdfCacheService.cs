@@ -173,15 +173,15 @@ public class PdfCacheService : IPdfCacheService
             (metadata, filePath) = await Task.Run(() =>
             {
                 using var db = new SQLiteConnection(_databasePath);
-                var m = db.Table<PdfCacheEntity>().FirstOrDefault(x => x.ResourceVersionId == resourceVersionId);
+                var entry = db.Table<PdfCacheEntity>().FirstOrDefault(x => x.ResourceVersionId == resourceVersionId);
                 // The explicit tuple cast gives the lambda a nullable result type shared by all
                 // its return paths.
-                if (m == null) return ((PdfCacheEntity?, string?))(null, null);
+                if (entry == null) return ((PdfCacheEntity?, string?))(null, null);
 
-                var p = m.FilePath;
+                var path = entry.FilePath;
                 // A row whose file has gone is dropped here, so the index heals itself and the
                 // next call reports a clean miss.
-                if (!File.Exists(p))
+                if (!File.Exists(path))
                 {
                     db.Delete<PdfCacheEntity>(resourceVersionId);
                     return ((PdfCacheEntity?, string?))(null, null);
@@ -189,9 +189,9 @@ public class PdfCacheService : IPdfCacheService
 
                 // Touching LastAccessed on every hit is what makes eviction least-recently-used
                 // rather than oldest-cached.
-                m.LastAccessed = DateTime.UtcNow;
-                db.Update(m);
-                return ((PdfCacheEntity?, string?))(m, p);
+                entry.LastAccessed = DateTime.UtcNow;
+                db.Update(entry);
+                return ((PdfCacheEntity?, string?))(entry, path);
             }).ConfigureAwait(false);
 
             if (metadata == null || filePath == null) return null;
@@ -400,15 +400,15 @@ public class PdfCacheService : IPdfCacheService
                     .OrderBy(x => x.LastAccessed)
                     .ToList();
 
-                // Despite its name, this holds the running remaining total, which drops by each
-                // evicted entry's size until it fits.
-                var bytesToFree = totalSize;
+                // The running remaining total, which drops by each evicted entry's size until it
+                // fits.
+                var remainingSize = totalSize;
 
                 foreach (var entry in entriesByLru)
                 {
                     // Entries are removed oldest-access first until the total fits, e.g. 600 MB of
                     // entries at a 500 MB limit drops at least 100 MB.
-                    if (bytesToFree <= maxSizeBytes) break;
+                    if (remainingSize <= maxSizeBytes) break;
 
                     // Delete file
                     if (File.Exists(entry.FilePath))
@@ -418,7 +418,7 @@ public class PdfCacheService : IPdfCacheService
 
                     // Remove from database
                     db.Delete(entry);
-                    bytesToFree -= entry.FileSize;
+                    remainingSize -= entry.FileSize;
 
                     System.Console.WriteLine($"[PdfCache] Evicted ResourceVersionId {entry.ResourceVersionId} (LRU)");
                 }
