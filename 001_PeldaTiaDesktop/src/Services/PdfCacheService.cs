@@ -378,7 +378,7 @@ public class PdfCacheService : IPdfCacheService
     /// maxSizeMB is widened to long before multiplying, e.g. 500 MB gives 524,288,000 bytes without
     /// int overflow.
     /// </summary>
-    public async Task EvictOldEntriesAsync(int maxSizeMB = 500)
+    public async Task EvictOldEntriesAsync(int maxSizeMB = DEFAULT_MAX_CACHE_SIZE_MB)
     {
         await EnsureInitializedAsync().ConfigureAwait(false);
 
