@@ -37,7 +37,7 @@ public partial class RegisterPage : ContentPage
     {
         if (Dispatcher.IsDispatchRequired)
         {
-            Dispatcher.Dispatch((Action)ShowSpinnerWithTimeout);
+            Dispatcher.Dispatch(ShowSpinnerWithTimeout);
         }
         else
         {
@@ -50,7 +50,7 @@ public partial class RegisterPage : ContentPage
             {
                 if (LoadingSpinner.IsVisible)
                 {
-                    Dispatcher.Dispatch((Action)HideSpinner);
+                    Dispatcher.Dispatch(HideSpinner);
                 }
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
