@@ -66,8 +66,7 @@ public sealed class CredentialPickerService : ICredentialPickerService
                 controller.PerformRequests();
             });
 
-            var result = await tcs.Task.ConfigureAwait(false);
-            return result;
+            return await tcs.Task.ConfigureAwait(false);
         }
         finally
         {
