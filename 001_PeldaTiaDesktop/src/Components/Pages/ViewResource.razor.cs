@@ -11,15 +11,15 @@ public class ViewResource : Microsoft.AspNetCore.Components.ComponentBase
     /// Forwards the query-string values unchanged; any of them may be null when absent from the
     /// URL.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<PeldaTia.UI.Shared.Components.ResourceViewer>(0);
-        __builder.AddComponentParameter(1, "Id", Id);
-        __builder.AddComponentParameter(2, "Page", Page);
-        __builder.AddComponentParameter(3, "Search", Search);
-        __builder.AddComponentParameter(4, "Origin", Origin);
-        __builder.AddComponentParameter(5, "ResourceVersionId", VersionId);
-        __builder.CloseComponent();
+        builder.OpenComponent<PeldaTia.UI.Shared.Components.ResourceViewer>(0);
+        builder.AddComponentParameter(1, "Id", Id);
+        builder.AddComponentParameter(2, "Page", Page);
+        builder.AddComponentParameter(3, "Search", Search);
+        builder.AddComponentParameter(4, "Origin", Origin);
+        builder.AddComponentParameter(5, "ResourceVersionId", VersionId);
+        builder.CloseComponent();
     }
 
     [Parameter]
