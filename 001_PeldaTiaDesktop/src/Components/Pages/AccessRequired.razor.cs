@@ -53,256 +53,256 @@ public class AccessRequired : ComponentBase, IDisposable
     [Inject] private NavigationManager Navigation { get; set; } = null!;
     [Inject] private HttpClient Http { get; set; } = null!;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // The style block hides the sidebar and sets the page background while this page is
         // rendered.
-        __builder.AddMarkupContent(0, "<style b-u9j1ime7d0>\r\n    html::after {\r\n        background: #007cb2 !important;\r\n    }\r\n    html[data-theme=\"dark\"]::after {\r\n        background: #0a1628 !important;\r\n    }\r\n    main {\r\n        top: 0px !important;\r\n        position: relative;\r\n        background: linear-gradient(135deg, #0d5384, #007cb2);\r\n    }\r\n    [data-theme=\"dark\"] main {\r\n        background: linear-gradient(135deg, #0a1628, #122240);\r\n    }\r\n\r\n    .card-title {\r\n        font-size: 18px;\r\n        font-weight: bold;\r\n    }\r\n\r\n    .card {\r\n        background: var(--bg-secondary, #fff);\r\n        border-color: var(--border-default, #dee2e6);\r\n        color: var(--text-primary, #313131);\r\n    }\r\n\r\n    .text-center a {\r\n        color: var(--brand-link, #009bde);\r\n    }\r\n\r\n    .sidebar {\r\n        display: none !important;\r\n    }\r\n</style>");
+        builder.AddMarkupContent(0, "<style b-u9j1ime7d0>\r\n    html::after {\r\n        background: #007cb2 !important;\r\n    }\r\n    html[data-theme=\"dark\"]::after {\r\n        background: #0a1628 !important;\r\n    }\r\n    main {\r\n        top: 0px !important;\r\n        position: relative;\r\n        background: linear-gradient(135deg, #0d5384, #007cb2);\r\n    }\r\n    [data-theme=\"dark\"] main {\r\n        background: linear-gradient(135deg, #0a1628, #122240);\r\n    }\r\n\r\n    .card-title {\r\n        font-size: 18px;\r\n        font-weight: bold;\r\n    }\r\n\r\n    .card {\r\n        background: var(--bg-secondary, #fff);\r\n        border-color: var(--border-default, #dee2e6);\r\n        color: var(--text-primary, #313131);\r\n    }\r\n\r\n    .text-center a {\r\n        color: var(--brand-link, #009bde);\r\n    }\r\n\r\n    .sidebar {\r\n        display: none !important;\r\n    }\r\n</style>");
 
         // The spinner overlays the page during sign-out; the rest of the markup still renders
         // underneath.
         if (isLoggingOut)
         {
-            __builder.OpenComponent<LogoSpinner>(1);
-            __builder.AddComponentParameter(2, "Message", Loc["Settings_LoggingOut"].Value);
-            __builder.CloseComponent();
+            builder.OpenComponent<LogoSpinner>(1);
+            builder.AddComponentParameter(2, "Message", Loc["Settings_LoggingOut"].Value);
+            builder.CloseComponent();
         }
 
-        __builder.OpenElement(3, "div");
-        __builder.AddAttribute(4, "class", "login-surface");
-        __builder.AddAttribute(5, ScopeAttribute);
-        __builder.OpenElement(6, "div");
-        __builder.AddAttribute(7, "class", "login-card");
-        __builder.AddAttribute(8, ScopeAttribute);
-        __builder.AddMarkupContent(9, "<div class=\"logo-wrap\" b-u9j1ime7d0><img src=\"img/link_title_logo.svg\" alt=\"BELDATIX Link logo\" class=\"brand-logo\" b-u9j1ime7d0></div>");
+        builder.OpenElement(3, "div");
+        builder.AddAttribute(4, "class", "login-surface");
+        builder.AddAttribute(5, ScopeAttribute);
+        builder.OpenElement(6, "div");
+        builder.AddAttribute(7, "class", "login-card");
+        builder.AddAttribute(8, ScopeAttribute);
+        builder.AddMarkupContent(9, "<div class=\"logo-wrap\" b-u9j1ime7d0><img src=\"img/link_title_logo.svg\" alt=\"BELDATIX Link logo\" class=\"brand-logo\" b-u9j1ime7d0></div>");
 
         // Membership and subscription cards appear only when upsell is enabled; otherwise a
         // members-only notice is shown, and the code card appears in both cases.
         if (FeatureFlags.ShowUpsell)
         {
-            __builder.OpenElement(10, "p");
-            __builder.AddAttribute(11, ScopeAttribute);
-            __builder.AddContent(12, Loc["AccessRequired_SelectOption"].Value);
-            __builder.CloseElement();
+            builder.OpenElement(10, "p");
+            builder.AddAttribute(11, ScopeAttribute);
+            builder.AddContent(12, Loc["AccessRequired_SelectOption"].Value);
+            builder.CloseElement();
 
             // Membership card
-            __builder.OpenElement(13, "div");
-            __builder.AddAttribute(14, "class", "card mb-3");
-            __builder.AddAttribute(15, ScopeAttribute);
-            __builder.OpenElement(16, "div");
-            __builder.AddAttribute(17, "class", "card-body");
-            __builder.AddAttribute(18, ScopeAttribute);
-            __builder.OpenElement(19, "h5");
-            __builder.AddAttribute(20, "class", "card-title");
-            __builder.AddAttribute(21, ScopeAttribute);
-            __builder.AddContent(22, Loc["AccessRequired_MembershipTitle"].Value);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(23, "\r\n                    ");
-            __builder.OpenElement(24, "p");
-            __builder.AddAttribute(25, "class", "card-text");
-            __builder.AddAttribute(26, ScopeAttribute);
-            __builder.AddContent(27, Loc["AccessRequired_MembershipDesc"].Value);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(28, "\r\n                    ");
-            __builder.OpenElement(29, "button");
-            __builder.AddAttribute(30, "class", "btn btn-primary");
-            __builder.AddAttribute(31, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenMembershipLink));
-            __builder.AddAttribute(32, ScopeAttribute);
-            __builder.AddContent(33, Loc["AccessRequired_BecomeAMember"].Value);
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.OpenElement(13, "div");
+            builder.AddAttribute(14, "class", "card mb-3");
+            builder.AddAttribute(15, ScopeAttribute);
+            builder.OpenElement(16, "div");
+            builder.AddAttribute(17, "class", "card-body");
+            builder.AddAttribute(18, ScopeAttribute);
+            builder.OpenElement(19, "h5");
+            builder.AddAttribute(20, "class", "card-title");
+            builder.AddAttribute(21, ScopeAttribute);
+            builder.AddContent(22, Loc["AccessRequired_MembershipTitle"].Value);
+            builder.CloseElement();
+            builder.AddMarkupContent(23, "\r\n                    ");
+            builder.OpenElement(24, "p");
+            builder.AddAttribute(25, "class", "card-text");
+            builder.AddAttribute(26, ScopeAttribute);
+            builder.AddContent(27, Loc["AccessRequired_MembershipDesc"].Value);
+            builder.CloseElement();
+            builder.AddMarkupContent(28, "\r\n                    ");
+            builder.OpenElement(29, "button");
+            builder.AddAttribute(30, "class", "btn btn-primary");
+            builder.AddAttribute(31, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenMembershipLink));
+            builder.AddAttribute(32, ScopeAttribute);
+            builder.AddContent(33, Loc["AccessRequired_BecomeAMember"].Value);
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
 
             // Subscription card
-            __builder.OpenElement(34, "div");
-            __builder.AddAttribute(35, "class", "card mb-4");
-            __builder.AddAttribute(36, ScopeAttribute);
-            __builder.OpenElement(37, "div");
-            __builder.AddAttribute(38, "class", "card-body");
-            __builder.AddAttribute(39, ScopeAttribute);
-            __builder.OpenElement(40, "h5");
-            __builder.AddAttribute(41, "class", "card-title");
-            __builder.AddAttribute(42, ScopeAttribute);
-            __builder.AddContent(43, Loc["AccessRequired_SubscriptionTitle"].Value);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(44, "\r\n                    ");
-            __builder.OpenElement(45, "p");
-            __builder.AddAttribute(46, "class", "card-text");
-            __builder.AddAttribute(47, ScopeAttribute);
-            __builder.AddContent(48, Loc["AccessRequired_SubscriptionDesc"].Value);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(49, "\r\n                    ");
-            __builder.OpenElement(50, "button");
-            __builder.AddAttribute(51, "class", "btn btn-primary");
-            __builder.AddAttribute(52, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleSubscribeClick));
+            builder.OpenElement(34, "div");
+            builder.AddAttribute(35, "class", "card mb-4");
+            builder.AddAttribute(36, ScopeAttribute);
+            builder.OpenElement(37, "div");
+            builder.AddAttribute(38, "class", "card-body");
+            builder.AddAttribute(39, ScopeAttribute);
+            builder.OpenElement(40, "h5");
+            builder.AddAttribute(41, "class", "card-title");
+            builder.AddAttribute(42, ScopeAttribute);
+            builder.AddContent(43, Loc["AccessRequired_SubscriptionTitle"].Value);
+            builder.CloseElement();
+            builder.AddMarkupContent(44, "\r\n                    ");
+            builder.OpenElement(45, "p");
+            builder.AddAttribute(46, "class", "card-text");
+            builder.AddAttribute(47, ScopeAttribute);
+            builder.AddContent(48, Loc["AccessRequired_SubscriptionDesc"].Value);
+            builder.CloseElement();
+            builder.AddMarkupContent(49, "\r\n                    ");
+            builder.OpenElement(50, "button");
+            builder.AddAttribute(51, "class", "btn btn-primary");
+            builder.AddAttribute(52, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleSubscribeClick));
             // Disabled while a subscription attempt is running, to prevent a second concurrent
             // attempt.
-            __builder.AddAttribute(53, "disabled", isSubscribing);
-            __builder.AddAttribute(54, ScopeAttribute);
+            builder.AddAttribute(53, "disabled", isSubscribing);
+            builder.AddAttribute(54, ScopeAttribute);
             if (isSubscribing)
             {
-                __builder.AddMarkupContent(55, "<span class=\"spinner-border spinner-border-sm me-2\" role=\"status\" aria-hidden=\"true\" b-u9j1ime7d0></span>\r\n                            ");
-                __builder.OpenElement(56, "span");
-                __builder.AddAttribute(57, ScopeAttribute);
-                __builder.AddContent(58, Loc["Common_Processing"].Value);
-                __builder.CloseElement();
+                builder.AddMarkupContent(55, "<span class=\"spinner-border spinner-border-sm me-2\" role=\"status\" aria-hidden=\"true\" b-u9j1ime7d0></span>\r\n                            ");
+                builder.OpenElement(56, "span");
+                builder.AddAttribute(57, ScopeAttribute);
+                builder.AddContent(58, Loc["Common_Processing"].Value);
+                builder.CloseElement();
             }
             else
             {
-                __builder.OpenElement(59, "span");
-                __builder.AddAttribute(60, ScopeAttribute);
-                __builder.AddContent(61, Loc["Subscribe_SubscribeButton"].Value);
-                __builder.CloseElement();
+                builder.OpenElement(59, "span");
+                builder.AddAttribute(60, ScopeAttribute);
+                builder.AddContent(61, Loc["Subscribe_SubscribeButton"].Value);
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
 
             // "Or" divider
-            __builder.AddMarkupContent(62, "\r\n            \r\n            ");
-            __builder.OpenElement(63, "div");
-            __builder.AddAttribute(64, "style", "display: flex; align-items: center; text-align: center; color: var(--text-muted, #adb5bd); font-size: 0.85rem; margin: 1rem 0;");
-            __builder.AddAttribute(65, ScopeAttribute);
-            __builder.AddMarkupContent(66, "<span style=\"flex: 1; border-bottom: 1px solid var(--border-default, #dee2e6);\" b-u9j1ime7d0></span>\r\n                ");
-            __builder.OpenElement(67, "span");
-            __builder.AddAttribute(68, "style", "padding: 0 1rem;");
-            __builder.AddAttribute(69, ScopeAttribute);
-            __builder.AddContent(70, Loc["Subscribe_Or"].Value);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(71, "\r\n                <span style=\"flex: 1; border-bottom: 1px solid var(--border-default, #dee2e6);\" b-u9j1ime7d0></span>");
-            __builder.CloseElement();
+            builder.AddMarkupContent(62, "\r\n            \r\n            ");
+            builder.OpenElement(63, "div");
+            builder.AddAttribute(64, "style", "display: flex; align-items: center; text-align: center; color: var(--text-muted, #adb5bd); font-size: 0.85rem; margin: 1rem 0;");
+            builder.AddAttribute(65, ScopeAttribute);
+            builder.AddMarkupContent(66, "<span style=\"flex: 1; border-bottom: 1px solid var(--border-default, #dee2e6);\" b-u9j1ime7d0></span>\r\n                ");
+            builder.OpenElement(67, "span");
+            builder.AddAttribute(68, "style", "padding: 0 1rem;");
+            builder.AddAttribute(69, ScopeAttribute);
+            builder.AddContent(70, Loc["Subscribe_Or"].Value);
+            builder.CloseElement();
+            builder.AddMarkupContent(71, "\r\n                <span style=\"flex: 1; border-bottom: 1px solid var(--border-default, #dee2e6);\" b-u9j1ime7d0></span>");
+            builder.CloseElement();
         }
         else
         {
-            __builder.OpenElement(72, "strong");
-            __builder.AddAttribute(73, ScopeAttribute);
-            __builder.AddContent(74, Loc["AccessRequired_MembersOnly"].Value);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(75, "\r\n            <div class=\"mb-3\" b-u9j1ime7d0></div>");
+            builder.OpenElement(72, "strong");
+            builder.AddAttribute(73, ScopeAttribute);
+            builder.AddContent(74, Loc["AccessRequired_MembersOnly"].Value);
+            builder.CloseElement();
+            builder.AddMarkupContent(75, "\r\n            <div class=\"mb-3\" b-u9j1ime7d0></div>");
         }
 
         // Institutional code card
-        __builder.OpenElement(76, "div");
-        __builder.AddAttribute(77, "class", "card mb-3");
-        __builder.AddAttribute(78, ScopeAttribute);
-        __builder.OpenElement(79, "div");
-        __builder.AddAttribute(80, "class", "card-body");
-        __builder.AddAttribute(81, ScopeAttribute);
-        __builder.OpenElement(82, "h5");
-        __builder.AddAttribute(83, "class", "card-title");
-        __builder.AddAttribute(84, ScopeAttribute);
-        __builder.AddContent(85, Loc["Subscribe_InstitutionalTitle"].Value);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(86, "\r\n                ");
-        __builder.OpenElement(87, "p");
-        __builder.AddAttribute(88, "class", "card-text");
-        __builder.AddAttribute(89, ScopeAttribute);
-        __builder.AddContent(90, Loc["Subscribe_InstitutionalDesc"].Value);
-        __builder.CloseElement();
+        builder.OpenElement(76, "div");
+        builder.AddAttribute(77, "class", "card mb-3");
+        builder.AddAttribute(78, ScopeAttribute);
+        builder.OpenElement(79, "div");
+        builder.AddAttribute(80, "class", "card-body");
+        builder.AddAttribute(81, ScopeAttribute);
+        builder.OpenElement(82, "h5");
+        builder.AddAttribute(83, "class", "card-title");
+        builder.AddAttribute(84, ScopeAttribute);
+        builder.AddContent(85, Loc["Subscribe_InstitutionalTitle"].Value);
+        builder.CloseElement();
+        builder.AddMarkupContent(86, "\r\n                ");
+        builder.OpenElement(87, "p");
+        builder.AddAttribute(88, "class", "card-text");
+        builder.AddAttribute(89, ScopeAttribute);
+        builder.AddContent(90, Loc["Subscribe_InstitutionalDesc"].Value);
+        builder.CloseElement();
 
         if (!string.IsNullOrEmpty(redeemAlertMessage))
         {
-            __builder.OpenElement(91, "div");
-            __builder.AddAttribute(92, "class", "alert " + redeemAlertClass + " mb-2 py-2");
-            __builder.AddAttribute(93, "role", "alert");
-            __builder.AddAttribute(94, "style", "font-size: 0.9rem;");
-            __builder.AddAttribute(95, ScopeAttribute);
-            __builder.AddContent(96, redeemAlertMessage);
-            __builder.CloseElement();
+            builder.OpenElement(91, "div");
+            builder.AddAttribute(92, "class", "alert " + redeemAlertClass + " mb-2 py-2");
+            builder.AddAttribute(93, "role", "alert");
+            builder.AddAttribute(94, "style", "font-size: 0.9rem;");
+            builder.AddAttribute(95, ScopeAttribute);
+            builder.AddContent(96, redeemAlertMessage);
+            builder.CloseElement();
         }
 
         // After a successful redemption the input is replaced by the success text until navigation
         // happens.
         if (redeemSuccess)
         {
-            __builder.OpenElement(97, "div");
-            __builder.AddAttribute(98, "class", "alert alert-success mb-0");
-            __builder.AddAttribute(99, "role", "alert");
-            __builder.AddAttribute(100, ScopeAttribute);
-            __builder.OpenElement(101, "strong");
-            __builder.AddAttribute(102, ScopeAttribute);
-            __builder.AddContent(103, Loc["Subscribe_RedeemSuccess"].Value);
-            __builder.CloseElement();
+            builder.OpenElement(97, "div");
+            builder.AddAttribute(98, "class", "alert alert-success mb-0");
+            builder.AddAttribute(99, "role", "alert");
+            builder.AddAttribute(100, ScopeAttribute);
+            builder.OpenElement(101, "strong");
+            builder.AddAttribute(102, ScopeAttribute);
+            builder.AddContent(103, Loc["Subscribe_RedeemSuccess"].Value);
+            builder.CloseElement();
             if (!string.IsNullOrEmpty(redeemedOrgName))
             {
-                __builder.AddMarkupContent(104, "<br b-u9j1ime7d0>");
-                __builder.OpenElement(105, "span");
-                __builder.AddAttribute(106, ScopeAttribute);
+                builder.AddMarkupContent(104, "<br b-u9j1ime7d0>");
+                builder.OpenElement(105, "span");
+                builder.AddAttribute(106, ScopeAttribute);
                 // The localized format string takes the organization name as its {0} argument.
-                __builder.AddContent(107, string.Format(Loc["Subscribe_RedeemSuccessOrg"].Value, redeemedOrgName));
-                __builder.CloseElement();
+                builder.AddContent(107, string.Format(Loc["Subscribe_RedeemSuccessOrg"].Value, redeemedOrgName));
+                builder.CloseElement();
             }
-            __builder.OpenElement(108, "div");
-            __builder.AddAttribute(109, "class", "mt-2");
-            __builder.AddAttribute(110, ScopeAttribute);
-            __builder.OpenElement(111, "span");
-            __builder.AddAttribute(112, ScopeAttribute);
-            __builder.AddContent(113, Loc["Subscribe_Redirecting"].Value);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(114, "\r\n                            <span class=\"spinner-border spinner-border-sm ms-2\" role=\"status\" b-u9j1ime7d0></span>");
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.OpenElement(108, "div");
+            builder.AddAttribute(109, "class", "mt-2");
+            builder.AddAttribute(110, ScopeAttribute);
+            builder.OpenElement(111, "span");
+            builder.AddAttribute(112, ScopeAttribute);
+            builder.AddContent(113, Loc["Subscribe_Redirecting"].Value);
+            builder.CloseElement();
+            builder.AddMarkupContent(114, "\r\n                            <span class=\"spinner-border spinner-border-sm ms-2\" role=\"status\" b-u9j1ime7d0></span>");
+            builder.CloseElement();
+            builder.CloseElement();
         }
         else
         {
-            __builder.OpenElement(115, "div");
-            __builder.AddAttribute(116, "style", "display: flex; gap: 0.5rem;");
-            __builder.AddAttribute(117, ScopeAttribute);
-            __builder.OpenElement(118, "input");
-            __builder.AddAttribute(119, "type", "text");
-            __builder.AddAttribute(120, "class", "form-control");
-            __builder.AddAttribute(121, "placeholder", Loc["Subscribe_CodePlaceholder"].Value);
-            __builder.AddAttribute(122, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleCodeKeyDown));
-            __builder.AddAttribute(123, "style", "flex: 1; text-transform: uppercase; letter-spacing: 0.1em; font-family: monospace; font-size: 1.1rem;");
+            builder.OpenElement(115, "div");
+            builder.AddAttribute(116, "style", "display: flex; gap: 0.5rem;");
+            builder.AddAttribute(117, ScopeAttribute);
+            builder.OpenElement(118, "input");
+            builder.AddAttribute(119, "type", "text");
+            builder.AddAttribute(120, "class", "form-control");
+            builder.AddAttribute(121, "placeholder", Loc["Subscribe_CodePlaceholder"].Value);
+            builder.AddAttribute(122, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleCodeKeyDown));
+            builder.AddAttribute(123, "style", "flex: 1; text-transform: uppercase; letter-spacing: 0.1em; font-family: monospace; font-size: 1.1rem;");
             // The 20-character limit is applied in the browser only; the code is sent trimmed but
             // not shortened.
-            __builder.AddAttribute(124, "maxlength", "20");
-            __builder.AddAttribute(125, "disabled", isRedeeming);
-            __builder.AddAttribute(126, "value", BindConverter.FormatValue(redeemCode));
-            __builder.AddAttribute(127, "oninput", EventCallback.Factory.CreateBinder(this, __value => redeemCode = __value, redeemCode));
-            __builder.SetUpdatesAttributeName("value");
-            __builder.AddAttribute(128, ScopeAttribute);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(129, "\r\n                        ");
-            __builder.OpenElement(130, "button");
-            __builder.AddAttribute(131, "class", "btn btn-primary");
-            __builder.AddAttribute(132, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RedeemCode));
+            builder.AddAttribute(124, "maxlength", "20");
+            builder.AddAttribute(125, "disabled", isRedeeming);
+            builder.AddAttribute(126, "value", BindConverter.FormatValue(redeemCode));
+            builder.AddAttribute(127, "oninput", EventCallback.Factory.CreateBinder(this, value => redeemCode = value, redeemCode));
+            builder.SetUpdatesAttributeName("value");
+            builder.AddAttribute(128, ScopeAttribute);
+            builder.CloseElement();
+            builder.AddMarkupContent(129, "\r\n                        ");
+            builder.OpenElement(130, "button");
+            builder.AddAttribute(131, "class", "btn btn-primary");
+            builder.AddAttribute(132, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RedeemCode));
             // Empty or whitespace-only codes cannot be submitted; RedeemCode checks the same rule
             // again.
-            __builder.AddAttribute(133, "disabled", isRedeeming || string.IsNullOrWhiteSpace(redeemCode));
-            __builder.AddAttribute(134, ScopeAttribute);
+            builder.AddAttribute(133, "disabled", isRedeeming || string.IsNullOrWhiteSpace(redeemCode));
+            builder.AddAttribute(134, ScopeAttribute);
             if (isRedeeming)
             {
-                __builder.AddMarkupContent(135, "<span class=\"spinner-border spinner-border-sm\" role=\"status\" b-u9j1ime7d0></span>");
+                builder.AddMarkupContent(135, "<span class=\"spinner-border spinner-border-sm\" role=\"status\" b-u9j1ime7d0></span>");
             }
             else
             {
-                __builder.OpenElement(136, "span");
-                __builder.AddAttribute(137, ScopeAttribute);
-                __builder.AddContent(138, Loc["Subscribe_RedeemButton"].Value);
-                __builder.CloseElement();
+                builder.OpenElement(136, "span");
+                builder.AddAttribute(137, ScopeAttribute);
+                builder.AddContent(138, Loc["Subscribe_RedeemButton"].Value);
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
 
         // Sign-out link
-        __builder.AddMarkupContent(139, "\r\n\r\n        ");
-        __builder.OpenElement(140, "div");
-        __builder.AddAttribute(141, "class", "text-center");
-        __builder.AddAttribute(142, ScopeAttribute);
-        __builder.OpenElement(143, "a");
-        __builder.AddAttribute(144, "href", "javascript:void(0);");
-        __builder.AddAttribute(145, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SignOut));
-        __builder.AddAttribute(146, ScopeAttribute);
-        __builder.AddContent(147, Loc["Subscribe_SignOut"].Value);
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.AddMarkupContent(139, "\r\n\r\n        ");
+        builder.OpenElement(140, "div");
+        builder.AddAttribute(141, "class", "text-center");
+        builder.AddAttribute(142, ScopeAttribute);
+        builder.OpenElement(143, "a");
+        builder.AddAttribute(144, "href", "javascript:void(0);");
+        builder.AddAttribute(145, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SignOut));
+        builder.AddAttribute(146, ScopeAttribute);
+        builder.AddContent(147, Loc["Subscribe_SignOut"].Value);
+        builder.CloseElement();
+        builder.CloseElement();
 
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     protected override async Task OnInitializedAsync()
