@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 namespace PeldaTia.Shared.Services;
 
 /// <summary>
@@ -10,10 +9,10 @@ public interface IAppStorage
     /// <summary>
     /// Returns null when nothing is stored under the key.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<string?> GetItemAsync(string key);
+    Task<string?> GetItemAsync(string key);
     /// <summary>
     /// Values are plain strings; auth tokens go in ITokenStorage instead.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task SetItemAsync(string key, string value);
-    [MethodImpl(MethodImplOptions.NoInlining)] Task RemoveItemAsync(string key);
+    Task SetItemAsync(string key, string value);
+    Task RemoveItemAsync(string key);
 }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 namespace PeldaTia.Shared.Services;
 
 public interface IAuthStateNotifier
@@ -6,5 +5,5 @@ public interface IAuthStateNotifier
     /// <summary>
     /// Lets the UI update after sign-in, sign-out or token changes.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task NotifyAuthenticationStateChangedAsync();
+    Task NotifyAuthenticationStateChangedAsync();
 }

@@ -1,5 +1,4 @@
 using PeldaTia.Shared.Models.Auth;
-using System.Runtime.CompilerServices;
 namespace PeldaTia.Shared.Services;
 
 public interface IDeviceInfoService
@@ -7,5 +6,5 @@ public interface IDeviceInfoService
     /// <summary>
     /// Returns device details that are sent with auth requests.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<DeviceDetail> GetDeviceDetailAsync();
+    Task<DeviceDetail> GetDeviceDetailAsync();
 }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 namespace PeldaTia.Shared.Services;
 
 /// <summary>
@@ -10,14 +9,14 @@ public interface IEngagementTrackingService
     /// <summary>
     /// Track a typed event with optional payload object.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task TrackAsync(
+    Task TrackAsync(
         string eventType,
         int? messageId = null,
         string? targetKey = null,
         object? metadata = null);
 
     /// <summary>Track a typed event with a pre-serialized JSON payload string (or null).</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task TrackRawAsync(
+    Task TrackRawAsync(
         string eventType,
         int? messageId = null,
         string? targetKey = null,

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 namespace PeldaTia.Shared.Services;
 
 /// <summary>
@@ -10,5 +9,5 @@ public interface IInstallMenuService
     /// <summary>
     /// True when the "Install BELDATIX Link" menu item should be visible.
     /// </summary>
-    bool ShouldShowInstallMenu { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+    bool ShouldShowInstallMenu { get; }
 }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 namespace PeldaTia.Shared.Services;
 
 /// <summary>
@@ -7,10 +6,10 @@ namespace PeldaTia.Shared.Services;
 public interface IPushNotificationService
 {
     /// <summary>True once an FCM/APNS token has been obtained and stored locally.</summary>
-    bool IsRegistered { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+    bool IsRegistered { get; }
 
     /// <summary>Currently cached device token, or null if InitializeAsync has not yet succeeded.</summary>
-    string? CurrentToken { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+    string? CurrentToken { get; }
 
     /// <summary>
     /// Raised when the OS rotates the device token (FCM refresh or APNS reassignment).
@@ -32,7 +31,7 @@ public interface IPushNotificationService
     /// </summary>
     /// <param name="ct">Cancellation token.</param>
     /// <returns>True on success, false if permission denied or token unavailable.</returns>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<bool> InitializeAsync(CancellationToken ct = default);
+    Task<bool> InitializeAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Does NOT prompt the user for notification permission; ensures the device token
@@ -40,30 +39,30 @@ public interface IPushNotificationService
     ///
     /// Use <see cref="InitializeAsync"/> when the user explicitly opts in (permission prompt).
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<bool> EnsureRegistrationIfPermittedAsync(CancellationToken ct = default);
+    Task<bool> EnsureRegistrationIfPermittedAsync(CancellationToken ct = default);
 
     /// <summary>
     /// OS-level authorization status. Lets the UI distinguish "user explicitly denied"
     /// from "user can still be prompted".
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<PushAuthorizationStatus> GetAuthorizationStatusAsync();
+    Task<PushAuthorizationStatus> GetAuthorizationStatusAsync();
 
     /// <summary>
     /// Server-side enabled flag for this device.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<bool?> GetServerEnabledAsync(CancellationToken ct = default);
+    Task<bool?> GetServerEnabledAsync(CancellationToken ct = default);
 
     /// <summary>Pause/resume push delivery server-side. OS permission unchanged.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<bool> SetEnabledAsync(bool enabled, CancellationToken ct = default);
+    Task<bool> SetEnabledAsync(bool enabled, CancellationToken ct = default);
 
     /// <summary>Subscribe this device to a topic.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task SubscribeToTopicAsync(string topic, CancellationToken ct = default);
+    Task SubscribeToTopicAsync(string topic, CancellationToken ct = default);
 
     /// <summary>Unsubscribe this device from a topic.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task UnsubscribeFromTopicAsync(string topic, CancellationToken ct = default);
+    Task UnsubscribeFromTopicAsync(string topic, CancellationToken ct = default);
 
     /// <summary>Full deregister.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task UnregisterAsync(CancellationToken ct = default);
+    Task UnregisterAsync(CancellationToken ct = default);
 }
 
 /// <summary>OS-level notification authorization state.</summary>

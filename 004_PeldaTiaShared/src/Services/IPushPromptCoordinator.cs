@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 namespace PeldaTia.Shared.Services;
 
 /// <summary>
@@ -9,14 +8,14 @@ public interface IPushPromptCoordinator
     /// <summary>
     /// True if the prompt should be shown right now.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<bool> ShouldShowAsync();
+    Task<bool> ShouldShowAsync();
 
     /// <summary>Call after the prompt is rendered.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] void RecordShown();
+    void RecordShown();
 
     /// <summary>Call when the user taps Not Now.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] void RecordDismissed();
+    void RecordDismissed();
 
     /// <summary>Call when the user successfully enables notifications.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] void RecordEnabled();
+    void RecordEnabled();
 }

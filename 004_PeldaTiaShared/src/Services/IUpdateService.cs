@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 namespace PeldaTia.Shared.Services;
 
 /// <summary>
@@ -10,14 +9,14 @@ public interface IUpdateService
     /// Check if a newer version is available
     /// </summary>
     /// <returns>Update information if available, null if up to date</returns>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<UpdateCheckResult> CheckForUpdatesAsync();
+    Task<UpdateCheckResult> CheckForUpdatesAsync();
 
     /// <summary>
     /// Download the update package (non-blocking)
     /// </summary>
     /// <param name="downloadUrl">URL to download from</param>
     /// <returns>True if download started successfully</returns>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<bool> DownloadUpdateAsync(string downloadUrl);
+    Task<bool> DownloadUpdateAsync(string downloadUrl);
 
     /// <summary>
     /// Download the update package with progress tracking and cancellation support
@@ -26,46 +25,46 @@ public interface IUpdateService
     /// <param name="progress">Progress reporting (optional)</param>
     /// <param name="cancellationToken">Cancellation token for aborting download</param>
     /// <returns>True if download completed successfully</returns>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<bool> DownloadUpdateWithProgressAsync(string downloadUrl, IProgress<DownloadProgress>? progress = null, CancellationToken cancellationToken = default);
+    Task<bool> DownloadUpdateWithProgressAsync(string downloadUrl, IProgress<DownloadProgress>? progress = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Install the downloaded update (platform-specific)
     /// </summary>
     /// <returns>True if installation completed successfully</returns>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<bool> InstallUpdateAsync();
+    Task<bool> InstallUpdateAsync();
 
     /// <summary>
     /// Whether the current platform can download and install updates in-app.
     /// </summary>
-    bool SupportsInAppDownload { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+    bool SupportsInAppDownload { get; }
 
     /// <summary>
     /// Get current application version
     /// </summary>
     /// <returns>Current version string</returns>
-    [MethodImpl(MethodImplOptions.NoInlining)] string GetCurrentVersion();
+    string GetCurrentVersion();
 
     /// <summary>
     /// Enable or disable automatic update checks
     /// </summary>
     /// <param name="enabled">Whether to enable automatic checks</param>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task SetUpdateCheckEnabled(bool enabled);
+    Task SetUpdateCheckEnabled(bool enabled);
 
     /// <summary>
     /// Check if automatic updates are enabled
     /// </summary>
     /// <returns>True if automatic checks are enabled</returns>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<bool> IsUpdateCheckEnabled();
+    Task<bool> IsUpdateCheckEnabled();
 
     /// <summary>
     /// Store the version that was dismissed by the user
     /// </summary>
     /// <param name="version">Version that was dismissed</param>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task SetDismissedVersion(string version);
+    Task SetDismissedVersion(string version);
 
     /// <summary>
     /// Get the version that was previously dismissed by the user
     /// </summary>
     /// <returns>Dismissed version or null if none</returns>
-    [MethodImpl(MethodImplOptions.NoInlining)] Task<string?> GetDismissedVersion();
+    Task<string?> GetDismissedVersion();
 }
