@@ -9,15 +9,15 @@ namespace PeldaTia.Shared.Models.Community;
 public class StakeholderFeedbackRequest
 {
     /// <summary>Optional message the feedback is about.</summary>
-    public int? MessageId { get; set => field = value; }
+    public int? MessageId { get; set; }
 
     /// <summary>Feedback topic, user-supplied free text. Required.</summary>
     [Required]
     [MaxLength(200)]
-    public string Topic { get; set => field = value; } = string.Empty;
+    public string Topic { get; set; } = string.Empty;
 
     /// <summary>Feedback details. Required.</summary>
     [Required]
     [MaxLength(5000)]
-    public string Body { get; set => field = value; } = string.Empty;
+    public string Body { get; set; } = string.Empty;
 }

@@ -13,7 +13,7 @@ public class UseCaseRequest
     /// </summary>
     [Required]
     [MaxLength(200)]
-    public string Title { get; set => field = value; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
 
     /// <summary>
     /// Limits are 200 characters for the title and 5000 for the body, checked only when annotation
@@ -21,5 +21,5 @@ public class UseCaseRequest
     /// </summary>
     [Required]
     [MaxLength(5000)]
-    public string Body { get; set => field = value; } = string.Empty;
+    public string Body { get; set; } = string.Empty;
 }

@@ -5,6 +5,6 @@ public class ApiConfiguration
     /// <summary>
     /// Both values are null until configuration binding assigns them.
     /// </summary>
-    public string Version { get; set => field = value; } = null!;
-    public string BaseAddress { get; set => field = value; } = null!;
+    public string Version { get; set; } = null!;
+    public string BaseAddress { get; set; } = null!;
 }

@@ -8,5 +8,5 @@ public class ContestEnterRequest
     /// <summary>
     /// AppType defaults to an empty string, which receives no validation here.
     /// </summary>
-    public string AppType { get; set => field = value; } = "";
+    public string AppType { get; set; } = "";
 }

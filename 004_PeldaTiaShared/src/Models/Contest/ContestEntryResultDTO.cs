@@ -11,12 +11,12 @@ public class ContestEntryResultDTO
     /// <summary>
     /// NewBadges defaults to an empty list, so callers can iterate it without a null check.
     /// </summary>
-    public string ContestKey { get; set => field = value; } = "";
-    public ContestEntryStatus Status { get; set => field = value; }
-    public bool IsEligible { get; set => field = value; }
+    public string ContestKey { get; set; } = "";
+    public ContestEntryStatus Status { get; set; }
+    public bool IsEligible { get; set; }
     /// <summary>
     /// AlreadyEntered and IsEligible are independent flags, so both can be true at once.
     /// </summary>
-    public bool AlreadyEntered { get; set => field = value; }
-    public List<BadgeEarnedResult> NewBadges { get; set => field = value; } = new();
+    public bool AlreadyEntered { get; set; }
+    public List<BadgeEarnedResult> NewBadges { get; set; } = new();
 }

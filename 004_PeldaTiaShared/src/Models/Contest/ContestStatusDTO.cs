@@ -5,11 +5,11 @@ namespace PeldaTia.Shared.Models.Contest;
 /// </summary>
 public class ContestStatusDTO
 {
-    public bool HasEntered { get; set => field = value; }
+    public bool HasEntered { get; set; }
     /// <summary>
     /// Status is null until the user has entered; HasEntered tells that state apart.
     /// </summary>
-    public ContestEntryStatus? Status { get; set => field = value; }
-    public bool IsEligible { get; set => field = value; }
-    public bool IsOpen { get; set => field = value; }
+    public ContestEntryStatus? Status { get; set; }
+    public bool IsEligible { get; set; }
+    public bool IsOpen { get; set; }
 }

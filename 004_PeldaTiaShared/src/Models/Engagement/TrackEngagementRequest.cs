@@ -7,16 +7,16 @@ namespace PeldaTia.Shared.Models.Engagement;
 /// </summary>
 public class TrackEngagementRequest
 {
-    public List<EngagementEventDto> Events { get; set => field = value; } = new();
+    public List<EngagementEventDto> Events { get; set; } = new();
 }
 
 public class EngagementEventDto
 {
-    public int? MessageId { get; set => field = value; }
-    public string EventType { get; set => field = value; } = string.Empty;
-    public string TargetKey { get; set => field = value; } = string.Empty;
+    public int? MessageId { get; set; }
+    public string EventType { get; set; } = string.Empty;
+    public string TargetKey { get; set; } = string.Empty;
     /// <summary>
     /// Payload defaults to an empty JSON object text rather than null.
     /// </summary>
-    public string PayloadJson { get; set => field = value; } = "{}";
+    public string PayloadJson { get; set; } = "{}";
 }
