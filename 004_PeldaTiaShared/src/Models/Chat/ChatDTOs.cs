@@ -122,63 +122,63 @@ public class ImageMetadata
     /// </summary>
     private int _uploadProgress;
 
-    /// <summary> Gets or sets the file name. /// </summary>
+    /// <summary> Gets or sets the file name.</summary>
     public string FileName
     {
         get => _fileName;
         set => _fileName = value;
     }
 
-    /// <summary> Gets or sets the file size in bytes. /// </summary>
+    /// <summary> Gets or sets the file size in bytes.</summary>
     public long FileSize
     {
         get => _fileSize;
         set => _fileSize = value;
     }
 
-    /// <summary> Gets or sets the content type (MIME type). /// </summary>
+    /// <summary> Gets or sets the content type (MIME type).</summary>
     public string ContentType
     {
         get => _contentType;
         set => _contentType = value;
     }
 
-    /// <summary> Gets or sets the URL of the original uploaded image. /// </summary>
+    /// <summary> Gets or sets the URL of the original uploaded image.</summary>
     public string Url
     {
         get => _url;
         set => _url = value;
     }
 
-    /// <summary> Gets or sets the local device URI for instant preview while uploading. /// </summary>
+    /// <summary> Gets or sets the local device URI for instant preview while uploading.</summary>
     public string LocalPreviewUrl
     {
         get => _localPreviewUrl;
         set => _localPreviewUrl = value;
     }
 
-    /// <summary> Gets or sets the URL of the processed image. /// </summary>
+    /// <summary> Gets or sets the URL of the processed image.</summary>
     public string ProcessedBlobUrl
     {
         get => _processedBlobUrl;
         set => _processedBlobUrl = value;
     }
 
-    /// <summary> Gets or sets whether this image is currently uploading. /// </summary>
+    /// <summary> Gets or sets whether this image is currently uploading.</summary>
     public bool IsUploading
     {
         get => _isUploading;
         set => _isUploading = value;
     }
 
-    /// <summary> Gets or sets whether this image is currently processing. /// </summary>
+    /// <summary> Gets or sets whether this image is currently processing.</summary>
     public bool IsProcessing
     {
         get => _isProcessing;
         set => _isProcessing = value;
     }
 
-    /// <summary> Gets or sets the upload progress (0-100). /// </summary>
+    /// <summary> Gets or sets the upload progress (0-100).</summary>
     public int UploadProgress
     {
         get => _uploadProgress;
@@ -216,14 +216,14 @@ public class MessageDTO
     /// </summary>
     private Dictionary<string, string> _workflowAnswers;
 
-    /// <summary> Gets or sets the message ID (optional, for tracking). /// </summary>
+    /// <summary> Gets or sets the message ID (optional, for tracking).</summary>
     public int? MessageId
     {
         get => _messageId;
         set => _messageId = value;
     }
 
-    /// <summary> Gets or sets the response ID. /// </summary>
+    /// <summary> Gets or sets the response ID.</summary>
     public string ResponseId
     {
         get => _responseId;
@@ -237,21 +237,21 @@ public class MessageDTO
         set => _role = value;
     }
 
-    /// <summary> Gets or sets the message type. /// </summary>
+    /// <summary> Gets or sets the message type.</summary>
     public MessageType Type
     {
         get => _type;
         set => _type = value;
     }
 
-    /// <summary> Gets or sets the text content. /// </summary>
+    /// <summary> Gets or sets the text content.</summary>
     public string Text
     {
         get => _text;
         set => _text = value;
     }
 
-    /// <summary> Gets or sets the image URLs. /// </summary>
+    /// <summary> Gets or sets the image URLs.</summary>
     public List<string> ImageUrls
     {
         get => _imageUrls;
@@ -265,33 +265,33 @@ public class MessageDTO
         set => _searchFunctionData = value;
     }
 
-    /// <summary> Gets or sets the feedback type (positive, negative, or null). /// </summary>
+    /// <summary> Gets or sets the feedback type (positive, negative, or null).</summary>
     public FeedbackType? FeedbackType
     {
         get => _feedbackType;
         set => _feedbackType = value;
     }
 
-    /// <summary> Gets or sets progress phases trace for this message. /// </summary>
+    /// <summary> Gets or sets progress phases trace for this message.</summary>
     public List<MessageProgressPhase> ProgressPhases
     {
         get => _progressPhases;
         set => _progressPhases = value;
     }
 
-    /// <summary> Gets or sets follow-up workflow answers rendered under this message. /// </summary>
+    /// <summary> Gets or sets follow-up workflow answers rendered under this message.</summary>
     public Dictionary<string, string> WorkflowAnswers
     {
         get => _workflowAnswers;
         set => _workflowAnswers = value;
     }
 
-    /// <summary> Default constructor. /// </summary>
+    /// <summary> Default constructor.</summary>
     public MessageDTO()
     {
     }
 
-    /// <summary> Constructor for text messages. /// </summary>
+    /// <summary> Constructor for text messages.</summary>
     public MessageDTO(MessageRole role, string message)
     {
         // This constructor leaves ImageUrls, MessageId, FeedbackType and the other optional
@@ -301,7 +301,7 @@ public class MessageDTO
         Text = message;
     }
 
-    /// <summary> Constructor for messages with images. /// </summary>
+    /// <summary> Constructor for messages with images.</summary>
     public MessageDTO(MessageRole role, string message, List<string> imageUrls)
     {
         Role = role;
@@ -353,14 +353,14 @@ public class MessageProgressPhase
     /// </summary>
     private string _payloadJson;
 
-    /// <summary> Gets or sets the phase discriminator. /// </summary>
+    /// <summary> Gets or sets the phase discriminator.</summary>
     public string Phase
     {
         get => _phase;
         set => _phase = value;
     }
 
-    /// <summary> Gets or sets serialized typed payload JSON for this phase. /// </summary>
+    /// <summary> Gets or sets serialized typed payload JSON for this phase.</summary>
     public string PayloadJson
     {
         get => _payloadJson;
@@ -368,7 +368,7 @@ public class MessageProgressPhase
     }
 }
 
-/// <summary> Refinement action option shown below assistant responses. /// </summary>
+/// <summary> Refinement action option shown below assistant responses.</summary>
 public class RefinementAction
 {
     /// <summary>
@@ -378,14 +378,14 @@ public class RefinementAction
     private string _type;
     private string _label;
 
-    /// <summary> Gets or sets the action type identifier. /// </summary>
+    /// <summary> Gets or sets the action type identifier.</summary>
     public string Type
     {
         get => _type;
         set => _type = value;
     }
 
-    /// <summary> Gets or sets the displayed label. /// </summary>
+    /// <summary> Gets or sets the displayed label.</summary>
     public string Label
     {
         get => _label;
@@ -393,7 +393,7 @@ public class RefinementAction
     }
 }
 
-/// <summary> Request for executing a post-response refinement action. /// </summary>
+/// <summary> Request for executing a post-response refinement action.</summary>
 public class RefinementActionRequest
 {
     /// <summary>
@@ -403,14 +403,14 @@ public class RefinementActionRequest
     private int _messageId;
     private string _actionType;
 
-    /// <summary> Gets or sets the target assistant message ID. /// </summary>
+    /// <summary> Gets or sets the target assistant message ID.</summary>
     public int MessageId
     {
         get => _messageId;
         set => _messageId = value;
     }
 
-    /// <summary> Gets or sets the action type identifier. /// </summary>
+    /// <summary> Gets or sets the action type identifier.</summary>
     public string ActionType
     {
         get => _actionType;
@@ -418,7 +418,7 @@ public class RefinementActionRequest
     }
 }
 
-/// <summary> Request containing a new title for a thread's display name. /// </summary>
+/// <summary> Request containing a new title for a thread's display name.</summary>
 public class RenameThreadDTO
 {
     /// <summary>
@@ -437,7 +437,7 @@ public class ShareCreateRequest
     public int? MessageId { get; set; }
 }
 
-/// <summary> Thread with metadata for display in history list. /// </summary>
+/// <summary> Thread with metadata for display in history list.</summary>
 public class ThreadHistoryDTO
 {
     private int _threadId;
@@ -450,35 +450,35 @@ public class ThreadHistoryDTO
     private string _matchSnippet;
     private string _matchSource;
 
-    /// <summary> Gets or sets the unique thread identifier. /// </summary>
+    /// <summary> Gets or sets the unique thread identifier.</summary>
     public int ThreadId
     {
         get => _threadId;
         set => _threadId = value;
     }
 
-    /// <summary> Gets or sets the thread title (display name). /// </summary>
+    /// <summary> Gets or sets the thread title (display name).</summary>
     public string Title
     {
         get => _title;
         set => _title = value;
     }
 
-    /// <summary> Gets or sets when the thread was last updated. /// </summary>
+    /// <summary> Gets or sets when the thread was last updated.</summary>
     public System.DateTime LastUpdated
     {
         get => _lastUpdated;
         set => _lastUpdated = value;
     }
 
-    /// <summary> Gets or sets a snippet of text that matched the search term (if any). /// </summary>
+    /// <summary> Gets or sets a snippet of text that matched the search term (if any).</summary>
     public string MatchSnippet
     {
         get => _matchSnippet;
         set => _matchSnippet = value;
     }
 
-    /// <summary> Gets or sets the source of the match. /// </summary>
+    /// <summary> Gets or sets the source of the match.</summary>
     public string MatchSource
     {
         get => _matchSource;
@@ -499,14 +499,14 @@ public class PaginatedThreadHistory
     /// </summary>
     private bool _hasMore;
 
-    /// <summary> Gets or sets the threads for the current page. /// </summary>
+    /// <summary> Gets or sets the threads for the current page.</summary>
     public List<ThreadHistoryDTO> Items
     {
         get => _items;
         set => _items = value;
     }
 
-    /// <summary> Gets or sets whether there are more results available beyond this page. /// </summary>
+    /// <summary> Gets or sets whether there are more results available beyond this page.</summary>
     public bool HasMore
     {
         get => _hasMore;
@@ -577,7 +577,7 @@ public class TranscriptionResponse
     }
 }
 
-/// <summary> Request to transform user input with a text assist mode. /// </summary>
+/// <summary> Request to transform user input with a text assist mode.</summary>
 public class TransformRequest
 {
     /// <summary>
@@ -585,7 +585,7 @@ public class TransformRequest
     /// </summary>
     private string _mode;
 
-    /// <summary> Gets or sets the assist mode. /// </summary>
+    /// <summary> Gets or sets the assist mode.</summary>
     public string Mode
     {
         get => _mode;
@@ -593,7 +593,7 @@ public class TransformRequest
     }
 }
 
-/// <summary> Response from one-shot text transformation. /// </summary>
+/// <summary> Response from one-shot text transformation.</summary>
 public class TransformResponse
 {
     private string _mode;
@@ -604,21 +604,21 @@ public class TransformResponse
     /// </summary>
     private bool _cached;
 
-    /// <summary> Gets or sets the applied assist mode. /// </summary>
+    /// <summary> Gets or sets the applied assist mode.</summary>
     public string Mode
     {
         get => _mode;
         set => _mode = value;
     }
 
-    /// <summary> Gets or sets transformed text output. /// </summary>
+    /// <summary> Gets or sets transformed text output.</summary>
     public string Text
     {
         get => _text;
         set => _text = value;
     }
 
-    /// <summary> Gets or sets whether this response came from cache. /// </summary>
+    /// <summary> Gets or sets whether this response came from cache.</summary>
     public bool Cached
     {
         get => _cached;
