@@ -135,7 +135,7 @@ VALUES(@key,@expected+1,@action,@actor,SYSUTCDATETIME());
  private static void ValidateDocument(string key,string json)
  {
   // The limit counts UTF-16 characters, not encoded bytes.
-  if(json.Length>250000)throw new ArgumentException("Workflow definition exceeds 250 KB.");
+  if(json.Length>WorkflowCatalogValidator.MaximumJsonLength)throw new ArgumentException("Workflow definition exceeds 250 KB.");
   var d=JsonSerializer.Deserialize<WorkflowCatalogDefinition>(json,WorkflowCatalogDefinition.JsonOptions)??throw new ArgumentException("A workflow definition is required.");
   var issues=WorkflowCatalogValidator.Validate(d);
   // The key inside the JSON must match the catalogue key exactly (ordinal, case-sensitive).
