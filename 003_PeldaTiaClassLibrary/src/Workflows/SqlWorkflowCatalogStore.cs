@@ -126,7 +126,7 @@ VALUES(@key,@expected+1,@action,@actor,SYSUTCDATETIME());
    // @action is always bound, even for draft and publish batches that do not use it.
    q.Parameters.Add("@action",System.Data.SqlDbType.NVarChar,30).Value=(enabled==true?"enable":"disable");
    if(json!=null)q.Parameters.Add("@json",System.Data.SqlDbType.NVarChar,-1).Value=json;
-   if(note!=null)q.Parameters.Add("@note",System.Data.SqlDbType.NVarChar,2000).Value=(object?)(string.IsNullOrWhiteSpace(note)?null:note);
+   if(note!=null)q.Parameters.Add("@note",System.Data.SqlDbType.NVarChar,2000).Value=string.IsNullOrWhiteSpace(note)?null:note;
    if(enabled!=null)q.Parameters.Add("@enabled",System.Data.SqlDbType.Bit).Value=enabled.Value;
    await q.ExecuteNonQueryAsync(ct);await tx.CommitAsync(ct);
   }
