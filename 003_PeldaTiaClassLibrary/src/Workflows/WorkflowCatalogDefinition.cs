@@ -115,30 +115,29 @@ public static class WorkflowCatalogValidator {
     public static IReadOnlyList<string> Validate(WorkflowCatalogDefinition? definition) {
         var errors = new List<string>();
         if (definition is null) return ["A workflow definition is required."];
-        var d = definition;
-        if (d.SchemaVersion != 1) errors.Add("Only schemaVersion 1 is supported.");
-        Key(d.Key, "key", errors);
-        Text(d.Title, "title", 160, errors); Text(d.Objective, "objective", 1000, errors);
-        Text(d.DetectionDescription, "detectionDescription", 4000, errors); Text(d.Exclusions, "exclusions", 2000, errors);
-        Strings(d.RoutingTerms, "routingTerms", 1, 30, 100, errors);
-        Strings(d.EntryExamples, "entryExamples", 1, 8, 600, errors);
-        Strings(d.RetrievalQueries, "retrievalQueries", 1, 12, 600, errors);
-        var variables = Items(d.Variables, "variables", 1, 20, errors);
+        if (definition.SchemaVersion != 1) errors.Add("Only schemaVersion 1 is supported.");
+        Key(definition.Key, "key", errors);
+        Text(definition.Title, "title", 160, errors); Text(definition.Objective, "objective", 1000, errors);
+        Text(definition.DetectionDescription, "detectionDescription", 4000, errors); Text(definition.Exclusions, "exclusions", 2000, errors);
+        Strings(definition.RoutingTerms, "routingTerms", 1, 30, 100, errors);
+        Strings(definition.EntryExamples, "entryExamples", 1, 8, 600, errors);
+        Strings(definition.RetrievalQueries, "retrievalQueries", 1, 12, 600, errors);
+        var variables = Items(definition.Variables, "variables", 1, 20, errors);
         Unique(variables.Select(v => v.Key), "variable keys", errors);
         foreach (var variable in variables) ValidateVariable(variable, errors);
         // Only variables with a non-blank key go into the map, so a condition pointing at a blank
         // key is reported as undefined.
         var variableMap = variables.Where(v => !string.IsNullOrWhiteSpace(v.Key)).GroupBy(v => v.Key, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
-        var candidates = Items(d.Candidates, "candidates", 1, 20, errors);
+        var candidates = Items(definition.Candidates, "candidates", 1, 20, errors);
         Unique(candidates.Select(c => c.Id), "candidate ids", errors);
         foreach (var c in candidates) ValidateCandidate(c, variableMap, errors);
-        var actions = Items(d.Actions, "actions", 0, 8, errors);
+        var actions = Items(definition.Actions, "actions", 0, 8, errors);
         Unique(actions.Select(a => a.Key), "action keys", errors);
         foreach (var a in actions) { Key(a.Key, "action key", errors); Text(a.Label, "action label", 120, errors); Text(a.Message, "action message", 1000, errors); Text(a.Instructions, "action instructions", 4000, errors); }
         // The serialized-size check runs only when every other check passed, so oversized but
         // otherwise broken definitions report their specific errors first and skip the
         // serialization cost.
-        if (errors.Count == 0 && JsonSerializer.Serialize(d, WorkflowCatalogDefinition.JsonOptions).Length > MaximumJsonLength) errors.Add($"The complete definition exceeds {MaximumJsonLength} JSON characters.");
+        if (errors.Count == 0 && JsonSerializer.Serialize(definition, WorkflowCatalogDefinition.JsonOptions).Length > MaximumJsonLength) errors.Add($"The complete definition exceeds {MaximumJsonLength} JSON characters.");
         return errors;
     }
     private static void ValidateVariable(WorkflowCatalogVariable v, List<string> errors) {
