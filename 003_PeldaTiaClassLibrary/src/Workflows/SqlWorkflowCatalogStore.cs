@@ -126,7 +126,7 @@ VALUES(@key,@expected+1,@action,@actor,SYSUTCDATETIME());
    // @action is always bound, even for draft and publish batches that do not use it.
    q.Parameters.Add("@action",System.Data.SqlDbType.NVarChar,30).Value=(enabled==true?"enable":"disable");
    if(json!=null)q.Parameters.Add("@json",System.Data.SqlDbType.NVarChar,-1).Value=json;
-   if(note!=null)q.Parameters.Add("@note",System.Data.SqlDbType.NVarChar,2000).Value=(object?)(string.IsNullOrWhiteSpace(note)?null:note);
+   if(note!=null)q.Parameters.Add("@note",System.Data.SqlDbType.NVarChar,2000).Value=string.IsNullOrWhiteSpace(note)?null:note;
    if(enabled!=null)q.Parameters.Add("@enabled",System.Data.SqlDbType.Bit).Value=enabled.Value;
    await q.ExecuteNonQueryAsync(ct);await tx.CommitAsync(ct);
   }
@@ -135,7 +135,7 @@ VALUES(@key,@expected+1,@action,@actor,SYSUTCDATETIME());
  private static void ValidateDocument(string key,string json)
  {
   // The limit counts UTF-16 characters, not encoded bytes.
-  if(json.Length>250000)throw new ArgumentException("Workflow definition exceeds 250 KB.");
+  if(json.Length>WorkflowCatalogValidator.MaximumJsonLength)throw new ArgumentException("Workflow definition exceeds 250 KB.");
   var d=JsonSerializer.Deserialize<WorkflowCatalogDefinition>(json,WorkflowCatalogDefinition.JsonOptions)??throw new ArgumentException("A workflow definition is required.");
   var issues=WorkflowCatalogValidator.Validate(d);
   // The key inside the JSON must match the catalogue key exactly (ordinal, case-sensitive).
