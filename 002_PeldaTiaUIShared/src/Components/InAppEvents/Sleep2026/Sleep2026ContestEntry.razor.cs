@@ -34,43 +34,43 @@ namespace PeldaTia.UI.Shared.Components.InAppEvents.Sleep2026
         [Inject]
         private AuthService AuthService { get; set; }
 
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "s26ce");
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "s26ce");
             if (isLoading)
             {
-                __builder.OpenElement(2, "div");
-                __builder.AddAttribute(3, "class", "s26ce__center");
-                __builder.OpenComponent<LoadingSpinner>(4);
-                __builder.CloseComponent();
-                __builder.CloseElement();
+                builder.OpenElement(2, "div");
+                builder.AddAttribute(3, "class", "s26ce__center");
+                builder.OpenComponent<LoadingSpinner>(4);
+                builder.CloseComponent();
+                builder.CloseElement();
             }
             else
             {
                 var view = BuildView();
-                __builder.OpenElement(5, "div");
-                __builder.AddAttribute(6, "class", "s26ce__card s26ce--" + view.Item1);
-                __builder.OpenElement(7, "span");
-                __builder.AddAttribute(8, "class", "s26ce__icon");
-                __builder.AddContent(9, view.Item2);
-                __builder.CloseElement();
-                __builder.OpenElement(10, "h1");
-                __builder.AddAttribute(11, "class", "s26ce__title");
-                __builder.AddContent(12, view.Item3);
-                __builder.CloseElement();
-                __builder.OpenElement(13, "p");
-                __builder.AddAttribute(14, "class", "s26ce__body");
-                __builder.AddContent(15, view.Item4);
-                __builder.CloseElement();
-                __builder.OpenElement(16, "a");
-                __builder.AddAttribute(17, "class", "s26ce__btn");
-                __builder.AddAttribute(18, "href", view.Item6);
-                __builder.AddContent(19, view.Item5);
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.OpenElement(5, "div");
+                builder.AddAttribute(6, "class", "s26ce__card s26ce--" + view.Modifier);
+                builder.OpenElement(7, "span");
+                builder.AddAttribute(8, "class", "s26ce__icon");
+                builder.AddContent(9, view.Icon);
+                builder.CloseElement();
+                builder.OpenElement(10, "h1");
+                builder.AddAttribute(11, "class", "s26ce__title");
+                builder.AddContent(12, view.Title);
+                builder.CloseElement();
+                builder.OpenElement(13, "p");
+                builder.AddAttribute(14, "class", "s26ce__body");
+                builder.AddContent(15, view.Body);
+                builder.CloseElement();
+                builder.OpenElement(16, "a");
+                builder.AddAttribute(17, "class", "s26ce__btn");
+                builder.AddAttribute(18, "href", view.ButtonHref);
+                builder.AddContent(19, view.ButtonText);
+                builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
         }
 
         protected override async Task OnInitializedAsync()
@@ -176,24 +176,24 @@ namespace PeldaTia.UI.Shared.Components.InAppEvents.Sleep2026
         /// A new delegate is built on each access. The sequence numbers only need to be unique
         /// within each fragment.
         /// </summary>
-        private RenderFragment TrophyIcon => __builder2 =>
+        private RenderFragment TrophyIcon => builder =>
         {
-            __builder2.AddMarkupContent(0, @"<svg viewBox=""0 0 24 24"" fill=""none"" stroke=""currentColor"" stroke-width=""1.6"" stroke-linecap=""round"" stroke-linejoin=""round"" aria-hidden=""true""><path d=""M8 4h8v5a4 4 0 0 1-8 0V4Z""></path><path d=""M8 5.5H5.6A1.6 1.6 0 0 0 4 7.1C4 9.2 6 10 8 10""></path><path d=""M16 5.5h2.4A1.6 1.6 0 0 1 20 7.1C20 9.2 18 10 16 10""></path><path d=""M12 13v3""></path><path d=""M9.5 20h5l-.5-4h-4l-.5 4Z""></path></svg>");
+            builder.AddMarkupContent(0, @"<svg viewBox=""0 0 24 24"" fill=""none"" stroke=""currentColor"" stroke-width=""1.6"" stroke-linecap=""round"" stroke-linejoin=""round"" aria-hidden=""true""><path d=""M8 4h8v5a4 4 0 0 1-8 0V4Z""></path><path d=""M8 5.5H5.6A1.6 1.6 0 0 0 4 7.1C4 9.2 6 10 8 10""></path><path d=""M16 5.5h2.4A1.6 1.6 0 0 1 20 7.1C20 9.2 18 10 16 10""></path><path d=""M12 13v3""></path><path d=""M9.5 20h5l-.5-4h-4l-.5 4Z""></path></svg>");
         };
 
-        private RenderFragment CheckIcon => __builder2 =>
+        private RenderFragment CheckIcon => builder =>
         {
-            __builder2.AddMarkupContent(1, @"<svg viewBox=""0 0 24 24"" fill=""none"" stroke=""currentColor"" stroke-width=""1.6"" stroke-linecap=""round"" stroke-linejoin=""round"" aria-hidden=""true""><circle cx=""12"" cy=""12"" r=""8.5""></circle><path d=""M8 12l2.5 2.5L16 9""></path></svg>");
+            builder.AddMarkupContent(1, @"<svg viewBox=""0 0 24 24"" fill=""none"" stroke=""currentColor"" stroke-width=""1.6"" stroke-linecap=""round"" stroke-linejoin=""round"" aria-hidden=""true""><circle cx=""12"" cy=""12"" r=""8.5""></circle><path d=""M8 12l2.5 2.5L16 9""></path></svg>");
         };
 
-        private RenderFragment ClockIcon => __builder2 =>
+        private RenderFragment ClockIcon => builder =>
         {
-            __builder2.AddMarkupContent(2, @"<svg viewBox=""0 0 24 24"" fill=""none"" stroke=""currentColor"" stroke-width=""1.6"" stroke-linecap=""round"" stroke-linejoin=""round"" aria-hidden=""true""><circle cx=""12"" cy=""12"" r=""8.5""></circle><path d=""M12 7.5V12l3.5 2""></path></svg>");
+            builder.AddMarkupContent(2, @"<svg viewBox=""0 0 24 24"" fill=""none"" stroke=""currentColor"" stroke-width=""1.6"" stroke-linecap=""round"" stroke-linejoin=""round"" aria-hidden=""true""><circle cx=""12"" cy=""12"" r=""8.5""></circle><path d=""M12 7.5V12l3.5 2""></path></svg>");
         };
 
-        private RenderFragment InfoIcon => __builder2 =>
+        private RenderFragment InfoIcon => builder =>
         {
-            __builder2.AddMarkupContent(3, @"<svg viewBox=""0 0 24 24"" fill=""none"" stroke=""currentColor"" stroke-width=""1.6"" stroke-linecap=""round"" stroke-linejoin=""round"" aria-hidden=""true""><circle cx=""12"" cy=""12"" r=""8.5""></circle><path d=""M12 11.5v4.5""></path><path d=""M12 8h.01""></path></svg>");
+            builder.AddMarkupContent(3, @"<svg viewBox=""0 0 24 24"" fill=""none"" stroke=""currentColor"" stroke-width=""1.6"" stroke-linecap=""round"" stroke-linejoin=""round"" aria-hidden=""true""><circle cx=""12"" cy=""12"" r=""8.5""></circle><path d=""M12 11.5v4.5""></path><path d=""M12 8h.01""></path></svg>");
         };
 
         /// <summary>
