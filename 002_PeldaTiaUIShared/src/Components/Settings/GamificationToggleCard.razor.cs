@@ -11,57 +11,54 @@ namespace PeldaTia.UI.Shared.Components.Settings;
 /// Settings card that switches game features on or off for the signed-in user and reloads the page
 /// so the change takes effect everywhere.
 /// </summary>
-public class GamificationToggleCard : Microsoft.AspNetCore.Components.ComponentBase
+public class GamificationToggleCard : ComponentBase
 {
     private bool isSaving;
     private bool gamificationEnabled = true;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // When the feature flag is off, nothing is rendered, but the stored preference is still
         // loaded on init.
         if (FeatureFlags.ShowGamification)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "card shadow-sm mb-4");
-            __builder.AddAttribute(2, "style", "max-width: 600px;");
-            __builder.OpenElement(3, "div");
-            __builder.AddAttribute(4, "class", "card-body");
-            __builder.OpenElement(5, "label");
-            __builder.AddAttribute(6, "class", "form-label fw-semibold");
-            string __14 = (string)Loc["Settings_Gamification_Section_Title"];
-            __builder.AddContent(7, __14);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(8, "\r\n            ");
-            __builder.OpenElement(9, "p");
-            __builder.AddAttribute(10, "class", "text-muted small mb-2");
-            string __15 = (string)Loc["Settings_Gamification_Toggle_Description"];
-            __builder.AddContent(11, __15);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(12, "\r\n            ");
-            __builder.OpenElement(13, "div");
-            __builder.AddAttribute(14, "class", "form-check form-switch");
-            __builder.OpenElement(15, "input");
-            __builder.AddAttribute(16, "class", "form-check-input");
-            __builder.AddAttribute(17, "type", "checkbox");
-            __builder.AddAttribute(18, "role", "switch");
-            __builder.AddAttribute(19, "id", "gamificationToggle");
-            __builder.AddAttribute(20, "checked", gamificationEnabled);
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "card shadow-sm mb-4");
+            builder.AddAttribute(2, "style", "max-width: 600px;");
+            builder.OpenElement(3, "div");
+            builder.AddAttribute(4, "class", "card-body");
+            builder.OpenElement(5, "label");
+            builder.AddAttribute(6, "class", "form-label fw-semibold");
+            builder.AddContent(7, Loc["Settings_Gamification_Section_Title"]);
+            builder.CloseElement();
+            builder.AddMarkupContent(8, "\r\n            ");
+            builder.OpenElement(9, "p");
+            builder.AddAttribute(10, "class", "text-muted small mb-2");
+            builder.AddContent(11, Loc["Settings_Gamification_Toggle_Description"]);
+            builder.CloseElement();
+            builder.AddMarkupContent(12, "\r\n            ");
+            builder.OpenElement(13, "div");
+            builder.AddAttribute(14, "class", "form-check form-switch");
+            builder.OpenElement(15, "input");
+            builder.AddAttribute(16, "class", "form-check-input");
+            builder.AddAttribute(17, "type", "checkbox");
+            builder.AddAttribute(18, "role", "switch");
+            builder.AddAttribute(19, "id", "gamificationToggle");
+            builder.AddAttribute(20, "checked", gamificationEnabled);
             // Disabling the switch while a save runs stops a second change from being sent before
             // the first finishes.
-            __builder.AddAttribute(21, "disabled", isSaving);
-            __builder.AddAttribute(22, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, OnToggleChanged));
-            __builder.CloseElement();
-            __builder.AddMarkupContent(23, "\r\n                ");
-            __builder.OpenElement(24, "label");
-            __builder.AddAttribute(25, "class", "form-check-label");
-            __builder.AddAttribute(26, "for", "gamificationToggle");
-            string __16 = (string)Loc["Settings_Gamification_Toggle_Label"];
-            __builder.AddContent(27, __16);
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.AddAttribute(21, "disabled", isSaving);
+            builder.AddAttribute(22, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnToggleChanged));
+            builder.CloseElement();
+            builder.AddMarkupContent(23, "\r\n                ");
+            builder.OpenElement(24, "label");
+            builder.AddAttribute(25, "class", "form-check-label");
+            builder.AddAttribute(26, "for", "gamificationToggle");
+            builder.AddContent(27, Loc["Settings_Gamification_Toggle_Label"]);
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
     }
 
