@@ -8,185 +8,185 @@ namespace PeldaTia.UI.Shared.Components.Chat;
 public partial class StudyCard : ComponentBase
 {
     private ElementReference revealButton;
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
+        builder.OpenElement(0, "div");
         // The root class holds the flip state, the grading mark and the optional entry class, so
         // CSS drives the flip and the colours. A null EnterClass simply adds nothing.
-        __builder.AddAttribute(1, "class", ("study-card " + (Flipped ? "is-flipped" : "") + " " + MarkClass + " " + EnterClass));
-        __builder.OpenElement(3, "div");
-        __builder.AddAttribute(4, "class", "study-card-inner");
-        __builder.OpenElement(6, "div");
-        __builder.AddAttribute(7, "class", "study-face-slot study-face-slot-front");
-        __builder.OpenElement(9, "div");
-        __builder.AddAttribute(10, "class", "study-face study-face-front");
+        builder.AddAttribute(1, "class", "study-card " + (Flipped ? "is-flipped" : "") + " " + MarkClass + " " + EnterClass);
+        builder.OpenElement(3, "div");
+        builder.AddAttribute(4, "class", "study-card-inner");
+        builder.OpenElement(6, "div");
+        builder.AddAttribute(7, "class", "study-face-slot study-face-slot-front");
+        builder.OpenElement(9, "div");
+        builder.AddAttribute(10, "class", "study-face study-face-front");
         // The two faces always hold opposite aria-hidden and inert values, so only the visible
         // face can be reached by screen readers or focus. Changing one face means changing the
         // other to match.
-        __builder.AddAttribute(11, "aria-hidden", Flipped ? "true" : "false");
-        __builder.AddAttribute(12, "inert", Flipped);
-        __builder.OpenElement(14, "div");
-        __builder.AddAttribute(15, "class", "study-face-top");
-        __builder.OpenElement(17, "span");
-        __builder.AddAttribute(18, "class", "study-eyebrow");
-        __builder.AddContent(20, (object) Loc["Study_Question"]);
-        __builder.CloseElement();
+        builder.AddAttribute(11, "aria-hidden", Flipped ? "true" : "false");
+        builder.AddAttribute(12, "inert", Flipped);
+        builder.OpenElement(14, "div");
+        builder.AddAttribute(15, "class", "study-face-top");
+        builder.OpenElement(17, "span");
+        builder.AddAttribute(18, "class", "study-eyebrow");
+        builder.AddContent(20, Loc["Study_Question"]);
+        builder.CloseElement();
         if (ShowNumber) // Optional: position in the set.
         {
-            __builder.OpenElement(21, "span");
-            __builder.AddAttribute(22, "class", "study-card-number");
+            builder.OpenElement(21, "span");
+            builder.AddAttribute(22, "class", "study-card-number");
             // Index is zero-based, so the first card shows 1.
-            __builder.AddContent(24, (object) (Index + 1));
-            __builder.CloseElement();
+            builder.AddContent(24, Index + 1);
+            builder.CloseElement();
         }
 
-        __builder.AddMarkupContent(25, "<span class=\"study-face-top-spacer\"></span>");
+        builder.AddMarkupContent(25, "<span class=\"study-face-top-spacer\"></span>");
         // StudyMark values other than Review and GotIt show no pill.
         if (Mark == StudyMark.Review)
         {
-            __builder.OpenElement(26, "span");
-            __builder.AddAttribute(27, "class", "study-mark-pill study-mark-review");
-            __builder.AddContent(29, (object) Loc["Study_MarkedForReview"]);
-            __builder.CloseElement();
+            builder.OpenElement(26, "span");
+            builder.AddAttribute(27, "class", "study-mark-pill study-mark-review");
+            builder.AddContent(29, Loc["Study_MarkedForReview"]);
+            builder.CloseElement();
         }
         else if (Mark == StudyMark.GotIt)
         {
-            __builder.OpenElement(30, "span");
-            __builder.AddAttribute(31, "class", "study-mark-pill study-mark-known");
-            __builder.AddContent(33, (object) Loc["Study_GotIt"]);
-            __builder.CloseElement();
+            builder.OpenElement(30, "span");
+            builder.AddAttribute(31, "class", "study-mark-pill study-mark-known");
+            builder.AddContent(33, Loc["Study_GotIt"]);
+            builder.CloseElement();
         }
 
-        __builder.OpenElement(34, "span");
-        __builder.AddAttribute(35, "class", "study-flip-glyph");
-        __builder.AddAttribute(36, "aria-hidden", "true");
-        __builder.AddContent(38, FlipIcon);
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.OpenElement(34, "span");
+        builder.AddAttribute(35, "class", "study-flip-glyph");
+        builder.AddAttribute(36, "aria-hidden", "true");
+        builder.AddContent(38, FlipIcon);
+        builder.CloseElement();
+        builder.CloseElement();
         // These markup whitespace nodes keep the same spacing between inline elements as the
         // source template.
-        __builder.AddMarkupContent(39, "\r\n            ");
-        __builder.OpenElement(40, "div");
-        __builder.AddAttribute(41, "class", "study-face-body");
-        __builder.OpenElement(43, "assistant-message");
+        builder.AddMarkupContent(39, "\r\n            ");
+        builder.OpenElement(40, "div");
+        builder.AddAttribute(41, "class", "study-face-body");
+        builder.OpenElement(43, "assistant-message");
         // The question is passed as markdown to the assistant-message element and rendered on the
         // client. data-streaming "false" marks the content as complete.
-        __builder.AddAttribute(44, "markdown", Question);
-        __builder.AddAttribute(45, "data-streaming", "false");
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(47, "\r\n            ");
-        __builder.OpenElement(48, "div");
-        __builder.AddAttribute(49, "class", "study-face-hint");
-        __builder.AddAttribute(50, "aria-hidden", "true");
-        __builder.OpenElement(52, "span");
-        __builder.AddAttribute(53, "class", "study-hint-pointer");
-        __builder.AddContent(55, (object) Loc["Study_ClickToReveal"]);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(56, "\r\n                ");
-        __builder.OpenElement(57, "span");
-        __builder.AddAttribute(58, "class", "study-hint-touch");
-        __builder.AddContent(60, (object) Loc["Study_TapToReveal"]);
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(61, "\r\n            ");
-        __builder.OpenElement(62, "button");
-        __builder.AddAttribute(63, "type", "button");
-        __builder.AddAttribute(64, "class", "study-face-action");
+        builder.AddAttribute(44, "markdown", Question);
+        builder.AddAttribute(45, "data-streaming", "false");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(47, "\r\n            ");
+        builder.OpenElement(48, "div");
+        builder.AddAttribute(49, "class", "study-face-hint");
+        builder.AddAttribute(50, "aria-hidden", "true");
+        builder.OpenElement(52, "span");
+        builder.AddAttribute(53, "class", "study-hint-pointer");
+        builder.AddContent(55, Loc["Study_ClickToReveal"]);
+        builder.CloseElement();
+        builder.AddMarkupContent(56, "\r\n                ");
+        builder.OpenElement(57, "span");
+        builder.AddAttribute(58, "class", "study-hint-touch");
+        builder.AddContent(60, Loc["Study_TapToReveal"]);
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(61, "\r\n            ");
+        builder.OpenElement(62, "button");
+        builder.AddAttribute(63, "type", "button");
+        builder.AddAttribute(64, "class", "study-face-action");
         // The reveal button drops out of tab order once the card is flipped. Every back-face
         // button does the reverse, so keyboard focus follows the visible face.
-        __builder.AddAttribute(65, "tabindex", Flipped ? -1 : 0);
-        __builder.AddAttribute(66, "aria-label", Loc["Study_RevealAnswer"]);
-        __builder.AddAttribute(67, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RevealAsync));
+        builder.AddAttribute(65, "tabindex", Flipped ? -1 : 0);
+        builder.AddAttribute(66, "aria-label", Loc["Study_RevealAnswer"]);
+        builder.AddAttribute(67, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RevealAsync));
         // FocusAsync uses this reference, so it targets the front-face reveal button.
-        __builder.AddElementReferenceCapture(69, __value => revealButton = __value);
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(70, "\r\n\r\n        ");
-        __builder.OpenElement(71, "div");
-        __builder.AddAttribute(72, "class", "study-face-slot study-face-slot-back");
-        __builder.OpenElement(74, "div");
-        __builder.AddAttribute(75, "class", "study-face study-face-back");
-        __builder.AddAttribute(76, "aria-hidden", Flipped ? "false" : "true");
-        __builder.AddAttribute(77, "inert", !Flipped);
+        builder.AddElementReferenceCapture(69, reference => revealButton = reference);
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(70, "\r\n\r\n        ");
+        builder.OpenElement(71, "div");
+        builder.AddAttribute(72, "class", "study-face-slot study-face-slot-back");
+        builder.OpenElement(74, "div");
+        builder.AddAttribute(75, "class", "study-face study-face-back");
+        builder.AddAttribute(76, "aria-hidden", Flipped ? "false" : "true");
+        builder.AddAttribute(77, "inert", !Flipped);
         // The whole top strip of the back face is a button that flips back to the question.
-        __builder.OpenElement(79, "button");
-        __builder.AddAttribute(80, "type", "button");
-        __builder.AddAttribute(81, "class", "study-face-top study-face-top-btn");
-        __builder.AddAttribute(82, "tabindex", Flipped ? 0 : -1);
-        __builder.AddAttribute(83, "title", Loc["Study_ShowQuestion"]);
-        __builder.AddAttribute(84, "aria-label", Loc["Study_ShowQuestion"]);
-        __builder.AddAttribute(85, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowQuestionAsync));
-        __builder.OpenElement(87, "span");
-        __builder.AddAttribute(88, "class", "study-eyebrow study-eyebrow-answer");
-        __builder.AddContent(90, (object) Loc["Study_Answer"]);
-        __builder.CloseElement();
+        builder.OpenElement(79, "button");
+        builder.AddAttribute(80, "type", "button");
+        builder.AddAttribute(81, "class", "study-face-top study-face-top-btn");
+        builder.AddAttribute(82, "tabindex", Flipped ? 0 : -1);
+        builder.AddAttribute(83, "title", Loc["Study_ShowQuestion"]);
+        builder.AddAttribute(84, "aria-label", Loc["Study_ShowQuestion"]);
+        builder.AddAttribute(85, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowQuestionAsync));
+        builder.OpenElement(87, "span");
+        builder.AddAttribute(88, "class", "study-eyebrow study-eyebrow-answer");
+        builder.AddContent(90, Loc["Study_Answer"]);
+        builder.CloseElement();
         if (ShowNumber) // Optional: position in the set.
         {
-            __builder.OpenElement(91, "span");
-            __builder.AddAttribute(92, "class", "study-card-number");
-            __builder.AddContent(94, (object) (Index + 1));
-            __builder.CloseElement();
+            builder.OpenElement(91, "span");
+            builder.AddAttribute(92, "class", "study-card-number");
+            builder.AddContent(94, Index + 1);
+            builder.CloseElement();
         }
 
-        __builder.AddMarkupContent(95, "<span class=\"study-face-top-spacer\"></span>\r\n                ");
-        __builder.OpenElement(96, "span");
-        __builder.AddAttribute(97, "class", "study-flip-glyph");
-        __builder.AddAttribute(98, "aria-hidden", "true");
-        __builder.AddContent(100, FlipIcon);
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(101, "\r\n            ");
-        __builder.OpenElement(102, "div");
-        __builder.AddAttribute(103, "class", "study-face-question-echo");
+        builder.AddMarkupContent(95, "<span class=\"study-face-top-spacer\"></span>\r\n                ");
+        builder.OpenElement(96, "span");
+        builder.AddAttribute(97, "class", "study-flip-glyph");
+        builder.AddAttribute(98, "aria-hidden", "true");
+        builder.AddContent(100, FlipIcon);
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(101, "\r\n            ");
+        builder.OpenElement(102, "div");
+        builder.AddAttribute(103, "class", "study-face-question-echo");
         // The back face repeats the question above the answer so both can be read together after
         // flipping.
-        __builder.OpenElement(105, "assistant-message");
-        __builder.AddAttribute(106, "markdown", Question);
-        __builder.AddAttribute(107, "data-streaming", "false");
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(109, "\r\n            ");
-        __builder.OpenElement(110, "div");
-        __builder.AddAttribute(111, "class", "study-face-body");
-        __builder.OpenElement(113, "assistant-message");
-        __builder.AddAttribute(114, "markdown", Answer);
-        __builder.AddAttribute(115, "data-streaming", "false");
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.OpenElement(105, "assistant-message");
+        builder.AddAttribute(106, "markdown", Question);
+        builder.AddAttribute(107, "data-streaming", "false");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(109, "\r\n            ");
+        builder.OpenElement(110, "div");
+        builder.AddAttribute(111, "class", "study-face-body");
+        builder.OpenElement(113, "assistant-message");
+        builder.AddAttribute(114, "markdown", Answer);
+        builder.AddAttribute(115, "data-streaming", "false");
+        builder.CloseElement();
+        builder.CloseElement();
         // Grade buttons exist only when ShowGrade is set. Grading only raises OnGrade, and the
         // parent decides the new Mark.
         if (ShowGrade)
         {
-            __builder.OpenElement(117, "div");
-            __builder.AddAttribute(118, "class", "study-grade");
-            __builder.OpenElement(120, "button");
-            __builder.AddAttribute(121, "type", "button");
-            __builder.AddAttribute(122, "class", "study-grade-btn study-grade-review");
-            __builder.AddAttribute(123, "tabindex", Flipped ? 0 : -1);
+            builder.OpenElement(117, "div");
+            builder.AddAttribute(118, "class", "study-grade");
+            builder.OpenElement(120, "button");
+            builder.AddAttribute(121, "type", "button");
+            builder.AddAttribute(122, "class", "study-grade-btn study-grade-review");
+            builder.AddAttribute(123, "tabindex", Flipped ? 0 : -1);
             // Each grade button passes its own fixed mark through a lambda, so each one always
             // sends a single value.
-            __builder.AddAttribute(124, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GradeAsync(StudyMark.Review)));
-            __builder.AddMarkupContent(126, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"15\" height=\"15\" fill=\"currentColor\" viewBox=\"0 0 16 16\" aria-hidden=\"true\"><path fill-rule=\"evenodd\" d=\"M8 3a5 5 0 1 1-4.546 2.914.5.5 0 0 0-.908-.417A6 6 0 1 0 8 2z\"></path><path d=\"M8 4.466V.534a.25.25 0 0 0-.41-.192L5.23 2.308a.25.25 0 0 0 0 .384l2.36 1.966A.25.25 0 0 0 8 4.466\"></path></svg>\r\n                        ");
-            __builder.AddContent(127, Loc["Study_ReviewAgain"]);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(128, "\r\n                    ");
-            __builder.OpenElement(129, "button");
-            __builder.AddAttribute(130, "type", "button");
-            __builder.AddAttribute(131, "class", "study-grade-btn study-grade-known");
-            __builder.AddAttribute(132, "tabindex", Flipped ? 0 : -1);
-            __builder.AddAttribute(133, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GradeAsync(StudyMark.GotIt)));
-            __builder.AddMarkupContent(135, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"15\" height=\"15\" fill=\"currentColor\" viewBox=\"0 0 16 16\" aria-hidden=\"true\"><path d=\"M12.736 3.97a.733.733 0 0 1 1.047 0c.286.289.29.756.01 1.05L7.88 12.01a.733.733 0 0 1-1.065.02L3.217 8.384a.757.757 0 0 1 0-1.06.733.733 0 0 1 1.047 0l3.052 3.093 5.4-6.425z\"></path></svg>\r\n                        ");
-            __builder.AddContent(136, Loc["Study_GotIt"]);
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.AddAttribute(124, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GradeAsync(StudyMark.Review)));
+            builder.AddMarkupContent(126, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"15\" height=\"15\" fill=\"currentColor\" viewBox=\"0 0 16 16\" aria-hidden=\"true\"><path fill-rule=\"evenodd\" d=\"M8 3a5 5 0 1 1-4.546 2.914.5.5 0 0 0-.908-.417A6 6 0 1 0 8 2z\"></path><path d=\"M8 4.466V.534a.25.25 0 0 0-.41-.192L5.23 2.308a.25.25 0 0 0 0 .384l2.36 1.966A.25.25 0 0 0 8 4.466\"></path></svg>\r\n                        ");
+            builder.AddContent(127, Loc["Study_ReviewAgain"]);
+            builder.CloseElement();
+            builder.AddMarkupContent(128, "\r\n                    ");
+            builder.OpenElement(129, "button");
+            builder.AddAttribute(130, "type", "button");
+            builder.AddAttribute(131, "class", "study-grade-btn study-grade-known");
+            builder.AddAttribute(132, "tabindex", Flipped ? 0 : -1);
+            builder.AddAttribute(133, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GradeAsync(StudyMark.GotIt)));
+            builder.AddMarkupContent(135, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"15\" height=\"15\" fill=\"currentColor\" viewBox=\"0 0 16 16\" aria-hidden=\"true\"><path d=\"M12.736 3.97a.733.733 0 0 1 1.047 0c.286.289.29.756.01 1.05L7.88 12.01a.733.733 0 0 1-1.065.02L3.217 8.384a.757.757 0 0 1 0-1.06.733.733 0 0 1 1.047 0l3.052 3.093 5.4-6.425z\"></path></svg>\r\n                        ");
+            builder.AddContent(136, Loc["Study_GotIt"]);
+            builder.CloseElement();
+            builder.CloseElement();
         }
 
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     [Parameter, EditorRequired] public int Index { get; set; }
