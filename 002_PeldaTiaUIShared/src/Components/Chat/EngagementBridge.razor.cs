@@ -23,7 +23,7 @@ public partial class EngagementBridge : ComponentBase, IAsyncDisposable
     /// <summary>
     /// Renders nothing; the component exists only for its interop lifecycle.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
     }
 

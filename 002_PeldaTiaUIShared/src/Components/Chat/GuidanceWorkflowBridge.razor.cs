@@ -15,7 +15,7 @@ public partial class GuidanceWorkflowBridge : ComponentBase, IAsyncDisposable
 
     private DotNetObjectReference<GuidanceWorkflowBridge>? _dotNetRef;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
     }
 

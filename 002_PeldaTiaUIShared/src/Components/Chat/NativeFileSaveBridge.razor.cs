@@ -23,7 +23,7 @@ public partial class NativeFileSaveBridge : ComponentBase, IAsyncDisposable
     private INativeFileSaver? _saver;
     private DotNetObjectReference<NativeFileSaveBridge>? _dotNetRef;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
     }
 

@@ -10,7 +10,7 @@ public partial class ProgressChipStrip : ComponentBase
 
     private ElementReference stripRef;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
         // Nothing is rendered for a null or empty list, so no strip element exists and stripRef
         // stays unset; OnAfterRenderAsync returns early on the same condition.
@@ -26,17 +26,17 @@ public partial class ProgressChipStrip : ComponentBase
         var hidden = deduped.Count - visible.Count;
         var lastIdx = visible.Count - 1;
 
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "progress-chip-strip");
-        __builder.AddElementReferenceCapture(3, __value => stripRef = __value);
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "progress-chip-strip");
+        builder.AddElementReferenceCapture(3, reference => stripRef = reference);
         if (hidden > 0)
         {
-            __builder.OpenElement(4, "span");
-            __builder.AddAttribute(5, "class", "progress-chip overflow-chip");
-            __builder.AddAttribute(6, "title", "" + hidden + " earlier phases");
-            __builder.AddContent(8, "+");
-            __builder.AddContent(9, hidden);
-            __builder.CloseElement();
+            builder.OpenElement(4, "span");
+            builder.AddAttribute(5, "class", "progress-chip overflow-chip");
+            builder.AddAttribute(6, "title", "" + hidden + " earlier phases");
+            builder.AddContent(8, "+");
+            builder.AddContent(9, hidden);
+            builder.CloseElement();
 
         }
         for (var i = 0; i < visible.Count; i++)
@@ -46,19 +46,19 @@ public partial class ProgressChipStrip : ComponentBase
             // Only the newest chip gets the active style, and only while IsActive. A finished
             // strip shows every chip alike.
             var css = isLast && IsActive ? "progress-chip active" : "progress-chip";
-            __builder.OpenElement(10, "span");
-            __builder.AddAttribute(11, "class", css);
-            __builder.AddAttribute(12, "title", p.Phase);
-            __builder.AddMarkupContent(14, @"<span class=""progress-chip-dot""></span>
+            builder.OpenElement(10, "span");
+            builder.AddAttribute(11, "class", css);
+            builder.AddAttribute(12, "title", p.Phase);
+            builder.AddMarkupContent(14, @"<span class=""progress-chip-dot""></span>
                 ");
-            __builder.OpenElement(15, "span");
-            __builder.AddAttribute(16, "class", "progress-chip-text");
-            __builder.AddContent(18, GetChipLabel(p));
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.OpenElement(15, "span");
+            builder.AddAttribute(16, "class", "progress-chip-text");
+            builder.AddContent(18, GetChipLabel(p));
+            builder.CloseElement();
+            builder.CloseElement();
 
         }
-        __builder.CloseElement();
+        builder.CloseElement();
 
     }
 
