@@ -342,7 +342,7 @@ public class BadgeEarnedModal : ComponentBase, IDisposable
     private string GetTierClass()
     {
         var tier = previewBadge?.Tier ?? currentBadge?.Tier ?? "";
-        var result = tier.ToLower() switch
+        return tier.ToLower() switch
         {
             "bronze" => "tier-bronze",
             "silver" => "tier-silver",
@@ -350,7 +350,6 @@ public class BadgeEarnedModal : ComponentBase, IDisposable
             "platinum" => "tier-platinum",
             _ => ""
         };
-        return result;
     }
 
     /// <summary>
