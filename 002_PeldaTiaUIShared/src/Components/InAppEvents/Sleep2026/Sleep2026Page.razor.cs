@@ -174,18 +174,10 @@ public partial class Sleep2026Page : ComponentBase
     /// Mapped from the DTO's <c>Icon</c> class.</summary>
     private RenderFragment CategoryIcon(string? icon) => (icon ?? string.Empty).Trim() switch
     {
-        "bi-clipboard2-pulse" => builder => { builder.AddMarkupContent(0, "<svg class=\"s26-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\"><rect x=\"5\" y=\"4.5\" width=\"14\" height=\"17\" rx=\"2.5\"></rect><path d=\"M9 4.5V3.6A1.6 1.6 0 0 1 10.6 2h2.8A1.6 1.6 0 0 1 15 3.6v.9\"></path><path d=\"M7.5 14H10l1.3-3 1.7 5 1.2-2h2.3\"></path></svg>"); }
-
-,
-        "bi-patch-check" => builder => { builder.AddMarkupContent(0, "<svg class=\"s26-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\"><path d=\"M12 3l7 2.5V11c0 5-3.5 8.5-7 10-3.5-1.5-7-5-7-10V5.5Z\"></path><path d=\"M9 11.5l2 2 4-4.5\"></path></svg>"); }
-
-,
-        "bi-receipt" => builder => { builder.AddMarkupContent(0, "<svg class=\"s26-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\"><path d=\"M7 3h10v17.5L14.6 19 12 20.5 9.4 19 7 20.5Z\"></path><path d=\"M9.5 8h5M9.5 11h5M9.5 14h3\"></path></svg>"); }
-
-,
-        "bi-journal-text" => builder => { builder.AddMarkupContent(0, "<svg class=\"s26-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\"><path d=\"M12 6.5C9.5 4.9 6.5 4.9 4 5.9v12.6c2.5-1 5.5-1 8 .5 2.5-1.5 5.5-1.5 8-.5V5.9c-2.5-1-5.5-1-8 .6Z\"></path><path d=\"M12 6.5V19\"></path></svg>"); }
-
-,
+        "bi-clipboard2-pulse" => builder => { builder.AddMarkupContent(0, "<svg class=\"s26-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\"><rect x=\"5\" y=\"4.5\" width=\"14\" height=\"17\" rx=\"2.5\"></rect><path d=\"M9 4.5V3.6A1.6 1.6 0 0 1 10.6 2h2.8A1.6 1.6 0 0 1 15 3.6v.9\"></path><path d=\"M7.5 14H10l1.3-3 1.7 5 1.2-2h2.3\"></path></svg>"); },
+        "bi-patch-check" => builder => { builder.AddMarkupContent(0, "<svg class=\"s26-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\"><path d=\"M12 3l7 2.5V11c0 5-3.5 8.5-7 10-3.5-1.5-7-5-7-10V5.5Z\"></path><path d=\"M9 11.5l2 2 4-4.5\"></path></svg>"); },
+        "bi-receipt" => builder => { builder.AddMarkupContent(0, "<svg class=\"s26-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\"><path d=\"M7 3h10v17.5L14.6 19 12 20.5 9.4 19 7 20.5Z\"></path><path d=\"M9.5 8h5M9.5 11h5M9.5 14h3\"></path></svg>"); },
+        "bi-journal-text" => builder => { builder.AddMarkupContent(0, "<svg class=\"s26-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\"><path d=\"M12 6.5C9.5 4.9 6.5 4.9 4 5.9v12.6c2.5-1 5.5-1 8 .5 2.5-1.5 5.5-1.5 8-.5V5.9c-2.5-1-5.5-1-8 .6Z\"></path><path d=\"M12 6.5V19\"></path></svg>"); },
         _ => builder => { builder.AddMarkupContent(0, "<svg class=\"s26-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\"><path d=\"M5 5.5h14A1.5 1.5 0 0 1 20.5 7v8a1.5 1.5 0 0 1-1.5 1.5h-9L6 20v-3.5H5A1.5 1.5 0 0 1 3.5 15V7A1.5 1.5 0 0 1 5 5.5Z\"></path><path d=\"M8.5 11h.01M12 11h.01M15.5 11h.01\"></path></svg>\r\n"); },
     };
 
