@@ -15,96 +15,91 @@ namespace PeldaTia.UI.Shared.Components.Settings;
 /// </summary>
 public class OrganizationAccessCard : Microsoft.AspNetCore.Components.ComponentBase
 {
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (isVisible)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "card shadow-sm mb-4");
-            __builder.AddAttribute(2, "style", "max-width: 600px;");
-            __builder.OpenElement(3, "div");
-            __builder.AddAttribute(4, "class", "card-body");
-            __builder.OpenElement(5, "label");
-            __builder.AddAttribute(6, "class", "form-label fw-semibold");
-            string __31 = (string)Loc["Subscribe_InstitutionalTitle"];
-            __builder.AddContent(7, __31);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(8, "\r\n            ");
-            __builder.OpenElement(9, "p");
-            __builder.AddAttribute(10, "class", "text-muted small mb-2");
-            string __32 = (string)Loc["Subscribe_InstitutionalDesc"];
-            __builder.AddContent(11, __32);
-            __builder.CloseElement();
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "card shadow-sm mb-4");
+            builder.AddAttribute(2, "style", "max-width: 600px;");
+            builder.OpenElement(3, "div");
+            builder.AddAttribute(4, "class", "card-body");
+            builder.OpenElement(5, "label");
+            builder.AddAttribute(6, "class", "form-label fw-semibold");
+            builder.AddContent(7, Loc["Subscribe_InstitutionalTitle"]);
+            builder.CloseElement();
+            builder.AddMarkupContent(8, "\r\n            ");
+            builder.OpenElement(9, "p");
+            builder.AddAttribute(10, "class", "text-muted small mb-2");
+            builder.AddContent(11, Loc["Subscribe_InstitutionalDesc"]);
+            builder.CloseElement();
             if (redeemSuccess)
             {
-                __builder.OpenElement(12, "div");
-                __builder.AddAttribute(13, "class", "alert alert-success mb-0");
-                __builder.AddAttribute(14, "role", "alert");
-                __builder.OpenElement(15, "strong");
-                string __33 = (string)Loc["Subscribe_RedeemSuccess"];
-                __builder.AddContent(16, __33);
-                __builder.CloseElement();
+                builder.OpenElement(12, "div");
+                builder.AddAttribute(13, "class", "alert alert-success mb-0");
+                builder.AddAttribute(14, "role", "alert");
+                builder.OpenElement(15, "strong");
+                builder.AddContent(16, Loc["Subscribe_RedeemSuccess"]);
+                builder.CloseElement();
                 if (!string.IsNullOrEmpty(redeemedOrgName))
                 {
-                    __builder.AddMarkupContent(17, "<br>\r\n                        ");
-                    __builder.OpenElement(18, "span");
-                    string __34 = string.Format((string)Loc["Subscribe_RedeemSuccessOrg"], redeemedOrgName);
-                    __builder.AddContent(19, __34);
-                    __builder.CloseElement();
+                    builder.AddMarkupContent(17, "<br>\r\n                        ");
+                    builder.OpenElement(18, "span");
+                    builder.AddContent(19, string.Format((string)Loc["Subscribe_RedeemSuccessOrg"], redeemedOrgName));
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
             }
             else
             {
                 if (!string.IsNullOrEmpty(alertMessage))
                 {
-                    __builder.OpenElement(20, "div");
-                    __builder.AddAttribute(21, "class", "alert alert-danger mb-2 py-2");
-                    __builder.AddAttribute(22, "role", "alert");
-                    __builder.AddAttribute(23, "style", "font-size: 0.9rem;");
-                    __builder.AddContent(24, alertMessage);
-                    __builder.CloseElement();
+                    builder.OpenElement(20, "div");
+                    builder.AddAttribute(21, "class", "alert alert-danger mb-2 py-2");
+                    builder.AddAttribute(22, "role", "alert");
+                    builder.AddAttribute(23, "style", "font-size: 0.9rem;");
+                    builder.AddContent(24, alertMessage);
+                    builder.CloseElement();
                 }
-                __builder.OpenElement(25, "div");
-                __builder.AddAttribute(26, "style", "display: flex; gap: 0.5rem;");
-                __builder.OpenElement(27, "input");
-                __builder.AddAttribute(28, "type", "text");
-                __builder.AddAttribute(29, "class", "form-control");
-                __builder.AddAttribute(30, "placeholder", (string)Loc["Subscribe_CodePlaceholder"]);
-                __builder.AddAttribute(31, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, HandleCodeKeyDown));
-                __builder.AddAttribute(32, "style", "flex: 1; text-transform: uppercase; letter-spacing: 0.1em; font-family: monospace; font-size: 1.1rem;");
+                builder.OpenElement(25, "div");
+                builder.AddAttribute(26, "style", "display: flex; gap: 0.5rem;");
+                builder.OpenElement(27, "input");
+                builder.AddAttribute(28, "type", "text");
+                builder.AddAttribute(29, "class", "form-control");
+                builder.AddAttribute(30, "placeholder", (string)Loc["Subscribe_CodePlaceholder"]);
+                builder.AddAttribute(31, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, HandleCodeKeyDown));
+                builder.AddAttribute(32, "style", "flex: 1; text-transform: uppercase; letter-spacing: 0.1em; font-family: monospace; font-size: 1.1rem;");
                 // The server-side limit is not shown here; this limit only caps what can be typed.
-                __builder.AddAttribute(33, "maxlength", "20");
-                __builder.AddAttribute(34, "disabled", isRedeeming);
-                __builder.AddAttribute(35, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(redeemCode));
+                builder.AddAttribute(33, "maxlength", "20");
+                builder.AddAttribute(34, "disabled", isRedeeming);
+                builder.AddAttribute(35, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(redeemCode));
                 // Binds on each keystroke rather than on change, so the button's disabled check
                 // and the Enter key handler see the current text.
-                __builder.AddAttribute(36, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => redeemCode = __value, redeemCode));
-                __builder.SetUpdatesAttributeName("value");
-                __builder.CloseElement();
-                __builder.AddMarkupContent(37, "\r\n                    ");
-                __builder.OpenElement(38, "button");
-                __builder.AddAttribute(39, "class", "btn btn-primary");
-                __builder.AddAttribute(40, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, RedeemCode));
+                builder.AddAttribute(36, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, value => redeemCode = value, redeemCode));
+                builder.SetUpdatesAttributeName("value");
+                builder.CloseElement();
+                builder.AddMarkupContent(37, "\r\n                    ");
+                builder.OpenElement(38, "button");
+                builder.AddAttribute(39, "class", "btn btn-primary");
+                builder.AddAttribute(40, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, RedeemCode));
                 // Blank or whitespace-only codes cannot be submitted, which matches the guard in
                 // RedeemCode.
-                __builder.AddAttribute(41, "disabled", isRedeeming || string.IsNullOrWhiteSpace(redeemCode));
+                builder.AddAttribute(41, "disabled", isRedeeming || string.IsNullOrWhiteSpace(redeemCode));
                 if (isRedeeming)
                 {
-                    __builder.AddMarkupContent(42, "<span class=\"spinner-border spinner-border-sm\" role=\"status\"></span>");
+                    builder.AddMarkupContent(42, "<span class=\"spinner-border spinner-border-sm\" role=\"status\"></span>");
                 }
                 else
                 {
-                    __builder.OpenElement(43, "span");
-                    string __39 = (string)Loc["Subscribe_RedeemButton"];
-                    __builder.AddContent(44, __39);
-                    __builder.CloseElement();
+                    builder.OpenElement(43, "span");
+                    builder.AddContent(44, Loc["Subscribe_RedeemButton"]);
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
     }
 
