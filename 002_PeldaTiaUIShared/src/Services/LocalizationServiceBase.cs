@@ -43,7 +43,7 @@ namespace PeldaTia.UI.Shared.Services
 
         /// <summary>
         /// Initializes the culture from storage or device locale fallback.
-        /// Implements AC-7.1 to AC-7.3: Device locale detection with persistence.
+        /// Device locale detection with persistence.
         /// </summary>
         public async Task InitializeAsync()
         {
@@ -71,7 +71,7 @@ namespace PeldaTia.UI.Shared.Services
 
         /// <summary>
         /// Changes the current culture and raises the OnCultureChanged event.
-        /// Implements AC-7.4: Instant culture changes take effect immediately.
+        /// Culture changes take effect immediately.
         /// </summary>
         public virtual async Task SetCultureAsync(string cultureCode)
         {
@@ -99,7 +99,7 @@ namespace PeldaTia.UI.Shared.Services
         }
 
         /// <summary>
-        /// Cross-device language sync (AC-7.5): Apply server-stored language preference
+        /// Cross-device language sync: apply server-stored language preference
         /// when user logs in on a new device.
         /// Returns true if the preference was applied, false if already using it.
         /// </summary>
@@ -109,7 +109,7 @@ namespace PeldaTia.UI.Shared.Services
             if (string.IsNullOrEmpty(serverLanguage) || serverLanguage.Equals("auto", StringComparison.OrdinalIgnoreCase))
                 return false; // Device detection handles this
 
-            // If already using the server preference, no change needed (AC-7.8)
+            // If already using the server preference, no change needed
             if (CurrentCulture.Equals(serverLanguage, StringComparison.OrdinalIgnoreCase))
                 return false;
 
@@ -120,7 +120,7 @@ namespace PeldaTia.UI.Shared.Services
 
             // The supported code is applied, so a server value in another case, like "FR", sets "fr".
             await SetCultureAsync(supported.Code);
-            return true; // Language changed (AC-7.5)
+            return true; // Language changed
         }
         /// <summary>
         /// The order matters for the device-locale prefix match in InitializeAsync.
