@@ -9,7 +9,6 @@ using PeldaTia.Desktop.Services;
 using PeldaTia.Shared.Services;
 using PeldaTia.UI.Shared.Localization;
 using PeldaTia.UI.Shared.Services;
-using Manage = PeldaTia.Desktop.Components.Pages.Manage;
 
 namespace PeldaTia.Desktop.Tests;
 
